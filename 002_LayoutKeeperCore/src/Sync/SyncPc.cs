@@ -1,0 +1,4 @@
+namespace LayoutKeeper.Core.Sync;
+
+/// <summary>One PC of a share: its storage key and manifest.</summary>
+public sealed record SyncPc(string Key, SyncManifest Manifest);
