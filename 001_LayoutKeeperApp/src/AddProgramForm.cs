@@ -65,13 +65,13 @@ internal sealed class AddProgramForm : Form
 
         // One device-scaled size serves both the list rows and the icons fetched later; at 144 DPI
         // the 20 logical pixels become 30.
-        int iconSize = LogicalToDeviceUnits(20);
+        int iconSize = this.LogicalToDeviceUnits(20);
         _images.ImageSize = new Size(iconSize, iconSize);
         using (Icon generic = new(SystemIcons.Application, iconSize, iconSize))
             _images.Images.Add(generic.ToBitmap()); // image zero is shown until an app's own icon arrives
         _list.SmallImageList = _images;
 
-        _list.Columns.Add(L.T("App"), LogicalToDeviceUnits(360));
+        _list.Columns.Add(L.T("App"), this.LogicalToDeviceUnits(360));
         _list.Resize += (_, _) => FitColumn();
         _list.ItemActivate += (_, _) => Choose();
         _search.TextChanged += (_, _) => FillList();
@@ -121,9 +121,8 @@ internal sealed class AddProgramForm : Form
         FormClosed += (_, _) => _closing.Cancel();
     }
 
-    protected override void OnDpiChanged(DpiChangedEventArgs e)
+    protected void OnDpiChanged(EventArgs e)
     {
-        base.OnDpiChanged(e);
         // Deferred until the new DPI has been applied to the list's client size, which the width
         // is read from.
         BeginInvoke(FitColumn);
@@ -133,7 +132,7 @@ internal sealed class AddProgramForm : Form
     {
         // Leaves room for a vertical scroll bar whether or not one shows, so a long list never
         // also gets a horizontal one.
-        int width = _list.ClientSize.Width - LogicalToDeviceUnits(SystemInformation.VerticalScrollBarWidth) - 1;
+        int width = _list.ClientSize.Width - this.LogicalToDeviceUnits(SystemInformation.VerticalScrollBarWidth) - 1;
         if (_list.Columns[0].Width != width) _list.Columns[0].Width = width;
     }
 

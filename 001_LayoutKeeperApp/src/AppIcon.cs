@@ -12,6 +12,26 @@ internal static class AppIcon
     /// pick the one that fits.</summary>
     public static Icon Window { get; } = Load(size: null);
 
+    /// <summary>A padlock, for the windows that ask for a passcode.</summary>
+    public static Icon Lock { get; } = DrawLock();
+
+    /// <summary>The padlock drawn at 32 pixels: a shackle over a filled body. Its handle is
+    /// kept for as long as the app runs.</summary>
+    private static Icon DrawLock()
+    {
+        using var bitmap = new Bitmap(32, 32);
+        using (var g = Graphics.FromImage(bitmap))
+        using (var shackle = new Pen(Theme.Text, 3.5f))
+        {
+            g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
+            g.DrawArc(shackle, 9, 3, 14, 16, 180, 180);
+            g.DrawLine(shackle, 9, 11, 9, 15);
+            g.DrawLine(shackle, 23, 11, 23, 15);
+            Theme.Fill(g, new RectangleF(5, 14, 22, 16), 3, Theme.Highlight);
+        }
+        return Icon.FromHandle(bitmap.GetHicon());
+    }
+
     /// <summary>The icon as a picture at <paramref name="pixels"/>.</summary>
     public static Bitmap Image(int pixels)
     {

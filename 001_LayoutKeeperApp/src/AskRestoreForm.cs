@@ -95,7 +95,7 @@ internal sealed class AskRestoreForm : Form
         base.OnLoad(e);
         // Falls back to the screen the window is on when there is no primary screen.
         Rectangle work = Screen.PrimaryScreen?.WorkingArea ?? Screen.GetWorkingArea(this);
-        int margin = LogicalToDeviceUnits(16);
+        int margin = this.LogicalToDeviceUnits(16);
         // Placed in OnLoad because the auto-sized Width and Height are known only after layout;
         // this puts it 16 logical pixels in from the bottom-right corner.
         Location = new Point(work.Right - Width - margin, work.Bottom - Height - margin);

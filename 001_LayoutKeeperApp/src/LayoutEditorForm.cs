@@ -68,11 +68,11 @@ internal sealed class LayoutEditorForm : Form
 		Padding = new(8);
 
 		// Column widths are given at 96 DPI and scaled to the form's current DPI.
-		_list.Columns.Add(L.T("Window"), LogicalToDeviceUnits(150));
-		_list.Columns.Add(L.T("App"), LogicalToDeviceUnits(90));
-		_list.Columns.Add(L.T("Monitor"), LogicalToDeviceUnits(62));
-		_list.Columns.Add(L.T("Reopen"), LogicalToDeviceUnits(58));
-		_list.Columns.Add(L.T("Opens"), LogicalToDeviceUnits(150));
+		_list.Columns.Add(L.T("Window"), this.LogicalToDeviceUnits(150));
+		_list.Columns.Add(L.T("App"), this.LogicalToDeviceUnits(90));
+		_list.Columns.Add(L.T("Monitor"), this.LogicalToDeviceUnits(62));
+		_list.Columns.Add(L.T("Reopen"), this.LogicalToDeviceUnits(58));
+		_list.Columns.Add(L.T("Opens"), this.LogicalToDeviceUnits(150));
 		_list.SelectedIndexChanged += (_, _) => ShowSelected();
 		FillList();
 		_reopenBox.CheckedChanged += (_, _) => { Edit(w => w with { Relaunch = _reopenBox.Checked }); ShowOpensPanel(); };
@@ -286,7 +286,7 @@ internal sealed class LayoutEditorForm : Form
 		_loading = false;
 		// Switching kind always marks the choice as manual, including when it switches to program
 		// and clears OpenWith.
-		Edit(w => w with { OpenWith = file, OpenWithOrigin = OpenWithOrigin.Manual });
+		Edit(w => w with { OpenWith = file, OpenWithOrigin = OpenWithOrigin.Chosen });
 		ShowOpensPanel();
 	}
 
@@ -301,7 +301,7 @@ internal sealed class LayoutEditorForm : Form
 			// switching to program and back to document then brings back nothing.
 			if (file == null) _files.Remove(i); else _files[i] = file;
 		}
-		Edit(w => w with { OpenWith = file, OpenWithOrigin = OpenWithOrigin.Manual });
+		Edit(w => w with { OpenWith = file, OpenWithOrigin = OpenWithOrigin.Chosen });
 	}
 
 	bool FillProfiles(WindowSnapshot w)

@@ -69,8 +69,8 @@ sealed class LayoutTile : Button
         base.OnLayout(levent);
         // Both the margin and the size are scaled together, so the gear keeps the same place
         // relative to the corner at any DPI.
-        int margin = LogicalToDeviceUnits(6);
-        int size = LogicalToDeviceUnits(26);
+        int margin = this.LogicalToDeviceUnits(6);
+        int size = this.LogicalToDeviceUnits(26);
         Gear.Bounds = new Rectangle(Width - size - margin, Height - size - margin, size, size);
     }
 
@@ -86,8 +86,8 @@ sealed class LayoutTile : Button
 
         // Rounded corners: default = solid ring around the tile, keeping the tile's own
         // accent colour; hover = soft ring.
-        int radius = LogicalToDeviceUnits(12);
-        int ring = LogicalToDeviceUnits(Ring);
+        int radius = this.LogicalToDeviceUnits(12);
+        int ring = this.LogicalToDeviceUnits(Ring);
         // The tile colour is inset by the ring on every side, so at 100% scaling with Ring = 3 a
         // 200-pixel-wide tile paints a 194-pixel block.
         var colourRect = new RectangleF(ring, ring, Width - ring * 2, Height - ring * 2);
@@ -98,7 +98,7 @@ sealed class LayoutTile : Button
         else if (_hover) Theme.Fill(g, new RectangleF(ring / 2f, ring / 2f, Width - ring - 1, Height - ring - 1), radius + ring / 2f, Theme.SoftText);
         Theme.Fill(g, colourRect, radius, TileColor);
 
-        int pad = LogicalToDeviceUnits(12);
+        int pad = this.LogicalToDeviceUnits(12);
         int innerW = Width - pad * 2;
         int y = pad;
 
@@ -117,7 +117,7 @@ sealed class LayoutTile : Button
         int lineH = TextRenderer.MeasureText("Ag", _smallFont).Height;
         // The hotkey line is narrowed by 22 logical pixels so its text ends before the gear, which
         // covers the bottom-right corner.
-        int lineW = innerW - LogicalToDeviceUnits(22);   // clear the gear
+        int lineW = innerW - this.LogicalToDeviceUnits(22);   // clear the gear
         string hotkeyLine = Hotkey ?? L.T("No hotkey");
         string line = _isDefault ? L.T("Default") + " · " + hotkeyLine : hotkeyLine;   // middot — U+00B7
         // Only the combined "Default · hotkey" text can overflow into a second line; when it is
@@ -180,7 +180,7 @@ sealed class LayoutTile : Button
             // Clearing to the tile colour lets the gear's square bounds merge into the tile, so
             // only the hover fill reads as a shape.
             g.Clear(_back);                                    // the tile colour behind the round corners
-            if (_hover) Theme.Fill(g, ClientRectangle, LogicalToDeviceUnits(6), ControlPaint.Dark(_back, 0.08f));
+            if (_hover) Theme.Fill(g, ClientRectangle, this.LogicalToDeviceUnits(6), ControlPaint.Dark(_back, 0.08f));
             TextRenderer.DrawText(g, SideNav.Icon(_glyph), _icon, ClientRectangle,
                 Theme.DarkText, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPrefix);
         }

@@ -42,19 +42,19 @@ internal sealed class MonitorPreview : Control
 	{
 		// Capped at half the monitor's shorter side, so on a tiny monitor the lock shrinks instead
 		// of covering it. DrawLock skips it once it falls under 10 logical units.
-		int size = Math.Min(LogicalToDeviceUnits(20), (int)Math.Min(monitor.Width, monitor.Height) / 2);
-		int inset = LogicalToDeviceUnits(3);
+		int size = Math.Min(this.LogicalToDeviceUnits(20), (int)Math.Min(monitor.Width, monitor.Height) / 2);
+		int inset = this.LogicalToDeviceUnits(3);
 		return new RectangleF(monitor.Right - size - inset, monitor.Top + inset, size, size);
 	}
 
 	private MonitorSnapshot? LockAt(Point point)
 	{
 		if (!ShowScreenLocks) return null;
-		int pad = LogicalToDeviceUnits(10);
+		int pad = this.LogicalToDeviceUnits(10);
 		// Must use the same padding and inset as OnPaint, or clicks would land beside the lock
 		// that is drawn.
 		return LayoutPreview.Compute(_layout, Width - pad * 2, Height - pad * 2)
-			.FirstOrDefault(m => LockRect(ToRect(m.Rect, pad, LogicalToDeviceUnits(2))).Contains(point))?.Monitor;
+			.FirstOrDefault(m => LockRect(ToRect(m.Rect, pad, this.LogicalToDeviceUnits(2))).Contains(point))?.Monitor;
 	}
 
 	private void DrawLock(Graphics g, MonitorSnapshot monitor, RectangleF rect)
@@ -66,8 +66,8 @@ internal sealed class MonitorPreview : Control
 		if (!locked && _hoverMonitor != monitor.DeviceName) return;
 		RectangleF control = LockRect(rect);
 		// Too small to hold a readable glyph, so it is left out rather than squeezed.
-		if (control.Width < LogicalToDeviceUnits(10)) return;
-		Theme.Fill(g, control, LogicalToDeviceUnits(4), locked ? Theme.Highlight : Color.FromArgb(220, Theme.Background));
+		if (control.Width < this.LogicalToDeviceUnits(10)) return;
+		Theme.Fill(g, control, this.LogicalToDeviceUnits(4), locked ? Theme.Highlight : Color.FromArgb(220, Theme.Background));
 		using var icon = SideNav.IconFont(8.5f);
 		TextRenderer.DrawText(g, SideNav.Icon(locked ? 0xE72E : 0xE785),
 			icon, Rectangle.Round(control), locked ? Theme.DarkText : Theme.SoftText,
@@ -133,9 +133,9 @@ internal sealed class MonitorPreview : Control
 	protected override void OnLayout(LayoutEventArgs levent)
 	{
 		base.OnLayout(levent);
-		int inset = LogicalToDeviceUnits(6);
-		int size = LogicalToDeviceUnits(26);
-		int step = size + LogicalToDeviceUnits(4);
+		int inset = this.LogicalToDeviceUnits(6);
+		int size = this.LogicalToDeviceUnits(26);
+		int step = size + this.LogicalToDeviceUnits(4);
 		int top = Height - size - inset;
 		// Stacked upward from the bottom-right corner in this order. A hidden button keeps its
 		// bounds but frees its slot for the next one.
@@ -242,7 +242,7 @@ internal sealed class MonitorPreview : Control
 
 	private MonitorSnapshot? MonitorAt(Point point)
 	{
-		int pad = LogicalToDeviceUnits(10);
+		int pad = this.LogicalToDeviceUnits(10);
 		return LayoutPreview.Compute(_layout, Width - pad * 2, Height - pad * 2)
 			.FirstOrDefault(m => ToRect(m.Rect, pad, 0).Contains(point))?.Monitor;
 	}
@@ -329,11 +329,11 @@ internal sealed class MonitorPreview : Control
 		// One pixel less than the size, so the rounded edge on the right and bottom stays inside
 		// the client area.
 		var outer = new RectangleF(0, 0, Width - 1, Height - 1);
-		Theme.Fill(g, outer, LogicalToDeviceUnits(12), Theme.Panel);
+		Theme.Fill(g, outer, this.LogicalToDeviceUnits(12), Theme.Panel);
 
-		int pad = LogicalToDeviceUnits(10);
-		int windowInset = LogicalToDeviceUnits(2);
-		int radius = LogicalToDeviceUnits(4);
+		int pad = this.LogicalToDeviceUnits(10);
+		int windowInset = this.LogicalToDeviceUnits(2);
+		int radius = this.LogicalToDeviceUnits(4);
 		foreach (var monitor in LayoutPreview.Compute(_layout, Width - pad * 2, Height - pad * 2))
 		{
 			var area = ToRect(monitor.Rect, pad, windowInset);
@@ -374,9 +374,9 @@ internal sealed class MonitorPreview : Control
 	{
 		string text = L.T("Remote");
 		var size = TextRenderer.MeasureText(g, text, Font);
-		int pad = LogicalToDeviceUnits(4);
+		int pad = this.LogicalToDeviceUnits(4);
 		var badge = new RectangleF(monitor.X + pad, monitor.Y + pad, size.Width + pad, size.Height);
-		Theme.Fill(g, badge, LogicalToDeviceUnits(3), Theme.Highlight);
+		Theme.Fill(g, badge, this.LogicalToDeviceUnits(3), Theme.Highlight);
 		TextRenderer.DrawText(g, text, Font, Rectangle.Round(badge), Theme.DarkText,
 			TextFormatFlags.Center | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding);
 	}
@@ -408,8 +408,8 @@ internal sealed class MonitorPreview : Control
 	private void DrawIcons(Graphics g, PreviewMonitor monitor, int pad)
 	{
 		// The extra pixel keeps the area inside the one-pixel border drawn around each window.
-		int inset = LogicalToDeviceUnits(2) + 1;
-		int platePad = LogicalToDeviceUnits(3);
+		int inset = this.LogicalToDeviceUnits(2) + 1;
+		int platePad = this.LogicalToDeviceUnits(3);
 		var areas = monitor.Windows.Select(w => ToRect(w.Rect, pad, inset)).ToList();
 		for (int i = 0; i < areas.Count; i++)
 		{
@@ -419,14 +419,14 @@ internal sealed class MonitorPreview : Control
 			if (areas.Skip(i + 1).Any(above => above.Contains(center))) continue;
 			// Leaves room for the plate padding on both sides. Under 10 logical units, no icon is
 			// drawn.
-			int size = Math.Min(LogicalToDeviceUnits(18), (int)Math.Min(area.Width, area.Height) - platePad * 2);
-			if (size < LogicalToDeviceUnits(10)) continue;
+			int size = Math.Min(this.LogicalToDeviceUnits(18), (int)Math.Min(area.Width, area.Height) - platePad * 2);
+			if (size < this.LogicalToDeviceUnits(10)) continue;
 			var icon = Icon(monitor.Windows[i].Window, size);
 			if (icon is null) continue;
 			float x = center.X - size / 2f, y = center.Y - size / 2f;
 			// A plate behind the app icon, so it stands out from the window rectangle.
 			Theme.Fill(g, new RectangleF(x - platePad, y - platePad, size + platePad * 2, size + platePad * 2),
-				LogicalToDeviceUnits(4), Color.FromArgb(200, Theme.Background));
+				this.LogicalToDeviceUnits(4), Color.FromArgb(200, Theme.Background));
 			g.DrawImage(icon, x, y, size, size);
 		}
 	}
@@ -446,16 +446,16 @@ internal sealed class MonitorPreview : Control
 	/// <summary>A small fallback rectangle, for saved states with no screenshot.</summary>
 	private void DrawWindow(Graphics g, PreviewWindow window, int pad)
 	{
-		int inset = LogicalToDeviceUnits(2) + 1;
+		int inset = this.LogicalToDeviceUnits(2) + 1;
 		var area = ToRect(window.Rect, pad, inset);
 		// Below 3 pixels the fill and border would only smear.
 		if (area.Width < 3 || area.Height < 3) return;
-		Theme.Fill(g, area, LogicalToDeviceUnits(2), Theme.PreviewWindow);
+		Theme.Fill(g, area, this.LogicalToDeviceUnits(2), Theme.PreviewWindow);
 		using (var border = new Pen(Theme.Background))
 			g.DrawRectangle(border, area.X, area.Y, area.Width, area.Height);
 
-		int iconSize = Math.Min(LogicalToDeviceUnits(18), (int)Math.Min(area.Width, area.Height) - 2);
-		if (iconSize >= LogicalToDeviceUnits(10) && Icon(window.Window, iconSize) is { } icon)
+		int iconSize = Math.Min(this.LogicalToDeviceUnits(18), (int)Math.Min(area.Width, area.Height) - 2);
+		if (iconSize >= this.LogicalToDeviceUnits(10) && Icon(window.Window, iconSize) is { } icon)
 			g.DrawImage(icon, area.X + (area.Width - iconSize) / 2, area.Y + (area.Height - iconSize) / 2,
 				iconSize, iconSize);
 	}
@@ -531,7 +531,7 @@ internal sealed class MonitorPreview : Control
 			bool lit = _hover && Enabled || _on;
 			// A Quiet button has no background until it is hovered or on.
 			if (lit || !Quiet)
-				Theme.Fill(e.Graphics, ClientRectangle, LogicalToDeviceUnits(6), lit ? Theme.Highlight : Theme.PanelHover);
+				Theme.Fill(e.Graphics, ClientRectangle, this.LogicalToDeviceUnits(6), lit ? Theme.Highlight : Theme.PanelHover);
 			// When off, a toggle shows its OffGlyph if one is set. Otherwise the same glyph is
 			// shown and only the colour changes.
 			int glyph = !_on && OffGlyph is { } off ? off : _glyph;

@@ -139,7 +139,7 @@ internal sealed partial class ScreenWizardForm : Form, ILiveWizard
                 + (label.Length > 60 ? label[..57] + "..." : label), false)
             {
                 AutoSize = true,
-                Margin = new Padding(0, 0, LogicalToDeviceUnits(8), LogicalToDeviceUnits(4)),
+                Margin = new Padding(0, 0, this.LogicalToDeviceUnits(8), this.LogicalToDeviceUnits(4)),
                 AccessibleName = "Add to layout " + o.Snapshot.Title,
                 Enabled = !_selected.Locked
             };

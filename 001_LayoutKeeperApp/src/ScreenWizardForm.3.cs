@@ -230,12 +230,12 @@ internal sealed partial class ScreenWizardForm : Form, ILiveWizard
         // Below 60 px the sizes worked out below could go negative, so the last layout is left as
         // it was.
         if (w < 60 || h < 60) return;
-        var gap = LogicalToDeviceUnits(6);
-        var buttonHeight = LogicalToDeviceUnits(34);
+        var gap = this.LogicalToDeviceUnits(6);
+        var buttonHeight = this.LogicalToDeviceUnits(34);
 
         _shapeTitle.Location = new Point(0, 0);
         _gridsHint.MaximumSize = new Size(w, 0);
-        _gridsHint.Location = new Point(0, _shapeTitle.Bottom + LogicalToDeviceUnits(2));
+        _gridsHint.Location = new Point(0, _shapeTitle.Bottom + this.LogicalToDeviceUnits(2));
 
         // Two buttons share the width less one gap; the right one takes any odd pixel. For w = 301
         // and gap = 6: 147 and 148.
@@ -243,7 +243,7 @@ internal sealed partial class ScreenWizardForm : Form, ILiveWizard
         _moreShapes.SetBounds(0, h - buttonHeight, buttons, buttonHeight);
         _saveMine.SetBounds(buttons + gap, h - buttonHeight, w - buttons - gap, buttonHeight);
 
-        var top = _gridsHint.Bottom + LogicalToDeviceUnits(8);
+        var top = _gridsHint.Bottom + this.LogicalToDeviceUnits(8);
         _shapes.SetBounds(0, top, w, Math.Max(0, h - buttonHeight - gap - top));
 
         //three a row, and as many rows as fit whole in the box

@@ -457,7 +457,7 @@ sealed partial class ScreenWizardForm : Form, ILiveWizard
             menu.Items.Add(new ToolStripSeparator());
             foreach (var w in waiting)
             {
-                menu.Items.Add(DisplayName(w), null, delegate { BeginInvoke(() => DropAt(w, new DropPoint(screen, zone, DropSide.Middle, null))); });
+                menu.Items.Add(DisplayName(w), null, delegate { BeginInvoke(() => DropAt(w, new DropPoint(screen, zone, DropSide.Center, null))); });
             }
         }
 
@@ -618,7 +618,7 @@ sealed partial class ScreenWizardForm : Form, ILiveWizard
             var other = ScreenWizard.InZone(_plan, screen, zone);
             // A drop in the middle of a taken spot swaps the two windows; a drop on one of its
             // edges splits the spot.
-            if (other is null || other == w || at.Side == DropSide.Middle)
+            if (other is null || other == w || at.Side == DropSide.Center)
             {
                 moved = WizardEdits.DropOnZone(_plan, w, screen, zone);
                 if (moved)

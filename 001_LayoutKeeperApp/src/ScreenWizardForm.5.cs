@@ -37,11 +37,11 @@ internal sealed partial class ScreenWizardForm : Form, ILiveWizard
         {
             // Closed here means the window was already gone before it was asked, so it is handled
             // at once with no wait.
-            case CloseOneResult.Closed:
+            case CloseOneResult.Gone:
                 AppLog.Info($"Screen Wizard: {file} had already closed");
                 WindowClosed(handle);
                 return;
-            case CloseOneResult.Refused:
+            case CloseOneResult.Denied:
                 ThemedMessage.Show(this,
                     L.T("{0} can't be closed from here: it runs as administrator.", AppName(w.Window)),
                     L.T("Screen Wizard"),
@@ -128,7 +128,7 @@ internal sealed partial class ScreenWizardForm : Form, ILiveWizard
         foreach (var w in waiting)
             _waiting.Controls.Add(new WaitingChip(this, w)
             {
-                Margin = new Padding(0, 0, LogicalToDeviceUnits(8), LogicalToDeviceUnits(4))
+                Margin = new Padding(0, 0, this.LogicalToDeviceUnits(8), this.LogicalToDeviceUnits(4))
             });
         if (waiting.Count > 0)
             _waiting.Controls.Add(new Label

@@ -164,7 +164,7 @@ internal sealed partial class ScreenWizardForm : Form, ILiveWizard
         var shown = RemoteDesktop.IsRemote(w.Window) && RemoteDesktop.IsRemoteTitle(w.Window.Title)
             ? "" : w.Window.Title;
         _preview.ShowFor(this, over.RectangleToScreen(tile), handle, PictureFor(w),
-            MonitorPreview.Icon(w.Window, LogicalToDeviceUnits(32)), name, shown, null);
+            MonitorPreview.Icon(w.Window, this.LogicalToDeviceUnits(32)), name, shown, null);
     }
 
     private sealed partial class WizardCanvas : Control
@@ -197,13 +197,13 @@ internal sealed partial class ScreenWizardForm : Form, ILiveWizard
         }
 
         private WizardPlan Plan => _form._plan;
-        private int HeaderHeight => _isStrip ? 0 : LogicalToDeviceUnits(54);
-        private int CaptionHeight => _isStrip ? LogicalToDeviceUnits(36) : 0;
+        private int HeaderHeight => _isStrip ? 0 : this.LogicalToDeviceUnits(54);
+        private int CaptionHeight => _isStrip ? this.LogicalToDeviceUnits(36) : 0;
 
         /// <summary>The drawn screens, whatever has to be drawn.</summary>
         private List<Drawn> Screens()
         {
-            var pad = LogicalToDeviceUnits(_isStrip ? 4 : 2);
+            var pad = this.LogicalToDeviceUnits(_isStrip ? 4 : 2);
             IReadOnlyList<WizardScreen> shown = _isStrip
                 ? Plan.Screens
                 : new[] { _form.SelectedScreen! };
@@ -213,7 +213,7 @@ internal sealed partial class ScreenWizardForm : Form, ILiveWizard
             var cells = LayoutPreview.Compute(new Layout("", DateTimeOffset.Now, monitors, Array.Empty<WindowSnapshot>()),
                 Width - pad * 2, Height - pad * 2 - HeaderHeight - CaptionHeight);
             // A gap between the screens, in the strip only.
-            var gap = LogicalToDeviceUnits(_isStrip ? 12 : 0);
+            var gap = this.LogicalToDeviceUnits(_isStrip ? 12 : 0);
             return cells.Select(c =>
             {
                 var screen = shown.First(s => s.Monitor == c.Monitor);
@@ -263,16 +263,16 @@ internal sealed partial class ScreenWizardForm : Form, ILiveWizard
             if (_isStrip)
             {
                 // The strip has no header, so the pin sits inside the screen's own top corner.
-                var s = LogicalToDeviceUnits(18);
+                var s = this.LogicalToDeviceUnits(18);
                 return new RectangleF(d.Rect.Right - s - 3, d.Rect.Top + 3, s, s);
             }
-            var size = LogicalToDeviceUnits(26);
-            return new RectangleF(d.Rect.Right - size, d.Rect.Top - HeaderHeight + LogicalToDeviceUnits(4), size, size);
+            var size = this.LogicalToDeviceUnits(26);
+            return new RectangleF(d.Rect.Right - size, d.Rect.Top - HeaderHeight + this.LogicalToDeviceUnits(4), size, size);
         }
 
         private RectangleF CloseRect(RectangleF tile)
         {
-            var s = LogicalToDeviceUnits(18);
+            var s = this.LogicalToDeviceUnits(18);
             return new RectangleF(tile.Right - s - 3, tile.Top + 3, s, s);
         }
 
@@ -280,17 +280,17 @@ internal sealed partial class ScreenWizardForm : Form, ILiveWizard
         private RectangleF RestoreRect(RectangleF tile)
         {
             var size = TextRenderer.MeasureText(L.T("Restore"), Font);
-            var w = size.Width + LogicalToDeviceUnits(14);
-            var h = size.Height + LogicalToDeviceUnits(6);
-            return new RectangleF(tile.X + (tile.Width - w) / 2, tile.Bottom - h - LogicalToDeviceUnits(6), w, h);
+            var w = size.Width + this.LogicalToDeviceUnits(14);
+            var h = size.Height + this.LogicalToDeviceUnits(6);
+            return new RectangleF(tile.X + (tile.Width - w) / 2, tile.Bottom - h - this.LogicalToDeviceUnits(6), w, h);
         }
 
         private RectangleF UnlockRect(Drawn d)
         {
             var size = TextRenderer.MeasureText(L.T("Unlock"), Font);
-            var w = size.Width + LogicalToDeviceUnits(24);
-            var h = size.Height + LogicalToDeviceUnits(10);
-            return new RectangleF(d.Rect.X + (d.Rect.Width - w) / 2, d.Rect.Y + d.Rect.Height / 2 + LogicalToDeviceUnits(8), w, h);
+            var w = size.Width + this.LogicalToDeviceUnits(24);
+            var h = size.Height + this.LogicalToDeviceUnits(10);
+            return new RectangleF(d.Rect.X + (d.Rect.Width - w) / 2, d.Rect.Y + d.Rect.Height / 2 + this.LogicalToDeviceUnits(8), w, h);
         }
 
         /// <summary>The screen's windows in the order they are drawn; the tile being dragged is
@@ -333,9 +333,9 @@ internal sealed partial class ScreenWizardForm : Form, ILiveWizard
         private RectangleF OpenRect(RectangleF tile)
         {
             var size = TextRenderer.MeasureText(L.T("Open"), Font);
-            var w = size.Width + LogicalToDeviceUnits(18);
-            var h = size.Height + LogicalToDeviceUnits(6);
-            return new RectangleF(tile.X + (tile.Width - w) / 2, tile.Bottom - h - LogicalToDeviceUnits(8), w, h);
+            var w = size.Width + this.LogicalToDeviceUnits(18);
+            var h = size.Height + this.LogicalToDeviceUnits(6);
+            return new RectangleF(tile.X + (tile.Width - w) / 2, tile.Bottom - h - this.LogicalToDeviceUnits(8), w, h);
         }
 
         private Hit HitAt(Point p)
@@ -393,7 +393,7 @@ internal sealed partial class ScreenWizardForm : Form, ILiveWizard
                 // The strip keeps its own layout apart from the sheet: a window drops where the
                 // cursor is, with no zone grid to split, so its sides are not offered there.
                 if (_isStrip)
-                    return new DropPoint(d.Screen, null, DropSide.Whole, null);
+                    return new DropPoint(d.Screen, null, DropSide.Center, null);
                 var at = ToScreen(d, p);
                 // On a snapping screen, a point in a gap between zones gives no drop at all.
                 if (d.Screen.Snap && d.Screen.Grid != null)
@@ -408,7 +408,7 @@ internal sealed partial class ScreenWizardForm : Form, ILiveWizard
                 // example, an 800×600 frame dropped at (1000, 500) gives (600, 200, 1400, 800).
                 var width = Math.Min(dropped.Width, d.Screen.Monitor.WorkArea.Width);
                 var height = Math.Min(dropped.Height, d.Screen.Monitor.WorkArea.Height);
-                return new DropPoint(d.Screen, null, DropSide.Whole,
+                return new DropPoint(d.Screen, null, DropSide.Center,
                     new Rect(at.X - width / 2, at.Y - height / 2, at.X - width / 2 + width, at.Y - height / 2 + height));
             }
             return null;

@@ -29,7 +29,7 @@ internal sealed partial class ScreenWizardForm : Form, ILiveWizard
                         {
                             Text = "Snap " + _form.ScreenName(screen),
                             AccessibleName = "Snap " + _form.ScreenName(screen),
-                            Size = new Size(LogicalToDeviceUnits(36), LogicalToDeviceUnits(20)),
+                            Size = new Size(this.LogicalToDeviceUnits(36), this.LogicalToDeviceUnits(20)),
                             Anchor = AnchorStyles.None
                         };
                         sw.CheckedChanged += (_, _) =>
@@ -44,7 +44,7 @@ internal sealed partial class ScreenWizardForm : Form, ILiveWizard
                     sw.Visible = true;
                     var rect = LockRect(d);
                     // Sits on the monitor, just to the left of the lock pill.
-                    var loc = new Point((int)(rect.Left - LogicalToDeviceUnits(14) - sw.Width), (int)(rect.Top + (rect.Height - sw.Height) / 2));
+                    var loc = new Point((int)(rect.Left - this.LogicalToDeviceUnits(14) - sw.Width), (int)(rect.Top + (rect.Height - sw.Height) / 2));
                     // Each property is written only when it differs, because this runs on every
                     // layout pass and needless writes would cause extra layout and repaint work.
                     if (sw.Location != loc) sw.Location = loc;
@@ -68,14 +68,14 @@ internal sealed partial class ScreenWizardForm : Form, ILiveWizard
         {
             if (_isStrip) return null;
             var suggestion = _form.SuggestionFor(d.Screen);
-            if (suggestion == null || d.Rect.Height < LogicalToDeviceUnits(80)) return null;
-            var pad = LogicalToDeviceUnits(6);
-            var rowH = Font.Height + LogicalToDeviceUnits(8);
+            if (suggestion == null || d.Rect.Height < this.LogicalToDeviceUnits(80)) return null;
+            var pad = this.LogicalToDeviceUnits(6);
+            var rowH = Font.Height + this.LogicalToDeviceUnits(8);
             // The height fits three text lines plus a button row and padding, capped so the banner
             // stays inside the monitor.
             var h = Math.Min(d.Rect.Height - pad * 2, Font.Height * 3 + rowH + pad * 3);
             var box = new RectangleF(d.Rect.X + pad, d.Rect.Y + pad, d.Rect.Width - pad * 2, h);
-            var previewH = Math.Min(box.Height - pad * 2, LogicalToDeviceUnits(48));
+            var previewH = Math.Min(box.Height - pad * 2, this.LogicalToDeviceUnits(48));
             // The preview keeps the work area's aspect ratio. For example, a 1920 × 1080 work area
             // with a 48-unit preview height gives about 85 units of width. Max(1, …) guards
             // against a zero height.
@@ -83,8 +83,8 @@ internal sealed partial class ScreenWizardForm : Form, ILiveWizard
             var preview = new RectangleF(box.Right - pad - previewW, box.Y + pad, previewW, previewH);
             var textWidth = box.Width - pad * 3 - previewW;
             var text = new RectangleF(box.X + pad, box.Y + pad, textWidth, h - rowH - pad * 3);
-            var keepW = TextRenderer.MeasureText(L.T("Keep as is"), Font).Width + LogicalToDeviceUnits(16);
-            var changeW = suggestion.Grid != null ? TextRenderer.MeasureText(L.T("Change Layout"), Font).Width + LogicalToDeviceUnits(16) : 0;
+            var keepW = TextRenderer.MeasureText(L.T("Keep as is"), Font).Width + this.LogicalToDeviceUnits(16);
+            var changeW = suggestion.Grid != null ? TextRenderer.MeasureText(L.T("Change Layout"), Font).Width + this.LogicalToDeviceUnits(16) : 0;
             var rowY = box.Bottom - pad - rowH;
             var change = new RectangleF(box.X + pad, rowY, changeW, rowH);
             // When there is no grid, the change button has zero width, so keep starts at the left
@@ -98,8 +98,8 @@ internal sealed partial class ScreenWizardForm : Form, ILiveWizard
             // This runs only for banners built by BannerOf, which returns null when there is no
             // suggestion.
             var suggestion = _form.SuggestionFor(b.Screen.Screen)!;
-            Theme.Fill(g, b.Box, LogicalToDeviceUnits(6), Color.FromArgb(255, 243, 214));
-            using (var pen = new Pen(Theme.Accent, 1.5f)) using (var path = Theme.Rounded(b.Box, LogicalToDeviceUnits(6))) g.DrawPath(pen, path);
+            Theme.Fill(g, b.Box, this.LogicalToDeviceUnits(6), Color.FromArgb(255, 243, 214));
+            using (var pen = new Pen(Theme.Accent, 1.5f)) using (var path = Theme.Rounded(b.Box, this.LogicalToDeviceUnits(6))) g.DrawPath(pen, path);
             var (w, hh) = suggestion.Need;
             var fit = L.T("{0} needs at least {1} × {2}. It doesn't fit this spot.", _form.DisplayName(suggestion.Window), w, hh);
             var suggested = suggestion.Grid != null
@@ -124,10 +124,10 @@ internal sealed partial class ScreenWizardForm : Form, ILiveWizard
             var mouse = PointToClient(Cursor.Position);
             if (b.Change.Width > 0)
             {
-                Theme.Fill(g, b.Change, LogicalToDeviceUnits(4), b.Change.Contains(mouse) ? Theme.Accent : Theme.Highlight);
+                Theme.Fill(g, b.Change, this.LogicalToDeviceUnits(4), b.Change.Contains(mouse) ? Theme.Accent : Theme.Highlight);
                 TextRenderer.DrawText(g, L.T("Change Layout"), Font, Rectangle.Round(b.Change), b.Change.Contains(mouse) ? Color.White : Theme.DarkText, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPrefix);
             }
-            Theme.Fill(g, b.Keep, LogicalToDeviceUnits(4), b.Keep.Contains(mouse) ? Theme.PanelHover : Theme.Background);
+            Theme.Fill(g, b.Keep, this.LogicalToDeviceUnits(4), b.Keep.Contains(mouse) ? Theme.PanelHover : Theme.Background);
             TextRenderer.DrawText(g, L.T("Keep as is"), Font, Rectangle.Round(b.Keep), Theme.DarkText, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPrefix);
         }
 
@@ -157,7 +157,7 @@ internal sealed partial class ScreenWizardForm : Form, ILiveWizard
         private (Drawn D, Divider Line)? DividerAt(Point p)
         {
             if (_isStrip) return null;
-            var margin = LogicalToDeviceUnits(5);
+            var margin = this.LogicalToDeviceUnits(5);
             foreach (var d in Screens())
             {
                 if (d.Screen.Snap && !d.Screen.Locked && d.Screen.Grid is { } grid && d.Rect.Contains(p))
@@ -193,8 +193,8 @@ internal sealed partial class ScreenWizardForm : Form, ILiveWizard
             // Only while the pointer is over the monitor.
             if (!d.Rect.Contains(PointToClient(Cursor.Position))) return;
             var wa = d.Screen.Monitor.WorkArea;
-            var span = LogicalToDeviceUnits(26);
-            var thick = LogicalToDeviceUnits(6);
+            var span = this.LogicalToDeviceUnits(26);
+            var thick = this.LogicalToDeviceUnits(6);
             using var color = new SolidBrush(Color.FromArgb(220, ScreenWizardForm.Selected));
             for (var i = 1; i < grid.Cols; i++)
             {
@@ -257,7 +257,7 @@ internal sealed partial class ScreenWizardForm : Form, ILiveWizard
                 // The 8-unit inflate lets an edge sitting on the monitor border still be grabbed
                 // from just outside it.
                 if (d.Screen.Locked || !RectangleF.Inflate(d.Rect, 8, 8).Contains(p)) continue;
-                var margin = LogicalToDeviceUnits(8);
+                var margin = this.LogicalToDeviceUnits(8);
                 var tiles = Tiles(d);
                 // First, an edge of a window; a window in a zone keeps the edges on the screen's border fixed.
                 for (var i = tiles.Count - 1; i >= 0; i--)

@@ -160,7 +160,7 @@ internal sealed partial class ScreenWizardForm : Form, ILiveWizard
 			// logical units are scaled up to screen pixels, with the scale floored at 0.05 to keep
 			// the division bounded.
 			int pad = ((int)System.Windows.Forms.Control.ModifierKeys & 0x40000) != 0
-				? 0 : (int)Math.Round(LogicalToDeviceUnits(8) / Math.Max(0.05f, d.Scale));
+				? 0 : (int)Math.Round(this.LogicalToDeviceUnits(8) / Math.Max(0.05f, d.Scale));
 			(int minW, int minH) = ScreenWizard.MinimumOn(Plan, g.Window, m) ?? (0, 0);
 
 			// The other windows on this screen, and which of them the
@@ -315,13 +315,13 @@ internal sealed partial class ScreenWizardForm : Form, ILiveWizard
 		{
 			WizardScreen screen = d.Screen;
 			bool selected = screen == _form.SelectedScreen;
-			Theme.Fill(g, d.Rect, LogicalToDeviceUnits(4), Theme.Panel);
+			Theme.Fill(g, d.Rect, this.LogicalToDeviceUnits(4), Theme.Panel);
 
 			if (Wallpaper.Value is { } wallpaper)
 			{
 				// The wallpaper, scaled to fill and clipped to the screen.
 				GraphicsState save = g.Save();
-				using (GraphicsPath clip = Theme.Rounded(d.Rect, LogicalToDeviceUnits(4)))
+				using (GraphicsPath clip = Theme.Rounded(d.Rect, this.LogicalToDeviceUnits(4)))
 					g.SetClip(clip);
 				// Max of the two ratios covers the whole screen. For a 100×60 screen and a
 				// 1920×1080 picture, fit is max(0.052, 0.056) = 0.056, and the overflow is centred
@@ -372,7 +372,7 @@ internal sealed partial class ScreenWizardForm : Form, ILiveWizard
 					g.DrawRectangle(border, t.X, t.Y, t.Width, t.Height);
 				// The icon is at most 20 logical units and leaves 2 px on each side inside the
 				// tile. Under 8 px it is left out.
-				int fit = (int)Math.Min(LogicalToDeviceUnits(20), Math.Min(t.Width, t.Height) - 4);
+				int fit = (int)Math.Min(this.LogicalToDeviceUnits(20), Math.Min(t.Width, t.Height) - 4);
 				if (fit >= 8 && MonitorPreview.Icon(w.Window, fit) is { } icon)
 					g.DrawImage(icon, t.X + (t.Width - fit) / 2f, t.Y + (t.Height - fit) / 2f, fit, fit);
 			}
@@ -383,21 +383,21 @@ internal sealed partial class ScreenWizardForm : Form, ILiveWizard
 			if (_hot == screen)
 			{
 				// Where a dragged window would go.
-				Theme.Fill(g, d.Rect, LogicalToDeviceUnits(4), Color.FromArgb(150, Theme.Highlight));
+				Theme.Fill(g, d.Rect, this.LogicalToDeviceUnits(4), Color.FromArgb(150, Theme.Highlight));
 				TextRenderer.DrawText(g, L.T("Drop to move here"), bold,
 					Rectangle.Round(d.Rect), Theme.DarkText,
 					TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.WordBreak | TextFormatFlags.NoPrefix);
 			}
 			if (selected)
 			{
-				using Pen pen = new(Selected, LogicalToDeviceUnits(2));
-				using GraphicsPath path = Theme.Rounded(RectangleF.Inflate(d.Rect, 2, 2), LogicalToDeviceUnits(5));
+				using Pen pen = new(Selected, this.LogicalToDeviceUnits(2));
+				using GraphicsPath path = Theme.Rounded(RectangleF.Inflate(d.Rect, 2, 2), this.LogicalToDeviceUnits(5));
 				g.DrawPath(pen, path);
 			}
 
 			// The lock.
 			RectangleF lockRect = LockRect(d);
-			Theme.Fill(g, lockRect, LogicalToDeviceUnits(4),
+			Theme.Fill(g, lockRect, this.LogicalToDeviceUnits(4),
 				screen.Locked ? Theme.Highlight : Color.FromArgb(200, Theme.Background));
 			using (Font state = SideNav.IconFont(8f))
 				TextRenderer.DrawText(g, SideNav.Icon(screen.Locked ? LockGlyph : UnlockGlyph), state,

@@ -22,29 +22,29 @@ sealed partial class ScreenWizardForm : Form, ILiveWizard
             var left = _snaps.TryGetValue(screen, out var sw) ? sw.Left : (int)LockRect(d).Left;
             var snapText = L.T("Snap");
             var snapSize = TextRenderer.MeasureText(snapText, Font);
-            var rightEdge = left - snapSize.Width - LogicalToDeviceUnits(12);
+            var rightEdge = left - snapSize.Width - this.LogicalToDeviceUnits(12);
             // The width is clamped at zero, so a narrow screen drops the header text rather than
             // handing DrawText a negative width.
             var headMaxW = Math.Max(0, rightEdge - (int)d.Rect.Left);
 
             using (var headFont = new Font(Font.FontFamily, Font.Size * 1.15f, FontStyle.Bold))
-                TextRenderer.DrawText(g, label, headFont, new Rectangle((int)d.Rect.Left, (int)rowY, headMaxW, LogicalToDeviceUnits(26)),
+                TextRenderer.DrawText(g, label, headFont, new Rectangle((int)d.Rect.Left, (int)rowY, headMaxW, this.LogicalToDeviceUnits(26)),
                     Theme.DarkText, TextFormatFlags.Left | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPrefix | TextFormatFlags.EndEllipsis);
             var delivered = screen.Locked ? L.T("Locked: this screen stays as saved")
                 : screen.Snap ? L.T("Snap on: windows sit in spots. Drag a window onto another, or drag its edges to resize the spots.")
                 : L.T("Snap off: windows go anywhere. Drag to move, drag edges to resize; hold Alt to stop lining up.");
             // Grid names only mean something with snap on. With snap off, a null shape is passed.
             TextRenderer.DrawText(g, delivered + " · " + ShapeName(screen.Snap ? screen.Grid : null), Font,
-                new Rectangle((int)d.Rect.Left, (int)rowY + LogicalToDeviceUnits(26), headMaxW, LogicalToDeviceUnits(22)),
+                new Rectangle((int)d.Rect.Left, (int)rowY + this.LogicalToDeviceUnits(26), headMaxW, this.LogicalToDeviceUnits(22)),
                 Theme.SoftText, TextFormatFlags.Left | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPrefix | TextFormatFlags.EndEllipsis);
             if (sw is not null)
-                TextRenderer.DrawText(g, snapText, Font, new Point(sw.Left - snapSize.Width - LogicalToDeviceUnits(2), sw.Top + (sw.Height - snapSize.Height) / 2),
+                TextRenderer.DrawText(g, snapText, Font, new Point(sw.Left - snapSize.Width - this.LogicalToDeviceUnits(2), sw.Top + (sw.Height - snapSize.Height) / 2),
                     sw.Enabled ? Theme.DarkText : Theme.SoftText, TextFormatFlags.NoPrefix);
             var box = LockRect(d);
-            Theme.Fill(g, box, LogicalToDeviceUnits(5), screen.Locked ? Theme.Highlight : Theme.Panel);
+            Theme.Fill(g, box, this.LogicalToDeviceUnits(5), screen.Locked ? Theme.Highlight : Theme.Panel);
             TextRenderer.DrawText(g, SideNav.Icon(screen.Locked ? LockGlyph : UnlockGlyph), _icon, Rectangle.Round(box),
                 screen.Locked ? Theme.DarkText : Theme.SoftText, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPrefix);
-            Theme.Fill(g, d.Rect, LogicalToDeviceUnits(6), Theme.Panel);
+            Theme.Fill(g, d.Rect, this.LogicalToDeviceUnits(6), Theme.Panel);
 
             var rows = Zones(d);
             var mouse = PointToClient(Cursor.Position);
@@ -68,7 +68,7 @@ sealed partial class ScreenWizardForm : Form, ILiveWizard
                     // The spot under a drag tints lightly here as well. The stronger mark is drawn
                     // after the tiles.
                     if (_dropAt is { } d2 && ReferenceEquals(d2.Screen, screen) && d2.Zone == i)
-                        Theme.Fill(g, cell, LogicalToDeviceUnits(5), Color.FromArgb(90, Theme.Highlight));
+                        Theme.Fill(g, cell, this.LogicalToDeviceUnits(5), Color.FromArgb(90, Theme.Highlight));
                     using var dash = new Pen(_form.Armed is not null ? Theme.Accent : Theme.PreviewWindow, 1.5f) { DashStyle = DashStyle.Dash };
                     g.DrawRectangle(dash, cell.X, cell.Y, cell.Width, cell.Height);
                     // Spot numbers shown to the user start at 1, while the stored index starts at
@@ -113,7 +113,7 @@ sealed partial class ScreenWizardForm : Form, ILiveWizard
             // Otherwise, with more than one spot, an empty spot under the mouse offers its X, so the spot can be taken out.
             if (_grab is null && SpotXAt(mouse) is { } hit && ReferenceEquals(hit.D.Screen, screen))
             {
-                Theme.Fill(g, hit.X, LogicalToDeviceUnits(4), Color.FromArgb(232, 17, 35));
+                Theme.Fill(g, hit.X, this.LogicalToDeviceUnits(4), Color.FromArgb(232, 17, 35));
                 TextRenderer.DrawText(g, SideNav.Icon(CloseGlyph), _icon, Rectangle.Round(hit.X),
                     Color.White, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPrefix);
             }
@@ -127,7 +127,7 @@ sealed partial class ScreenWizardForm : Form, ILiveWizard
                 {
                     var cell = q;
                     var x = CloseRect(RectangleF.Inflate(cell, -3, -3));
-                    Theme.Fill(g, x, LogicalToDeviceUnits(4), Color.FromArgb(210, Theme.Background));
+                    Theme.Fill(g, x, this.LogicalToDeviceUnits(4), Color.FromArgb(210, Theme.Background));
                     TextRenderer.DrawText(g, SideNav.Icon(CloseGlyph), _icon, Rectangle.Round(x),
                         Theme.DarkText, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPrefix);
                 }
@@ -153,11 +153,11 @@ sealed partial class ScreenWizardForm : Form, ILiveWizard
                     // padding on each side. The Unlock button sits below it.
                     var wordRect = new RectangleF(d.Rect.X + (d.Rect.Width - ws.Width) / 2 - 14, d.Rect.Y + d.Rect.Height / 2 - ws.Height - 14,
                         ws.Width + 28, ws.Height + 12);
-                    Theme.Fill(g, wordRect, LogicalToDeviceUnits(6), Theme.Background);
+                    Theme.Fill(g, wordRect, this.LogicalToDeviceUnits(6), Theme.Background);
                     TextRenderer.DrawText(g, word, bold, Rectangle.Round(wordRect),
                         Theme.DarkText, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPrefix);
                     var unlock = UnlockRect(d);
-                    Theme.Fill(g, unlock, LogicalToDeviceUnits(5), unlock.Contains(mouse) ? Theme.Accent : Theme.Highlight);
+                    Theme.Fill(g, unlock, this.LogicalToDeviceUnits(5), unlock.Contains(mouse) ? Theme.Accent : Theme.Highlight);
                     TextRenderer.DrawText(g, L.T("Unlock"), Font, Rectangle.Round(unlock),
                         unlock.Contains(mouse) ? Color.White : Theme.DarkText, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPrefix);
                 }
@@ -184,7 +184,7 @@ sealed partial class ScreenWizardForm : Form, ILiveWizard
             var size = TextRenderer.MeasureText(text, bold);
             var badge = new RectangleF(cell.X + (cell.Width - size.Width) / 2 - 10, cell.Y + (cell.Height - size.Height) / 2 - 5,
                 size.Width + 20, size.Height + 10);
-            Theme.Fill(g, badge, LogicalToDeviceUnits(6), grab.Clamped ? Color.FromArgb(232, 17, 35) : Theme.DarkText);
+            Theme.Fill(g, badge, this.LogicalToDeviceUnits(6), grab.Clamped ? Color.FromArgb(232, 17, 35) : Theme.DarkText);
             TextRenderer.DrawText(g, text, bold, Rectangle.Round(badge), Color.White, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPrefix);
         }
 
@@ -195,7 +195,7 @@ sealed partial class ScreenWizardForm : Form, ILiveWizard
             // icon.
             if (r.Width < 6 || r.Height < 6)
                 return;
-            var radius = LogicalToDeviceUnits(5);
+            var radius = this.LogicalToDeviceUnits(5);
             // A minimized window returns early, so it never gets the coloured face, the size line,
             // the Not open cover or the close button.
             if (w.Minimized)
@@ -203,21 +203,21 @@ sealed partial class ScreenWizardForm : Form, ILiveWizard
                 // Kept in place, so it gets its own frame instead of an empty patch; the app's icon stands in for its picture, which does not exist while it is gone.
                 using (var dash = new Pen(Theme.PreviewWindow, 1.5f) { DashStyle = DashStyle.Dash })
                     g.DrawRectangle(dash, r.X, r.Y, r.Width, r.Height);
-                var icon = LogicalToDeviceUnits(20);
+                var icon = this.LogicalToDeviceUnits(20);
                 if (MonitorPreview.Icon(w.Window, icon) is { } glyph)
                     using (var faded = Faded(glyph))
-                        g.DrawImage(faded, r.X + (r.Width - icon) / 2, r.Y + LogicalToDeviceUnits(8), icon, icon);
+                        g.DrawImage(faded, r.X + (r.Width - icon) / 2, r.Y + this.LogicalToDeviceUnits(8), icon, icon);
                 var mark = _form.DisplayName(w) + "\n" + (inSpot ? L.T("Minimized, keeps this spot") : L.T("Minimized"));
-                var band = new RectangleF(r.X, r.Y + LogicalToDeviceUnits(UndoSteps), r.Width, Math.Max(0, RestoreRect(r).Top - r.Y - LogicalToDeviceUnits(UndoSteps)));
+                var band = new RectangleF(r.X, r.Y + this.LogicalToDeviceUnits(UndoSteps), r.Width, Math.Max(0, RestoreRect(r).Top - r.Y - this.LogicalToDeviceUnits(UndoSteps)));
                 TextRenderer.DrawText(g, mark, Font, Rectangle.Round(band), Theme.SoftText,
                     TextFormatFlags.HorizontalCenter | TextFormatFlags.Top | TextFormatFlags.WordBreak | TextFormatFlags.NoPrefix | TextFormatFlags.EndEllipsis);
                 // Restore gets its own bar where there is room for it.
                 var restore = RestoreRect(r);
                 // The Restore bar is drawn only if it starts below the label band's top. On short
                 // tiles it is left out.
-                if (restore.Top > r.Top + LogicalToDeviceUnits(UndoSteps))
+                if (restore.Top > r.Top + this.LogicalToDeviceUnits(UndoSteps))
                 {
-                    Theme.Fill(g, restore, LogicalToDeviceUnits(4), restore.Contains(PointToClient(Cursor.Position)) ? Theme.Highlight : Theme.Background);
+                    Theme.Fill(g, restore, this.LogicalToDeviceUnits(4), restore.Contains(PointToClient(Cursor.Position)) ? Theme.Highlight : Theme.Background);
                     TextRenderer.DrawText(g, L.T("Restore"), Font, Rectangle.Round(restore), Theme.DarkText,
                         TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPrefix);
                 }
@@ -235,14 +235,14 @@ sealed partial class ScreenWizardForm : Form, ILiveWizard
             using (var path = Theme.Rounded(r, radius))
                 g.DrawPath(pen, path);
             // Each line goes only where it fits: the name needs 1.6 lines of height, the size 2.6.
-            var line = Font.Height + LogicalToDeviceUnits(4);
-            var showName = r.Height > line * 1.6 && r.Width > LogicalToDeviceUnits(46);
-            var showSize = r.Height > line * 2.6 && r.Width > LogicalToDeviceUnits(70);
+            var line = Font.Height + this.LogicalToDeviceUnits(4);
+            var showName = r.Height > line * 1.6 && r.Width > this.LogicalToDeviceUnits(46);
+            var showSize = r.Height > line * 2.6 && r.Width > this.LogicalToDeviceUnits(70);
             var picture = _form.PictureFor(w);
-            var pad = LogicalToDeviceUnits(3);
+            var pad = this.LogicalToDeviceUnits(3);
             // The picture box starts below the text lines. The size line overlaps the name line by
             // 4, matching where it is drawn.
-            var offered = (showName ? line : 0) + (showSize ? line - LogicalToDeviceUnits(4) : 0);
+            var offered = (showName ? line : 0) + (showSize ? line - this.LogicalToDeviceUnits(4) : 0);
             var box = new RectangleF(r.X + pad, r.Y + pad + offered, r.Width - pad * 2, r.Height - pad * 2 - offered);
             // Given the room, the window's real picture goes in; the icon stands in where there is none or there is no room.
             if (picture is not null && box.Width > 8 && box.Height > 8)
@@ -258,20 +258,20 @@ sealed partial class ScreenWizardForm : Form, ILiveWizard
             {
                 // The icon is at most 28 and 4 smaller than the box's short side. Under 10 it is
                 // not drawn.
-                var icon = (int)Math.Min(LogicalToDeviceUnits(28), Math.Min(box.Width, box.Height) - LogicalToDeviceUnits(4));
-                if (icon >= LogicalToDeviceUnits(10) && MonitorPreview.Icon(w.Window, icon) is { } glyph)
+                var icon = (int)Math.Min(this.LogicalToDeviceUnits(28), Math.Min(box.Width, box.Height) - this.LogicalToDeviceUnits(4));
+                if (icon >= this.LogicalToDeviceUnits(10) && MonitorPreview.Icon(w.Window, icon) is { } glyph)
                     g.DrawImage(glyph, box.X + (box.Width - icon) / 2, box.Y + (box.Height - icon) / 2, icon, icon);
             }
             if (showName)
             {
                 // 22 is kept free on the right for the close button in the corner.
-                var line0 = new RectangleF(r.X + pad, r.Y + pad, r.Width - pad * 2 - LogicalToDeviceUnits(22), line);
-                var ficon = Math.Min(LogicalToDeviceUnits(16), line - 2);
+                var line0 = new RectangleF(r.X + pad, r.Y + pad, r.Width - pad * 2 - this.LogicalToDeviceUnits(22), line);
+                var ficon = Math.Min(this.LogicalToDeviceUnits(16), line - 2);
                 var x = line0.X + 2;
                 if (MonitorPreview.Icon(w.Window, ficon) is { } tag)
                 {
                     g.DrawImage(tag, x, line0.Y + (line0.Height - ficon) / 2, ficon, ficon);
-                    x += ficon + LogicalToDeviceUnits(4);
+                    x += ficon + this.LogicalToDeviceUnits(4);
                 }
                 // "Starting..." takes precedence over "admin". Only one mark is shown.
                 var mark = (_form.IsStarting(w) ? " · " + L.T("Starting...") : !_form.CanMove(w) ? " · " + L.T("admin") : "");
@@ -281,7 +281,7 @@ sealed partial class ScreenWizardForm : Form, ILiveWizard
                 {
                     var show = inSpot && w.Zone is { } z ? ScreenWizard.ZoneVisible(d.Screen, z) : ScreenWizard.VisibleOf(w, d.Screen.Monitor);
                     TextRenderer.DrawText(g, $"{show.Width} × {show.Height}", Font,
-                        Rectangle.Round(new RectangleF(line0.X + 2, line0.Bottom - LogicalToDeviceUnits(4), line0.Width, line)), Theme.SoftText,
+                        Rectangle.Round(new RectangleF(line0.X + 2, line0.Bottom - this.LogicalToDeviceUnits(4), line0.Width, line)), Theme.SoftText,
                         TextFormatFlags.Left | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPrefix | TextFormatFlags.EndEllipsis);
                 }
             }
@@ -290,31 +290,31 @@ sealed partial class ScreenWizardForm : Form, ILiveWizard
             if (_form.NeedsText(w) is { } need && r.Height > line * 2.5)
             {
                 var size = TextRenderer.MeasureText(need, Font);
-                var badge = new RectangleF(r.X + pad, r.Bottom - pad - size.Height - LogicalToDeviceUnits(4), Math.Min(size.Width + LogicalToDeviceUnits(10), r.Width - pad * 2), size.Height + LogicalToDeviceUnits(4));
-                Theme.Fill(g, badge, LogicalToDeviceUnits(4), Theme.Highlight);
+                var badge = new RectangleF(r.X + pad, r.Bottom - pad - size.Height - this.LogicalToDeviceUnits(4), Math.Min(size.Width + this.LogicalToDeviceUnits(10), r.Width - pad * 2), size.Height + this.LogicalToDeviceUnits(4));
+                Theme.Fill(g, badge, this.LogicalToDeviceUnits(4), Theme.Highlight);
                 TextRenderer.DrawText(g, need, Font, Rectangle.Round(badge), Theme.DarkText,
                     TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPrefix | TextFormatFlags.EndEllipsis);
             }
             // A window that is not open gets a faded cover, its own mark and an Open button, while it is still drawn where it is planned.
-            if (_form.IsNotOpen(w) && r.Height > LogicalToDeviceUnits(56) && r.Width > LogicalToDeviceUnits(60))
+            if (_form.IsNotOpen(w) && r.Height > this.LogicalToDeviceUnits(56) && r.Width > this.LogicalToDeviceUnits(60))
             {
                 using (var cover = new SolidBrush(Color.FromArgb(150, Theme.Background)))
                     g.FillRectangle(cover, r);
                 var mark = L.T("Not open");
                 var ms = TextRenderer.MeasureText(mark, Font);
-                TextRenderer.DrawText(g, mark, Font, new Point((int)(r.X + (r.Width - ms.Width) / 2), (int)(OpenRect(r).Top - ms.Height - LogicalToDeviceUnits(4))), Theme.SoftText, TextFormatFlags.NoPrefix);
+                TextRenderer.DrawText(g, mark, Font, new Point((int)(r.X + (r.Width - ms.Width) / 2), (int)(OpenRect(r).Top - ms.Height - this.LogicalToDeviceUnits(4))), Theme.SoftText, TextFormatFlags.NoPrefix);
                 var open = OpenRect(r);
                 var hot = open.Contains(PointToClient(Cursor.Position));
-                Theme.Fill(g, open, LogicalToDeviceUnits(4), hot ? Theme.Accent : Theme.Highlight);
+                Theme.Fill(g, open, this.LogicalToDeviceUnits(4), hot ? Theme.Accent : Theme.Highlight);
                 TextRenderer.DrawText(g, L.T("Open"), Font, Rectangle.Round(open), hot ? Color.White : Theme.DarkText,
                     TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPrefix);
             }
             // A close button in the corner.
-            if (r.Width > LogicalToDeviceUnits(40) && r.Height > LogicalToDeviceUnits(28))
+            if (r.Width > this.LogicalToDeviceUnits(40) && r.Height > this.LogicalToDeviceUnits(28))
             {
                 var x = CloseRect(r);
                 var hot = x.Contains(PointToClient(Cursor.Position));
-                Theme.Fill(g, x, LogicalToDeviceUnits(4), hot ? Color.FromArgb(232, 17, 35) : Color.FromArgb(210, Theme.Background));
+                Theme.Fill(g, x, this.LogicalToDeviceUnits(4), hot ? Color.FromArgb(232, 17, 35) : Color.FromArgb(210, Theme.Background));
                 TextRenderer.DrawText(g, SideNav.Icon(CloseGlyph), _icon, Rectangle.Round(x),
                     hot ? Color.White : Theme.DarkText, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPrefix);
             }

@@ -287,7 +287,7 @@ internal sealed partial class ScreenWizardForm : Form, ILiveWizard
         work.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
         // The grids column is a fixed 300 at 96 DPI, scaled to the form's DPI, so it keeps its
         // proportion on scaled screens.
-        work.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, LogicalToDeviceUnits(gridsWidth)));
+        work.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, this.LogicalToDeviceUnits(gridsWidth)));
         work.Controls.Add(_canvas, 0, 0);
         work.Controls.Add(_grids, 1, 0);
 
@@ -318,7 +318,7 @@ internal sealed partial class ScreenWizardForm : Form, ILiveWizard
         var stack = new TableLayoutPanel { ColumnCount = 1, RowCount = 5, Dock = DockStyle.Fill, Margin = Padding.Empty };
         stack.RowStyles.Add(new RowStyle(SizeType.AutoSize));
         stack.RowStyles.Add(new RowStyle(SizeType.AutoSize));
-        stack.RowStyles.Add(new RowStyle(SizeType.Absolute, LogicalToDeviceUnits(240)));
+        stack.RowStyles.Add(new RowStyle(SizeType.Absolute, this.LogicalToDeviceUnits(240)));
         stack.RowStyles.Add(new RowStyle(SizeType.Percent, 100));
         stack.RowStyles.Add(new RowStyle(SizeType.AutoSize));
         stack.Controls.Add(header, 0, 0);
@@ -390,8 +390,8 @@ internal sealed partial class ScreenWizardForm : Form, ILiveWizard
         // The default is 1320 by 980 at 96 DPI, held to 90% of the working area's width and 92% of
         // its height. On a 1366 by 728 work area that gives 1229 by 669, and the minimum size then
         // raises the form to 960 by 760.
-        return new(Math.Min(LogicalToDeviceUnits(1320), area.Width * 9 / 10),
-            Math.Min(LogicalToDeviceUnits(980), area.Height * 92 / 100));
+        return new(Math.Min(this.LogicalToDeviceUnits(1320), area.Width * 9 / 10),
+            Math.Min(this.LogicalToDeviceUnits(980), area.Height * 92 / 100));
     }
 
     private void RememberSize()
@@ -404,7 +404,7 @@ internal sealed partial class ScreenWizardForm : Form, ILiveWizard
         }
         // Width and height are stored in 96-DPI units so the size reopens the same on a screen
         // with another scale: at 144 DPI a 1500-pixel width is saved as 1000.
-        int[] size = [(int)(Width * 96.0 / DeviceDpi), (int)(Height * 96.0 / DeviceDpi)];
+        int[] size = [(int)(Width * 96.0 / this.DeviceDpi), (int)(Height * 96.0 / this.DeviceDpi)];
         _service.Settings.Save(_service.Settings.Load() with { ScreenWizardSize = size });
     }
 

@@ -90,9 +90,9 @@ internal sealed partial class SettingsForm : Form
     private Control BuildTileRow(Layout layout, bool isDefault)
     {
         // Sizes are converted to device units here so tiles scale with the form's DPI.
-        var rowHeight = LogicalToDeviceUnits(TileRowHeight(layout));
-        var tileWidth = LogicalToDeviceUnits(TileWidth);
-        var gap = LogicalToDeviceUnits(10);
+        var rowHeight = this.LogicalToDeviceUnits(TileRowHeight(layout));
+        var tileWidth = this.LogicalToDeviceUnits(TileWidth);
+        var gap = this.LogicalToDeviceUnits(10);
         var row = new Panel { Name = layout.Name, Height = rowHeight, Margin = new Padding(0, 0, 0, gap), BackColor = Theme.Background };
 
         var tile = new LayoutTile(layout, isDefault, Font) { Bounds = new Rectangle(0, 0, tileWidth, rowHeight) };
@@ -268,8 +268,8 @@ internal sealed partial class SettingsForm : Form
 
         e.Effect = DragDropEffects.Move;
         var y = _tiles.PointToClient(new Point(e.X, e.Y)).Y;
-        var edge = LogicalToDeviceUnits(30);
-        var step = LogicalToDeviceUnits(12);
+        var edge = this.LogicalToDeviceUnits(30);
+        var step = this.LogicalToDeviceUnits(12);
         // Near the top or bottom edge the list scrolls along.
         if (y < edge || y > _tiles.ClientSize.Height - edge)
         {
@@ -285,11 +285,11 @@ internal sealed partial class SettingsForm : Form
         if (rows.Count == 0)
             return;
 
-        var gap = LogicalToDeviceUnits(10);
+        var gap = this.LogicalToDeviceUnits(10);
         // The line is drawn in the middle of the gap above the target row, or below the last row
         // when dropping at the end.
         var lineY = index < rows.Count ? rows[index].Top - gap / 2 : rows[^1].Bottom + gap / 2;
-        var thickness = LogicalToDeviceUnits(4);
+        var thickness = this.LogicalToDeviceUnits(4);
         _dropLine.Bounds = new Rectangle(0, Math.Max(0, lineY - thickness / 2), rows[0].Width, thickness);
         _dropLine.Visible = true;
         _dropLine.BringToFront();
@@ -318,10 +318,10 @@ internal sealed partial class SettingsForm : Form
 
     private Rectangle PreviewBounds(int tileWidth, int rowWidth, int rowHeight)
     {
-        var inset = LogicalToDeviceUnits(3);
+        var inset = this.LogicalToDeviceUnits(3);
         // The preview starts 16 logical pixels past the tile, minus the inset, and its width and
         // height never go below zero on a narrow row.
-        var left = tileWidth - inset + LogicalToDeviceUnits(16);
+        var left = tileWidth - inset + this.LogicalToDeviceUnits(16);
         return new Rectangle(left, inset, Math.Max(0, rowWidth - left), Math.Max(0, rowHeight - inset * 2));
     }
 
@@ -329,8 +329,8 @@ internal sealed partial class SettingsForm : Form
     {
         // Four logical pixels are kept free at the right. Rows that already fit are skipped so
         // their previews aren't resized for nothing.
-        var rowWidth = _tiles.ClientSize.Width - LogicalToDeviceUnits(4);
-        var tileWidth = LogicalToDeviceUnits(TileWidth);
+        var rowWidth = _tiles.ClientSize.Width - this.LogicalToDeviceUnits(4);
+        var tileWidth = this.LogicalToDeviceUnits(TileWidth);
         foreach (Control row in _tiles.Controls)
         {
             if (row is not Panel || row.Width == rowWidth)

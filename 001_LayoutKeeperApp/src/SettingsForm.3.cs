@@ -366,9 +366,9 @@ internal sealed partial class SettingsForm : Form
 
     Control BuildStartupTab()
     {
-        _startupList.Columns.Add(L.T("App"), LogicalToDeviceUnits(170));
-        _startupList.Columns.Add(L.T("Starts for"), LogicalToDeviceUnits(90));
-        _startupList.Columns.Add(L.T("Reopened by layout"), LogicalToDeviceUnits(150));
+        _startupList.Columns.Add(L.T("App"), this.LogicalToDeviceUnits(170));
+        _startupList.Columns.Add(L.T("Starts for"), this.LogicalToDeviceUnits(90));
+        _startupList.Columns.Add(L.T("Reopened by layout"), this.LogicalToDeviceUnits(150));
         _startupList.ItemCheck += StartupItemCheck;
 
         var refresh = NewButton(L.T("Refresh"));
@@ -430,7 +430,7 @@ internal sealed partial class SettingsForm : Form
         foreach (StartupApp app in _startupApps.List())
         {
             var item = new ListViewItem(app.Name) { Tag = app, Checked = app.Enabled };
-            item.SubItems.Add(app.Source == StartupSource.MicrosoftStore
+            item.SubItems.Add(app.Source == StartupSource.StoreApp
                 ? L.T("Store app")
                 : app.AllUsers ? L.T("Everyone") : L.T("Just you"));
             item.SubItems.Add(string.Join(", ", StartupApps.LayoutsThatReopen(app, layouts)));
@@ -517,8 +517,8 @@ internal sealed partial class SettingsForm : Form
 
     Control BuildIgnoredTab()
     {
-        _ignoredList.Columns.Add(L.T("App"), LogicalToDeviceUnits(235));
-        _ignoredList.Columns.Add(L.T("Where"), LogicalToDeviceUnits(205));
+        _ignoredList.Columns.Add(L.T("App"), this.LogicalToDeviceUnits(235));
+        _ignoredList.Columns.Add(L.T("Where"), this.LogicalToDeviceUnits(205));
         _ignoredList.ItemChecked += IgnoredItemChecked;
 
         var add = NewButton(L.T("Add a program..."));

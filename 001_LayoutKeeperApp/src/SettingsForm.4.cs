@@ -23,7 +23,7 @@ internal sealed partial class SettingsForm : Form
             .OrderByDescending(r => OpenAppRanks.IsOpenApp(r.row))
             .ThenBy(r => r.name, StringComparer.CurrentCultureIgnoreCase)
             .ToList();
-        var size = LogicalToDeviceUnits(20);
+        var size = this.LogicalToDeviceUnits(20);
         var icons = new ImageList { ColorDepth = ColorDepth.Depth32Bit, ImageSize = new Size(size, size) };
         // Image 0 is a generic icon, so a row whose own icon fails to load still shows something.
         using (var blank = new Icon(SystemIcons.Application, size, size)) icons.Images.Add(blank.ToBitmap());
@@ -155,7 +155,7 @@ internal sealed partial class SettingsForm : Form
         var note = new Label
         {
             Text = L.T("Tick an app and choose a layout: when the app starts, LayoutKeeper switches to that layout. Nothing is closed."),
-            AutoSize = true, MaximumSize = new Size(LogicalToDeviceUnits(700), 0),
+            AutoSize = true, MaximumSize = new Size(this.LogicalToDeviceUnits(700), 0),
             Margin = new Padding(3, 3, 3, 8),
         };
         add.Anchor = AnchorStyles.Top | AnchorStyles.Right;
@@ -202,7 +202,7 @@ internal sealed partial class SettingsForm : Form
             .OrderByDescending(r => OpenAppRanks.IsOpenApp(r.row))
             .ThenBy(r => r.name, StringComparer.CurrentCultureIgnoreCase)
             .ToList();
-        var size = LogicalToDeviceUnits(20);
+        var size = this.LogicalToDeviceUnits(20);
         _triggerRows.SuspendLayout();
         // Old row controls are disposed, not only removed, since Clear alone would leave their
         // handles and bitmaps alive.
@@ -234,7 +234,7 @@ internal sealed partial class SettingsForm : Form
             };
             var picker = new ThemedCombo
             {
-                DropDownStyle = ComboBoxStyle.DropDownList, Width = LogicalToDeviceUnits(220),
+                DropDownStyle = ComboBoxStyle.DropDownList, Width = this.LogicalToDeviceUnits(220),
                 FlatStyle = FlatStyle.Flat, BackColor = Theme.Field, ForeColor = Theme.Text,
                 Enabled = key is not null,
                 AccessibleName = L.T("Layout for {0}", name),

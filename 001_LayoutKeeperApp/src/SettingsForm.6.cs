@@ -24,8 +24,8 @@ sealed partial class SettingsForm : Form
         _licenseDetail.Text = licence.Kind switch
         {
             LicenseKind.Trial => L.T("Everything works during the trial. Afterwards, saving layouts and Settings keep working, but restoring layouts (menu, hotkeys, monitor changes) needs a license."),
-            LicenseKind.Expired => L.T("Saving layouts still works. Restoring layouts (menu, hotkeys, monitor changes) needs a license."),
-            LicenseKind.Active => (_licensing as KeyLicensing)?.ActivationsInUse is { } seats
+            LicenseKind.TrialEnded => L.T("Saving layouts still works. Restoring layouts (menu, hotkeys, monitor changes) needs a license."),
+            LicenseKind.Licensed => (_licensing as KeyLicensing)?.ActivationsInUse is { } seats
                 ? L.T("Thank you for buying LayoutKeeper!") + "\n" + seats
                 : L.T("Thank you for buying LayoutKeeper!"),
             _ => licence.Detail ?? "",
@@ -37,7 +37,7 @@ sealed partial class SettingsForm : Form
         _deactivateButton.Visible = activated;
         _licenseHint.Visible = true;
         // The buy link stays visible for every state except an active license.
-        _buyLink.Visible = licence.Kind != LicenseKind.Active;
+        _buyLink.Visible = licence.Kind != LicenseKind.Licensed;
     }
 
     async Task ActivateAsync()
@@ -112,20 +112,20 @@ sealed partial class SettingsForm : Form
     [
         AutoRestoreMode.Off,
         AutoRestoreMode.Ask,
-        AutoRestoreMode.Silent,
+        AutoRestoreMode.Auto,
     ];
 
     static readonly CloseDocumentsMode[] DocumentModes =
     [
         CloseDocumentsMode.Off,
         CloseDocumentsMode.Ask,
-        CloseDocumentsMode.Silent,
+        CloseDocumentsMode.SaveOver,
     ];
 
     static readonly MinimizedWindowsMode[] MinimizedModes =
     [
-        MinimizedWindowsMode.Keep,
-        MinimizedWindowsMode.Minimized,
+        MinimizedWindowsMode.SavedSize,
+        MinimizedWindowsMode.LeaveMinimized,
     ];
 
     static readonly TimeSpan StrayClickTime = TimeSpan.FromSeconds(20);

@@ -224,7 +224,7 @@ sealed partial class SettingsForm : Form
             var point = PointToClient(new Point((int)(short)(lparam & 0xffff), (int)(short)((lparam >> 16) & 0xffff)));
             // The border is given in logical pixels and scaled here, so at 150% the grab zone is 8
             // pixels wide rather than 5.
-            int border = LogicalToDeviceUnits(ResizeBorder);
+            int border = this.LogicalToDeviceUnits(ResizeBorder);
             bool left = point.X < border, right = point.X >= ClientSize.Width - border,
                  top = point.Y < border, bottom = point.Y >= ClientSize.Height - border;
             int hit = top ? (left ? HtTopLeft : right ? HtTopRight : HtTop)
@@ -321,7 +321,7 @@ sealed partial class SettingsForm : Form
         // The top row's height is in device pixels and is turned back into logical ones, because
         // everything here is summed in logical units and scaled once at the end. Before the row
         // exists, 50 is used.
-        int topRow = _topRow is null ? 50 : (int)Math.Ceiling(_topRow.Height * 96.0 / DeviceDpi);
+        int topRow = _topRow is null ? 50 : (int)Math.Ceiling(_topRow.Height * 96.0 / this.DeviceDpi);
         int homeHeight = 10 + topRow + Math.Max(fourTiles, navBelow);
 
         if (!_onLayoutsPage)
@@ -331,14 +331,14 @@ sealed partial class SettingsForm : Form
             // scrollbar. An unknown page adds nothing to the 204 for the navigation.
             int pageWidth = _currentPage == BuilderTab ? 1190
                 : 204 + (_sections.GetValueOrDefault(_currentPage!) is { } section
-                    ? (int)Math.Ceiling(section.PreferredSize.Width * 96.0 / DeviceDpi) + SystemInformation.VerticalScrollBarWidth
+                    ? (int)Math.Ceiling(section.PreferredSize.Width * 96.0 / this.DeviceDpi) + SystemInformation.VerticalScrollBarWidth
                     : 0);
 
             homeWidth = Math.Max(homeWidth, Math.Max(pageWidth, OtherPagesWidth));
             if (_currentPage == BuilderTab) homeHeight = Math.Max(homeHeight, BuilderHeight);
         }
 
-        var wanted = new Size(LogicalToDeviceUnits(homeWidth), LogicalToDeviceUnits(homeHeight));
+        var wanted = new Size(this.LogicalToDeviceUnits(homeWidth), this.LogicalToDeviceUnits(homeHeight));
         // When the height will be cut to nine tenths of the screen, a vertical scrollbar will
         // show, so its width is added to keep the content from being squeezed.
         if (wanted.Height > room.Height * 9 / 10) wanted.Width += SystemInformation.VerticalScrollBarWidth;
@@ -515,9 +515,8 @@ sealed partial class SettingsForm : Form
         if (!IsDisposed) ShowWhoIsIn();
     }
 
-    protected override void OnDpiChanged(DpiChangedEventArgs e)
+    protected void OnDpiChanged(EventArgs e)
     {
-        base.OnDpiChanged(e);
         // The refresh is deferred until the DPI change has finished rescaling the controls, so it
         // measures them at their new size.
         BeginInvoke(() => RefreshLayouts(null));

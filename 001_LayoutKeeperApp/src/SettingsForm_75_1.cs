@@ -7,7 +7,6 @@ using System.Windows.Forms;
 using LayoutKeeper.Core;
 using LayoutKeeper.Core.Licensing;
 using LayoutKeeper.Core.Sync;
-using LayoutKeeper.Core.Updates;
 
 namespace LayoutKeeper.App;
 
@@ -158,10 +157,10 @@ internal sealed partial class SettingsForm
             MinimizeBox = false,
             ShowInTaskbar = false,
             StartPosition = FormStartPosition.CenterParent,
-            ClientSize = new Size(LogicalToDeviceUnits(size.Width), LogicalToDeviceUnits(size.Height)),
-            Padding = new Padding(LogicalToDeviceUnits(8))
+            ClientSize = new Size(this.LogicalToDeviceUnits(size.Width), this.LogicalToDeviceUnits(size.Height)),
+            Padding = new Padding(this.LogicalToDeviceUnits(8))
         };
-        if (resizable) dialog.MinimumSize = new Size(LogicalToDeviceUnits(560), LogicalToDeviceUnits(360));
+        if (resizable) dialog.MinimumSize = new Size(this.LogicalToDeviceUnits(560), this.LogicalToDeviceUnits(360));
         Theme.ApplyWindow(dialog);
         var wasVisible = page.Visible;
         _loading = true;
@@ -208,13 +207,13 @@ internal sealed partial class SettingsForm
         if (_brandRow is null || IsDisposed) return;
         // Example: with CompactBelow at 700 and the window at 150%, the nav collapses below 1050
         // device pixels.
-        var compact = ClientSize.Width < LogicalToDeviceUnits(CompactBelow);
+        var compact = ClientSize.Width < this.LogicalToDeviceUnits(CompactBelow);
         if (compact == _compact) return;
         // The full nav width is read once, before the first switch to compact, so going back to
         // full width returns to the width the nav was built with.
         if (_navFullWidth == 0) _navFullWidth = _nav.Width;
         _compact = compact;
-        var width = compact ? LogicalToDeviceUnits(56) : _navFullWidth;
+        var width = compact ? this.LogicalToDeviceUnits(56) : _navFullWidth;
         SuspendLayout();
         _nav.Width = width;
         _brandRow.Width = width;
@@ -224,8 +223,8 @@ internal sealed partial class SettingsForm
             item.Compact = compact;
             // The buttons are inset 6 logical pixels a side when compact and 10 otherwise, which
             // is why the width loses 12 or 20.
-            item.Width = width - LogicalToDeviceUnits(compact ? 12 : 20);
-            item.Margin = new Padding(LogicalToDeviceUnits(compact ? 6 : 10), item.Margin.Top, LogicalToDeviceUnits(compact ? 6 : 10), item.Margin.Bottom);
+            item.Width = width - this.LogicalToDeviceUnits(compact ? 12 : 20);
+            item.Margin = new Padding(this.LogicalToDeviceUnits(compact ? 6 : 10), item.Margin.Top, this.LogicalToDeviceUnits(compact ? 6 : 10), item.Margin.Bottom);
             // Tooltips only in compact mode, where the button labels are hidden.
             _windowTips.SetToolTip(item, compact ? item.Text : null);
         }
@@ -242,7 +241,7 @@ internal sealed partial class SettingsForm
         var free = _nav.ClientSize.Height - _nav.Padding.Vertical - items.Sum(b => b.Height);
         // Example at 100% scale: 200 free pixels over 10 buttons gives 20, which is held to 6; a
         // negative free height goes up to 2.
-        var gap = Math.Max(LogicalToDeviceUnits(2), Math.Min(LogicalToDeviceUnits(6), free / items.Count));
+        var gap = Math.Max(this.LogicalToDeviceUnits(2), Math.Min(this.LogicalToDeviceUnits(6), free / items.Count));
         // Only margins that differ are set again, so a repeat call with the same gap doesn't start
         // another layout pass.
         foreach (var item in items.Where(b => b.Margin.Bottom != gap))
@@ -326,7 +325,7 @@ internal sealed partial class SettingsForm
             ? _layoutActions.Controls.Cast<Control>().Where(c => c.Visible).Select(c => c.Width).DefaultIfEmpty().Max() + _layoutActions.Margin.Horizontal
             : 0;
         var user = _userButton.Visible ? _userButton.PreferredSize.Width + _userButton.Margin.Horizontal : 0;
-        var needed = _brandRow.Width + _header.Padding.Horizontal + section + actions + user + _windowButtons.PreferredSize.Width + LogicalToDeviceUnits(8);
+        var needed = _brandRow.Width + _header.Padding.Horizontal + section + actions + user + _windowButtons.PreferredSize.Width + this.LogicalToDeviceUnits(8);
         var floor = Math.Max(_baseMinimumWidth, needed);
         if (MinimumSize.Width != floor)
             MinimumSize = new Size(floor, MinimumSize.Height);
@@ -345,7 +344,7 @@ internal sealed partial class SettingsForm
         var actions = _layoutActions.Controls.Cast<Control>().Where(c => c.Visible).ToList();
         // The actual gap, not a per-button guess: the row has to switch before a wrapped
         // button draws outside the panel that reports it, which has no scroll to show it.
-        var gap = LogicalToDeviceUnits(16);
+        var gap = this.LogicalToDeviceUnits(16);
         // Example at 100% scale: three visible actions 120, 140 and 100 wide need 360 + 16 * 2 =
         // 392 pixels; with less room available the actions stack top-down.
         var inline = actions.Sum(c => c.Width) + gap * Math.Max(0, actions.Count - 1);

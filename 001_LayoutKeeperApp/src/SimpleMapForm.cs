@@ -201,7 +201,7 @@ internal sealed class SimpleMapForm : Form
         // Undo and the gear pass no minimum size, and Windows scales that minimum by
         // its own rules, so the two ended up different sizes. Make them one.
         MatchHeaderButtons();
-        DpiChanged += (_, _) => BeginInvoke(MatchHeaderButtons);
+        this.DpiChanged += (_, _) => BeginInvoke(MatchHeaderButtons);
     }
 
     private void MatchHeaderButtons()
@@ -634,7 +634,7 @@ internal sealed class SimpleMapForm : Form
             menu.Items.Add(item);
         }
         Check(L.T("Save window moves automatically"), settings.SaveWindowMoves ?? settings.AutoUpdateLayout, on => _service.Settings.Save(_service.Settings.Load().WithSaveWindowMoves(on)));
-        Check(L.T("Restore when screens change"), settings.AutoRestore != AutoRestoreMode.Off, on => _service.Settings.Save(_service.Settings.Load() with { AutoRestore = on ? AutoRestoreMode.Watch : AutoRestoreMode.Off }));
+        Check(L.T("Restore when screens change"), settings.AutoRestore != AutoRestoreMode.Off, on => _service.Settings.Save(_service.Settings.Load() with { AutoRestore = on ? AutoRestoreMode.Auto : AutoRestoreMode.Off }));
         var all = _service.Layouts.LoadAll();
         Check(
             L.T("Reopen apps that aren't running"),

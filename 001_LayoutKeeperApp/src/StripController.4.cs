@@ -112,16 +112,16 @@ internal sealed partial class StripController : IDisposable
                 _maximizedMembers.Contains(handle), box.Item3, WindowPictures.VisibleFrame(handle));
             if (maximized)
                 _maximizedMembers.Add(handle);
-            if (membership == BoxMembership.Unmaximized && !_dividerDragging)
+            if (membership == BoxMembership.PutBack && !_dividerDragging)
             {
                 StripWindows.PlaceFrame(handle, box.Item3);
                 _maximizedMembers.Remove(handle);
                 _outSince.Remove(handle);
                 AppLog.Info($"Strip: {box.Item4} restored after being maximized; back in box {box.Item2 + 1}");
             }
-            else if (membership is BoxMembership.Inside or BoxMembership.Excused)
+            else if (membership is BoxMembership.Held or BoxMembership.Away)
             {
-                if (membership == BoxMembership.Inside)
+                if (membership == BoxMembership.Held)
                     _maximizedMembers.Remove(handle);
                 _outSince.Remove(handle);
             }
@@ -359,10 +359,10 @@ internal sealed partial class StripController : IDisposable
         int thickness = StripMath.FixedThickness(monitor.Dpi);
         (double fx, double fy) = StripFloat.Keep(
             StripFloat.Held(monitor.Bounds, thickness, held.X, held.Y, _grab.Item1, _grab.Item2), monitor.Bounds);
-        AppLog.Info($"Strip: moved to {edge} on {monitor.DeviceName}{(edge == StripEdge.Float ? $" at {fx:0.00}, {fy:0.00}" : "")}");
+        AppLog.Info($"Strip: moved to {edge} on {monitor.DeviceName}{(edge == StripEdge.Floating ? $" at {fx:0.00}, {fy:0.00}" : "")}");
         // Float coordinates are saved only for a floating strip; docked edges keep the float
         // position saved earlier.
-        Change(_settings.With(s.Key, c => edge != StripEdge.Float
+        Change(_settings.With(s.Key, c => edge != StripEdge.Floating
             ? c with { Edge = edge }
             : c with { Edge = edge, FloatX = fx, FloatY = fy }));
     }

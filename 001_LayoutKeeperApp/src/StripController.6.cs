@@ -20,7 +20,7 @@ internal sealed partial class StripController
     var (kind, index) = GridDrop.Decide(at.X, at.Y, fromBox, grid.Boxes, [.. held.Keys], strips);
     var name = ItemOf(open);
     AppLog.Info($"Strip: {name.App} let go from box {fromBox + 1}: {kind}{(index >= 0 ? $" {index + 1}" : "")}{(byWindow ? " (dragged by its title bar)" : "")}");
-    if((kind == GridDropKind.Swap || kind == GridDropKind.Place) && fromBox >= 0)
+    if((kind == GridDropKind.Swap || kind == GridDropKind.Move) && fromBox >= 0)
     {
       // Placing or swapping a window that came from a box is checked against the box it lands in
       // first; a window from outside the grid (fromBox below zero) skips the size check.
@@ -53,10 +53,10 @@ internal sealed partial class StripController
     }
     switch(kind)
     {
-      case GridDropKind.Same:
+      case GridDropKind.Back:
         if(byWindow) PutInBox(name, fromBox, false);
         break;
-      case GridDropKind.Place:
+      case GridDropKind.Move:
         var placeBefore = new List<StripPlacement>();
         PutInBox(name, index, false, placeBefore);
         PushDrop(L.T("{0} → box {1}", name.App, index + 1), placeBefore, window, startedAt);
@@ -80,10 +80,10 @@ internal sealed partial class StripController
             Toast(onGrid, fromBox >= 0 ? L.T("{0} and {1} changed places", name.App, otherItem.App) : L.T("{0} → box {1}", name.App, index + 1));
         }
         break;
-      case GridDropKind.Away:
+      case GridDropKind.ToStrip:
         TakeOut(grid, window, fromBox, _strips.Values.FirstOrDefault(s => s.Visible && s.Bounds.Contains(at)), startedAt);
         break;
-      case GridDropKind.BackInPlace:
+      case GridDropKind.Leave:
         if(byWindow)
         {
           _inBox.Remove(window);

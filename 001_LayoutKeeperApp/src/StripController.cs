@@ -189,7 +189,7 @@ internal sealed partial class StripController : IDisposable
         var thickness = StripMath.FixedThickness(monitor.Dpi);
         var hidden = _settings.HiddenScreens.Contains(s.Key);
         // A strip that is hidden holds no room.
-        var reserve = set.Edge != StripEdge.Free && _settings.KeepSpace && !hidden;
+        var reserve = set.Edge != StripEdge.Floating && _settings.KeepSpace && !hidden;
         // A registration that no longer matches, because space is not kept or the edge changed, is
         // dropped before placing so the old reserved area is given back first.
         if (AppBars.IsRegistered(s.Handle) && (!reserve || s.ReservedEdge != set.Edge))
@@ -201,7 +201,7 @@ internal sealed partial class StripController : IDisposable
             monitor = Monitor(s.Device) ?? monitor;   // left again, for nothing
         }
         Rect rect;
-        if (set.Edge == StripEdge.Free)
+        if (set.Edge == StripEdge.Floating)
         {
             rect = StripFloat.Place(monitor.Bounds, monitor.WorkArea, thickness, set.FloatX, set.FloatY);
         }

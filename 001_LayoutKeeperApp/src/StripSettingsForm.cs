@@ -66,7 +66,7 @@ internal sealed class StripSettingsForm : Form
     /// Uses the form's current DPI once it exists; the constructor uses the DPI it was given
     /// instead.
     /// </summary>
-    private int S(int logical) => Scale(logical, DeviceDpi);
+    private int S(int logical) => Scale(logical, this.DeviceDpi);
 
     protected override void OnHandleCreated(EventArgs e)
     {

@@ -58,7 +58,7 @@ internal sealed class StripTab : StripPopup
         // The previous Region is disposed only after the new one is set, so the window never
         // points at a disposed region.
         var old = Region;
-        Region = ShapeFor(bounds.Size, joined, (int)Math.Round(7 * DeviceDpi / 96.0));
+        Region = ShapeFor(bounds.Size, joined, (int)Math.Round(7 * this.DeviceDpi / 96.0));
         old?.Dispose();
         if (!Visible)
         {

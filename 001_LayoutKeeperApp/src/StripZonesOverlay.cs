@@ -16,7 +16,7 @@ internal sealed class StripZonesOverlay : StripCanvas
     /// </summary>
     private readonly IReadOnlyList<(StripEdge Edge, Rect Area)> _zones;
     private readonly bool taskbarBelow;
-    private StripEdge _lit = StripEdge.Grid;
+    private StripEdge _lit = StripEdge.Floating;
 
     public StripZonesOverlay(Rect screen, bool taskbarBelow)
         : base(screen, transparent: true)
@@ -65,7 +65,7 @@ internal sealed class StripZonesOverlay : StripCanvas
 
         // What letting go here will do — said in the middle of the screen, where the eye
         // already is, rather than at some edge the thumb must come back for later.
-        if (_lit == StripEdge.Grid)
+        if (_lit == StripEdge.Floating)
             Badge(g, L.T("Floating: let go here"), new Point(Width / 2, Height / 2), pixel, StripForm.Ink);
     }
 }

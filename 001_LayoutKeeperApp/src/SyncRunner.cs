@@ -62,10 +62,10 @@ internal sealed class SyncRunner
 
             // Account mode needs both a license and a sync identity; when either is missing the
             // next case explains why instead of building a store.
-            case SyncMode.Account when Licensed && LicensingFactory.SyncIdentity() is var (accountId, key):
+            case SyncMode.Cloud when Licensed && LicensingFactory.SyncIdentity() is var (accountId, key):
                 return new CloudSyncStore(Http, Endpoint, accountId, key);
 
-            case SyncMode.Account:
+            case SyncMode.Cloud:
                 why = L.T("LayoutKeeper sync comes with a license: your layouts travel to your other PCs, encrypted. Or sync through a folder of your own.");
                 return null;
 

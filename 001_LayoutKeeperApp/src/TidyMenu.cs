@@ -111,7 +111,7 @@ internal sealed class TidyRow : Control
         SetStyle(ControlStyles.AllPaintingInWmPaint | ControlStyles.UserPaint |
                  ControlStyles.OptimizedDoubleBuffer, true);
         // The size is computed again once the font is set — see OnFontChanged.
-        Size = new Size(LogicalToDeviceUnits(380), LogicalToDeviceUnits(66));
+        Size = new Size(this.LogicalToDeviceUnits(380), this.LogicalToDeviceUnits(66));
     }
 
     protected override void OnFontChanged(EventArgs e)
@@ -119,7 +119,7 @@ internal sealed class TidyRow : Control
         base.OnFontChanged(e);
         // Height is three text lines plus 20 logical units, but never under 66; for a 15-pixel
         // font, 45 + 20 = 65 at 96 DPI gives 66.
-        Size = new Size(LogicalToDeviceUnits(380), Math.Max(LogicalToDeviceUnits(66), Font.Height * 3 + LogicalToDeviceUnits(20)));
+        Size = new Size(this.LogicalToDeviceUnits(380), Math.Max(this.LogicalToDeviceUnits(66), Font.Height * 3 + this.LogicalToDeviceUnits(20)));
     }
 
     protected override void OnMouseEnter(EventArgs e) { _hover = true; Invalidate(); base.OnMouseEnter(e); }
@@ -133,8 +133,8 @@ internal sealed class TidyRow : Control
         g.Clear(_hover && _option.Possible ? Theme.PanelHover : Theme.Background);
 
         var usable = _option.Possible;
-        var inset = LogicalToDeviceUnits(8);
-        var diagram = new RectangleF(inset, inset, LogicalToDeviceUnits(64), Height - inset * 2);
+        var inset = this.LogicalToDeviceUnits(8);
+        var diagram = new RectangleF(inset, inset, this.LogicalToDeviceUnits(64), Height - inset * 2);
 
         var cells = _option.Cells;
         if (cells.Count > 0)
@@ -169,15 +169,15 @@ internal sealed class TidyRow : Control
             }
         }
 
-        var textLeft = (int)diagram.Right + LogicalToDeviceUnits(10);
+        var textLeft = (int)diagram.Right + this.LogicalToDeviceUnits(10);
         using var headline = new Font(Font, FontStyle.Bold);
         // NoPrefix keeps an ampersand in a name from being drawn as an access-key underline.
         TextRenderer.DrawText(g, _name, headline,
-            new Rectangle(textLeft, inset - 2, Width - textLeft - inset, headline.Height + LogicalToDeviceUnits(4)),
+            new Rectangle(textLeft, inset - 2, Width - textLeft - inset, headline.Height + this.LogicalToDeviceUnits(4)),
             usable ? Theme.Text : Theme.SoftText,
             TextFormatFlags.NoPrefix | TextFormatFlags.EndEllipsis);
         TextRenderer.DrawText(g, _option.Note, Font,
-            new Rectangle(textLeft, inset + headline.Height + LogicalToDeviceUnits(2), Width - textLeft - inset, Height - inset - headline.Height),
+            new Rectangle(textLeft, inset + headline.Height + this.LogicalToDeviceUnits(2), Width - textLeft - inset, Height - inset - headline.Height),
             usable ? (_option.Adjusted ? Theme.Accent : Color.FromArgb(43, 138, 62)) : Theme.SoftText,
             TextFormatFlags.NoPrefix | TextFormatFlags.EndEllipsis | TextFormatFlags.WordBreak);
     }

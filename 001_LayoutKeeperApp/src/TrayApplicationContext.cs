@@ -804,7 +804,7 @@ internal sealed partial class TrayApplicationContext : ApplicationContext, ISimp
         var mode = _service.Settings.Load().AutoRestore;
         var trigger = atSignIn ? "sign-in" : "monitor change";
 
-        if (mode == AutoRestoreMode.DoNothing)
+        if (mode == AutoRestoreMode.Off)
         {
             AppLog.Info($"Auto-restore ({trigger}): skipped, setting is Do nothing");
             return;
@@ -894,7 +894,7 @@ internal sealed partial class TrayApplicationContext : ApplicationContext, ISimp
             return;
         }
 
-        if (mode == AutoRestoreMode.RestoreAutomatically)
+        if (mode == AutoRestoreMode.Auto)
         {
             _ = RestoreCore(layout, title, remember: false, relaunch, activeAfter, closeOthers: true, onClick: null);
             return;
@@ -1949,10 +1949,10 @@ internal sealed partial class TrayApplicationContext : ApplicationContext, ISimp
     {
         _licenseNoticeShown = true;
         var status = _licensing.Status;
-        var title = status.Kind == LicenseKind.Checking
+        var title = status.Kind == LicenseKind.CheckNeeded
             ? L.T("LayoutKeeper needs to check your license")
             : status.LicenseEnded ? L.T("Your license has ended") : L.T("Your Trial Version has ended");
-        var text = status.Kind == LicenseKind.Checking
+        var text = status.Kind == LicenseKind.CheckNeeded
             ? status.Detail ?? L.T("Connect to the internet so LayoutKeeper can check your license.")
             : L.T("Saving layouts still works. Restoring them needs a license; click here to enter or buy one.");
         Notify(title, text, ToolTipIcon.Warning, () => ShowSettings("License"));

@@ -235,7 +235,7 @@ internal sealed class UsersForm : SmallDialog
             var label = new Label
             {
                 Text = user.Name + (current ? "  " + L.T("(using it now)") : "") + (user.HasPasscode ? "  🔒" : ""),
-                AutoSize = false, Width = LogicalToDeviceUnits(230), Height = LogicalToDeviceUnits(30), TextAlign = System.Drawing.ContentAlignment.MiddleLeft,
+                AutoSize = false, Width = this.LogicalToDeviceUnits(230), Height = this.LogicalToDeviceUnits(30), TextAlign = System.Drawing.ContentAlignment.MiddleLeft,
                 Font = current ? new Font(Font, FontStyle.Bold) : Font, AccessibleName = "User " + user.Name
             };
             row.Controls.Add(label);

@@ -70,7 +70,7 @@ internal sealed class YourPcsPage : FlowLayoutPanel
         int number = ++_loadNumber;
         SyncMode mode = _sync.Mode;
         // Removing all data is only offered for LayoutKeeper sync on a licensed copy.
-        _removeAll.Visible = mode == SyncMode.LayoutKeeper && _sync.Licensed;
+        _removeAll.Visible = mode == SyncMode.Cloud && _sync.Licensed;
         _syncNow.Enabled = mode != SyncMode.Off;
 
         ISyncStore? store = _sync.CreateStore(out string? problem);
@@ -121,7 +121,7 @@ internal sealed class YourPcsPage : FlowLayoutPanel
 
     private string StatusText(int count)
     {
-        string where = _sync.Mode == SyncMode.LayoutKeeper ? L.T("LayoutKeeper sync") : L.T("your folder");
+        string where = _sync.Mode == SyncMode.Cloud ? L.T("LayoutKeeper sync") : L.T("your folder");
         // A recorded sync problem takes the place of the last-synced line.
         string last = _sync.LastProblem ?? (_sync.LastSync is { } at
             ? L.T("This PC ({0}) last synced at {1:t}.", SyncRunner.PcName, at.LocalDateTime)
@@ -208,7 +208,7 @@ internal sealed class YourPcsPage : FlowLayoutPanel
         {
             MonitorPreview preview = new(local.Layout, Picture(local.Picture))
             {
-                Size = new Size(LogicalToDeviceUnits(220), LogicalToDeviceUnits(90)),
+                Size = new Size(this.LogicalToDeviceUnits(220), this.LogicalToDeviceUnits(90)),
                 Margin = new Padding(0, 0, 10, 0)
             };
             preview.Reload.Visible = false;

@@ -219,7 +219,7 @@ public static class AppLauncher
             // windows with no open counterpart go on to get a pages launch.
             var alreadyOpen = open
                 .Where(o => BrowserPages.Supports(o) && savedOfBrowser.Any(s => WindowMatcher.SameApp(s, o)))
-                .Select(o => new OpenWindow(nint.Zero, o)).ToList();
+                .Select(o => new OpenWindow(IntPtr.Zero, o)).ToList();
             // Windows that matched an open browser window produce no plan, so only the surplus
             // saved windows are reopened with their pages.
             foreach (var match in WindowMatcher.Match(savedOfBrowser, alreadyOpen).Where(m =>

@@ -28,4 +28,24 @@ public static partial class AppLog
 
     public static void Error(string message, Exception exception) =>
         Write("ERROR", $"{message}: {exception}");
+
+    /// <summary>Appends one time-stamped line; past <see cref="MaxBytes"/> the log moves to log.old.txt first. A file error drops the line.</summary>
+    private static void Write(string level, string message)
+    {
+        try
+        {
+            lock (Gate)
+            {
+                Directory.CreateDirectory(AppPaths.DataDirectory);
+                var old = Path.Combine(AppPaths.DataDirectory, "log.old.txt");
+                if (File.Exists(FilePath) && new FileInfo(FilePath).Length > MaxBytes)
+                {
+                    File.Delete(old);
+                    File.Move(FilePath, old);
+                }
+                File.AppendAllText(FilePath, $"{DateTime.Now:yyyy-MM-dd HH:mm:ss.fff} {level} {message}{Environment.NewLine}");
+            }
+        }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException) { }
+    }
 }

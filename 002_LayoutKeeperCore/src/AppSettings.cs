@@ -83,7 +83,7 @@ public sealed record AppSettings
     public bool AutoUpdateLayout { get; init; }
 
     /// <summary>How often the layout is updated periodically, in minutes.</summary>
-    public int AutoUpdateMinutes { get; init; }
+    public int AutoUpdateMinutes { get; set; }
 
     /// <summary>
     /// What happens with minimized windows (see <see cref="MinimizedWindowsMode"/>).
@@ -132,7 +132,7 @@ public sealed record AppSettings
     /// <summary>
     /// Connect choices by name.
     /// </summary>
-    public IReadOnlyDictionary<string, ConnectChoice> ConnectTo { get; init; } = new Dictionary<string, ConnectChoice>();
+    public IReadOnlyDictionary<string, ConnectChoice> ConnectTo { get; set; } = new Dictionary<string, ConnectChoice>();
 
     /// <summary>
     /// <see cref="SyncMode"/>, or when unset <see cref="Sync.SyncMode.Cloud"/> while the machine
@@ -153,7 +153,7 @@ public sealed record AppSettings
     public bool DisconnectRemoteWhenAway { get; init; } = true;
 
     /// <summary>How long a remote machine may be left idle before its connection is closed, in minutes; 10 by default.</summary>
-    public int RemoteAwayMinutes { get; init; } = 10;
+    public int RemoteAwayMinutes { get; set; } = 10;
 
     /// <summary>The privacy cover's shortcut, or null.</summary>
     public string? PrivacyCoverHotkey { get; init; }
@@ -206,14 +206,14 @@ public sealed record AppSettings
     public bool MinimizedBackToSpot { get; init; } = true;
 
     /// <summary>Custom screen grids.</summary>
-    public IReadOnlyList<ScreenGrid> CustomGrids { get; init; } = [];
+    public IReadOnlyList<ScreenGrid> CustomGrids { get; set; } = [];
 
     /// <summary>When a window's size changes inside its zone, the windows beside it are resized to what's left.
     /// On by default.</summary>
     public bool ResizeNeighbours { get; init; } = true;
 
     /// <summary>Minimum window sizes by key.</summary>
-    public IReadOnlyDictionary<string, int[]> MinimumWindowSizes { get; init; }
+    public IReadOnlyDictionary<string, int[]> MinimumWindowSizes { get; set; }
         = new Dictionary<string, int[]>();
 
     /// <summary>The screen wizard's size, or null.</summary>

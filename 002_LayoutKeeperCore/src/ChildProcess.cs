@@ -15,6 +15,7 @@ public enum CloseDocumentsMode
     Ask,
     SaveOver,
     SaveAsNew,
+    Off,
 }
 
 public enum CloseOneResult
@@ -70,15 +71,6 @@ public enum OpenWithOrigin
     Unknown,
     Detected,
     Chosen,
-}
-
-public enum RestoreOutcome
-{
-    Restored,
-    AlreadyInPlace,
-    NotRunning,
-    AccessDenied,
-    Failed,
 }
 
 public enum ReviewSendResult

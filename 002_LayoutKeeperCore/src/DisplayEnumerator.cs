@@ -49,7 +49,7 @@ DeviceName: info.szDevice,
 Bounds: ToRect(info.rcMonitor),
 WorkArea: ToRect(info.rcWork),
 IsPrimary: (info.dwFlags & NativeMethods.MONITORINFOF_PRIMARY) != 0,
-DevicePath: NullIfEmpty(identity?.DevicePath),
+Id: NullIfEmpty(identity?.DevicePath),
 FriendlyName: NullIfEmpty(identity?.FriendlyName),
 EdidId: identity?.EdidId,
 Dpi: GetDpi(hMonitor)));

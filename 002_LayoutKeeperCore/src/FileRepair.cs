@@ -98,7 +98,7 @@ public static class FileRepair
 
         // Names are trimmed and compared without case, and the first grid wins under the trimmed
         // name. For example, " Work " and "work" become one grid named "Work".
-        repaired.CustomGrids = new((settings.CustomGrids ?? Enumerable.Empty<ScreenGrid>()).Where(g =>
+        repaired.CustomGrids = new List<ScreenGrid>((settings.CustomGrids ?? Enumerable.Empty<ScreenGrid>()).Where(g =>
                 g is not null && g.Zones is not null && !string.IsNullOrWhiteSpace(g.Name)
                 && GridBuilder.CanSave(g))
             .GroupBy(g => g.Name.Trim(), StringComparer.OrdinalIgnoreCase)
@@ -209,8 +209,8 @@ public static class ImportSafety
             OpenWith = openWith,
             Pages = BrowserPages.Clean(w.Pages),
             Label = ScreenWizard.CleanLabel(w.Label),
-            PanX = w.PanX is { } x && double.IsFinite(x) ? Math.Clamp(x, 0d, 1d) : (double?)null,
-            PanY = w.PanY is { } y && double.IsFinite(y) ? Math.Clamp(y, 0d, 1d) : (double?)null
+            PanX = w.PanX is { } x && !double.IsNaN(x) && !double.IsInfinity(x) ? Math.Clamp(x, 0d, 1d) : (double?)null,
+            PanY = w.PanY is { } y && !double.IsNaN(y) && !double.IsInfinity(y) ? Math.Clamp(y, 0d, 1d) : (double?)null
         };
         // A browser profile is kept only when it names a safe directory.
         string? profile = w.BrowserProfile is { } p && BrowserProfiles.IsSafeDirectory(p) ? p : null;

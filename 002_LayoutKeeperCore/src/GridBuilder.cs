@@ -305,7 +305,7 @@ public static class GridBuilder
         // The map is rebuilt only when something changed; otherwise it stays the identity set
         // above, matching the unchanged grid returned.
         map = new int[map.Length];
-        Array.Fill(map, -1);
+        for (int k = 0; k < map.Length; k++) map[k] = -1;
         for (int k = 0; k < zones.Count; k++) map[zones[k].from] = k;
         return grid with
         {

@@ -25,7 +25,7 @@ public readonly record struct Hotkey(HotkeyModifiers Modifiers, int VirtualKey)
         hotkey = default;
         if (string.IsNullOrWhiteSpace(text)) return false;
 
-        string[] parts = text.Split('+', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+        string[] parts = text.Split('+').Select(p => p.Trim()).Where(p => p.Length > 0).ToArray();
         // A lone token such as "K" or "Ctrl" is rejected here. Empty pieces from "Ctrl++K" were
         // already dropped by the split.
         if (parts.Length < 2) return false;   // needs at least one modifier and a key

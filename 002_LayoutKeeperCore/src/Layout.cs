@@ -9,6 +9,9 @@ public sealed record Layout(
     IReadOnlyList<MonitorSnapshot> Monitors,
     IReadOnlyList<WindowSnapshot> Windows)
 {
+    public IReadOnlyList<MonitorSnapshot> Monitors { get; set; } = Monitors;
+    public IReadOnlyList<WindowSnapshot> Windows { get; set; } = Windows;
+
     /// <summary>Format written by this build.</summary>
     public const int CurrentSchemaVersion = 6;
 
@@ -24,7 +27,7 @@ public sealed record Layout(
     /// off for layouts that are a fixed set of windows you opened yourself (a meeting
     /// setup), so applying one never starts Calculator or other saved apps.
     /// </summary>
-    public bool RelaunchMissingApps { get; init; } = true;
+    public bool RelaunchMissingApps { get; set; } = true;
 
     /// <summary>
     /// Global shortcut that applies this layout (e.g. "Ctrl+Shift+5"), null if none.
@@ -34,7 +37,7 @@ public sealed record Layout(
     /// <summary>
     /// Windows removed from the layout, kept so that they can be restored later.
     /// </summary>
-    public IReadOnlyList<WindowSnapshot> RemovedWindows { get; init; } = Array.Empty<WindowSnapshot>();
+    public IReadOnlyList<WindowSnapshot> RemovedWindows { get; set; } = Array.Empty<WindowSnapshot>();
 
     /// <summary>Card color chosen by the user; null when none was chosen.</summary>
     public int? ColorIndex { get; init; }
@@ -49,5 +52,5 @@ public sealed record Layout(
     /// Remembered FancyZones grid per screen the layout was saved on, keyed by the
     /// screen set key (<see cref="MonitorSetup.Key"/>).
     /// </summary>
-    public IReadOnlyList<ScreenSetup> Grids { get; init; } = Array.Empty<ScreenSetup>();
+    public IReadOnlyList<ScreenSetup> Grids { get; set; } = Array.Empty<ScreenSetup>();
 }

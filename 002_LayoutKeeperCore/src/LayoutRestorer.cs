@@ -325,7 +325,7 @@ public static class LayoutRestorer
 
         if (!SetWindowPlacement(target.Handle, ref final))
         {
-            var err = Marshal.GetLastPInvokeError();
+            var err = Marshal.GetLastWin32Error();
             // Error 5 is access denied, which is kept apart from other failures so the report can
             // say why the window couldn't be moved.
             if (err == 5)
@@ -367,7 +367,7 @@ public static class LayoutRestorer
         {
             // The frame didn't end up on its zone: move it there directly, with the border as it is now.
             var f = (WindowEnumerator.FrameBorderOf(target.Handle) ?? border).Around(trimmed);
-            SetWindowPos(target.Handle, 0, f.Left, f.Top, f.Width, f.Height, SwpNozorder | SwpNoactivate);
+            SetWindowPos(target.Handle, 0, f.Left, f.Top, f.Width, f.Height, SWP_NOZORDER | SWP_NOACTIVATE);
         }
         else if (spot is null && monitor is { IsFallback: false } &&
             state == WindowState.Normal && GetWindowRect(target.Handle, out var got))
@@ -389,7 +389,7 @@ public static class LayoutRestorer
                 Math.Abs((got.Bottom - got.Top) - fits.Height) > 3)
             {
                 SetWindowPos(target.Handle, 0, fits.Left, fits.Top, fits.Width, fits.Height,
-                    SwpNozorder | SwpNoactivate);
+                    SWP_NOZORDER | SWP_NOACTIVATE);
             }
         }
 

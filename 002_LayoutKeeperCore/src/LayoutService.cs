@@ -46,7 +46,7 @@ public sealed class LayoutService
         var settings = Settings;
         var setup = MonitorSetup.Key(DisplayEnumerator.GetMonitors());
         var app = settings.Load();
-        var captured = LayoutCapture.Capture("(memory)", app.IsIgnored, desktopIcons: app.DesktopIcons);
+        var captured = LayoutCapture.Capture("(memory)", app.IsIgnored, icons: app.DesktopIcons);
         // The screens themselves usually change before anything else does, so what
         // gets captured may belong to the screens being switched away from.
         if (captured.Windows.Count == 0 || MonitorSetup.Key(DisplayEnumerator.GetMonitors()) != setup)
@@ -100,7 +100,7 @@ public sealed class LayoutService
         // This is counted before the save below. The first layout ever saved becomes the default.
         var first = Layouts.LoadAll().Count == 0;
         var existing = Layouts.Load(name);
-        var captured = LayoutCapture.Capture(name, Settings.Load().IsIgnored, desktopIcons: Settings.Load().DesktopIcons);
+        var captured = LayoutCapture.Capture(name, Settings.Load().IsIgnored, icons: Settings.Load().DesktopIcons);
         var layout = captured with
         {
             Windows = existing is null ? captured.Windows : CarryOverEdits(existing.Windows, captured.Windows),
@@ -776,7 +776,7 @@ public sealed class LayoutService
         }
         var setup = MonitorSetup.Key(DisplayEnumerator.GetMonitors());
         Memory.SaveBeforeSwitch(new RememberedWindows(setup, DateTimeOffset.Now,
-            LayoutCapture.Capture("(memory)", Settings.Load().IsIgnored, desktopIcons: Settings.Load().DesktopIcons), ActiveLayout, DefaultLayout));
+            LayoutCapture.Capture("(memory)", Settings.Load().IsIgnored, icons: Settings.Load().DesktopIcons), ActiveLayout, DefaultLayout));
     }
 
 }

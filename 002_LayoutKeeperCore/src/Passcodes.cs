@@ -64,5 +64,5 @@ public static class Passcodes
 	public static bool VerifyRecovery(string code, PasscodeHash? hash) => hash != null && Verify(NormalizeRecovery(code), hash);
 
 	private static byte[] Derive(string code, byte[] salt, int iterations)
-		=> Rfc2898DeriveBytes.Pbkdf2(Encoding.UTF8.GetBytes(code), salt, iterations, HashAlgorithmName.SHA256, 32);
+		=> new Rfc2898DeriveBytes(Encoding.UTF8.GetBytes(code), salt, iterations, HashAlgorithmName.SHA256).GetBytes(32);
 }

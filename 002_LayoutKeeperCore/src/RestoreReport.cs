@@ -19,13 +19,6 @@ public enum RestoreOutcome
     Failed,
 }
 
-/// <summary>What happened to one saved window during a restore.</summary>
-/// <param name="Window">The saved window this result is about.</param>
-/// <param name="Outcome">What happened.</param>
-/// <param name="Detail">Extra detail (for failures: the error code).</param>
-/// <param name="Launched">Whether the app had to be started for this window.</param>
-public sealed record RestoreResult(SavedWindow Window, RestoreOutcome Outcome, string Detail = "", bool Launched = false);
-
 /// <summary>The report for a whole restore.</summary>
 /// <param name="Monitors">The monitor mapping that was used.</param>
 /// <param name="Windows">What happened to each saved window.</param>

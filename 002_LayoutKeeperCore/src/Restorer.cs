@@ -1,12 +1,10 @@
 namespace LayoutKeeper.Core;
 
-/// <summary>
-/// Restored, Launched, Skipped and Failed are the outcomes a restore can record for one saved
-/// window.
-/// </summary>
-public enum RestoreOutcome { Restored, Launched, Skipped, Failed }
-
 /// <summary>What happened to one saved window during a restore.</summary>
+/// <param name="Saved">The saved window this result is about.</param>
+/// <param name="Outcome">What happened.</param>
+/// <param name="Detail">Extra detail (for failures: the error code).</param>
+/// <param name="Launched">Whether the app had to be started for this window.</param>
 public sealed record RestoreResult(
     WindowSnapshot Saved,
     RestoreOutcome Outcome,

@@ -27,7 +27,7 @@ public sealed record Review(string Name, int Rating, string Comment)
         // empty first word; a name of only spaces gives null.
         get
         {
-            var first = Name.Split(' ', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).FirstOrDefault();
+            var first = Name.Split(' ').Select(p => p.Trim()).Where(p => p.Length > 0).FirstOrDefault();
             if (first == null || first.EndsWith('.')) return null;
             return first;
         }
@@ -54,7 +54,7 @@ public sealed record Review(string Name, int Rating, string Comment)
         // A null name counts as empty. For "jane  van doe" the parts are "jane", "van", "doe",
         // giving "jane D.": the first word is kept as typed and only the last word's initial is
         // upper-cased.
-        var parts = (customerName ?? "").Split(' ', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+        var parts = (customerName ?? "").Split(' ').Select(p => p.Trim()).Where(p => p.Length > 0).ToArray();
         return parts.Length switch
         {
             0 => "",
@@ -93,7 +93,7 @@ public sealed record Review(string Name, int Rating, string Comment)
             AppLog.Info($"Review: server answered {(int)reply.StatusCode}");
             // Conflict is tested before IsSuccessStatusCode; both are needed to keep "already
             // there" apart from "sent" and "failed".
-            return reply.StatusCode == HttpStatusCode.Conflict ? ReviewSendResult.AlreadyShown
+            return reply.StatusCode == HttpStatusCode.Conflict ? ReviewSendResult.AlreadyReviewed
                  : reply.IsSuccessStatusCode ? ReviewSendResult.Sent
                  : ReviewSendResult.Failed;
         }

@@ -66,10 +66,10 @@ public sealed record ScreenGrid(int Cols, int Rows, System.Collections.Generic.I
     /// The grid's column widths as relative sizes, left to right, `Cols` numbers long. Only the ratio
     /// between the numbers matters; `null` (or a list that doesn't fit, see `FractionsOk`) means even cuts.
     /// </summary>
-    public System.Collections.Generic.IReadOnlyList<double>? ColumnFractions { get; init; }
+    public System.Collections.Generic.IReadOnlyList<double>? ColumnFractions { get; set; }
 
     /// <summary>`ColumnFractions` top to bottom: the same number per row instead of per column.</summary>
-    public System.Collections.Generic.IReadOnlyList<double>? RowFractions { get; init; }
+    public System.Collections.Generic.IReadOnlyList<double>? RowFractions { get; set; }
 
     /// <summary>
     /// Where the boundary before column `i` lies, as a fraction of the monitor's width: `0.0` for
@@ -130,6 +130,9 @@ public sealed record ScreenSetup(
     bool Locked = false,
     bool Snap = false)
 {
+    public ScreenGrid? Grid { get; set; } = Grid;
+    public int Gap { get; set; } = Gap;
+
     /// <summary>True when there is no grid and neither `Locked` nor `Snap` is set.</summary>
     public bool IsEmpty => Grid == null && !Locked && !Snap;
 }

@@ -922,7 +922,7 @@ public static class ScreenWizard
         // Insets by a sixth on each side. For example, 1920 wide gives 320, leaving 1280 in the
         // middle.
         Core.Rect bounds = new Core.Rect(work.Left + work.Width / 6, work.Top + work.Height / 6, work.Right - work.Width / 6, work.Bottom - work.Height / 6);
-        return new Core.WindowSnapshot(processPath, "", "", Core.ScreenWizard.NormalBoundsFor(bounds, Core.FrameBorder.Default(monitor.Dpi), monitor), Core.WindowState.Normal, false, monitor.DeviceName, appUserModelId, true, openWith, openWith != null ? Core.OpenWithOrigin.AppSupplied : Core.OpenWithOrigin.None, false) { Pages = pages ?? System.Array.Empty<string?>() };
+        return new Core.WindowSnapshot(processPath, "", "", Core.ScreenWizard.NormalBoundsFor(bounds, Core.FrameBorder.Default(monitor.Dpi), monitor), Core.WindowState.Normal, false, monitor.DeviceName, appUserModelId, true, openWith, openWith != null ? Core.OpenWithOrigin.Chosen : Core.OpenWithOrigin.Unknown, false) { Pages = pages ?? System.Array.Empty<string?>() };
         }
 
     public static Core.WindowSnapshot NewFile(string file, string? program, string? appUserModelId, Core.MonitorSnapshot monitor)
@@ -1218,7 +1218,7 @@ public static class ScreenWizard
 
         if (!layout.Windows.Any(w =>
             {
-            return w.IsZoned;
+            return w.Zone.HasValue;
         }
         ))
         {

@@ -54,7 +54,7 @@ public sealed class SettingsStore
         {
             // The first four bytes of the SHA-256 give eight hex digits, so the same damaged text
             // always maps to the same file name.
-            var name = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(text))[..4]);
+            var name = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(text)).Take(4).ToArray());
             var kept = Path.Combine(Path.GetDirectoryName(FilePath)!, $"settings.damaged-{name.ToLowerInvariant()}.json");
 
             // The same damage seen again is not written twice.

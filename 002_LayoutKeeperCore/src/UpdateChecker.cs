@@ -32,7 +32,7 @@ public sealed record UpdateCheck(UpdateInfo? Update, string? Error = null);
 public static class UpdateChecker
 {
     /// <summary>Where the feed lives.</summary>
-    public static readonly Uri DefaultFeed = new("https://updates.example/strip/version.json");
+    public static readonly Uri DefaultFeed = new(Environment.GetEnvironmentVariable("LAYOUTKEEPER_UPDATE_FEED") ?? "https://updates.example/strip/version.json");
 
     /// <summary>
     /// Feed keys may arrive in any casing, such as "url" or "URL", and still fill the record's
@@ -124,21 +124,21 @@ public static class UpdateChecker
         var uri = new Uri(info.Url);
         // The write stream is closed before the file is reopened for hashing, so the hash covers
         // every byte written.
-        await using (var output = File.Create(target))
+        using (var output = File.Create(target))
         {
             if (uri.IsFile)
             {
-                await using var input = File.OpenRead(uri.LocalPath);
+                using var input = File.OpenRead(uri.LocalPath);
                 await input.CopyToAsync(output, cancellationToken);
             }
             else
             {
-                await using var input = await http.GetStreamAsync(uri, cancellationToken);
+                using var input = await http.GetStreamAsync(uri, cancellationToken);
                 await input.CopyToAsync(output, cancellationToken);
             }
         }
 
-        await using (var verify = File.OpenRead(target))
+        using (var verify = File.OpenRead(target))
         {
             var hash = Convert.ToHexString(
                 await SHA256.HashDataAsync(verify, cancellationToken));

@@ -66,7 +66,7 @@ public static class ViewportWindow
 		// is left alone.
 		var covered = Active.TryRemove(window, out _);
 		// Passing a null region removes it; it's only done when one is still there.
-		if (covered && HasRegion(window)) NativeMethods.SetWindowRgn(window, nint.Zero, true);
+		if (covered && HasRegion(window)) NativeMethods.SetWindowRgn(window, IntPtr.Zero, true);
 		if (covered) Cleared?.Invoke(window);
 	}
 

@@ -84,7 +84,7 @@ public static class WindowChrome
 
 	/// <summary>Makes the private family available by name, process-wide, until the process quits.</summary>
 	public static bool AddPrivateFont(nint font, int length)
-		=> NativeMethods.AddFontMemResourceEx(font, (uint)length, nint.Zero, out _) != nint.Zero;
+		=> NativeMethods.AddFontMemResourceEx(font, (uint)length, IntPtr.Zero, out _) != IntPtr.Zero;
 
 	/// <summary>The text a box shows while it's empty, cleared the moment someone starts typing.</summary>
 	public static void SetCueBanner(nint textBox, string text)
@@ -102,7 +102,7 @@ public static class WindowChrome
 			hide ? NativeMethods.WDA_EXCLUDEFROMCAPTURE : NativeMethods.WDA_NONE);
 
 	public static void RefreshFrame(nint hwnd)
-		=> NativeMethods.SetWindowPos(hwnd, nint.Zero, 0, 0, 0, 0,
+		=> NativeMethods.SetWindowPos(hwnd, IntPtr.Zero, 0, 0, 0, 0,
 			NativeMethods.SWP_FRAMECHANGED | NativeMethods.SWP_NOMOVE | NativeMethods.SWP_NOSIZE
 			| NativeMethods.SWP_NOZORDER);
 
@@ -161,6 +161,6 @@ public static class WindowChrome
 		NativeMethods.ReleaseCapture();
 		// Pretends the press landed on the title bar, so the system runs the move as it would for
 		// a real caption.
-		NativeMethods.SendMessage(hwnd, WmNcLButtonDown, HtCaption, nint.Zero);
+		NativeMethods.SendMessage(hwnd, WmNcLButtonDown, HtCaption, IntPtr.Zero);
 	}
 }

@@ -139,7 +139,7 @@ public static class WindowCloser
         // A zero handle or one already destroyed is reported as gone, with nothing posted.
         if (window == IntPtr.Zero || !NativeMethods.IsWindow(window)) return CloseOneResult.Gone;
         if (NativeMethods.PostMessage(window, WM_CLOSE, IntPtr.Zero, IntPtr.Zero)) return CloseOneResult.Posted;
-        int err = Marshal.GetLastPInvokeError();
+        int err = Marshal.GetLastWin32Error();
         // The window may have been destroyed between the check and the post, so that is tested
         // before reading the error.
         return !NativeMethods.IsWindow(window) ? CloseOneResult.Gone

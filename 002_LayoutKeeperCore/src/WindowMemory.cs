@@ -98,7 +98,7 @@ public sealed class WindowMemory
     private string PathFor(string setupKey)
     {
         using var sha = SHA256.Create();
-        var hash = Convert.ToHexString(sha.ComputeHash(Encoding.UTF8.GetBytes(setupKey))[..8]);
+        var hash = Convert.ToHexString(sha.ComputeHash(Encoding.UTF8.GetBytes(setupKey)).Take(8).ToArray());
         return Path.Combine(_directory, SetupPrefix + hash + ".json");
     }
 

@@ -20,6 +20,8 @@ public sealed record WindowSnapshot(
     OpenWithOrigin OpenWithOrigin = OpenWithOrigin.Unknown,
     bool IsRemoteScreen = false)
 {
+    public string? Title { get; set; } = Title;
+
     /// <summary>
     /// Defaults to an empty list, so a snapshot built without pages never holds null here.
     /// </summary>
@@ -42,9 +44,9 @@ public sealed record WindowSnapshot(
     /// <summary>
     /// Null means no pan value was captured for this axis.
     /// </summary>
-    public double? PanX { get; init; }
+    public double? PanX { get; set; }
 
-    public double? PanY { get; init; }
+    public double? PanY { get; set; }
 
     public bool ShowWhole { get; init; }
 }

@@ -5,7 +5,7 @@ public sealed class WizardWindow(WindowSnapshot window, nint handle)
 {
     public WindowSnapshot Window { get; set; } = window;
     public nint Handle { get; set; } = handle;
-    public bool Added { get; init; }
+    public bool Added { get; set; }
     /// <summary>The monitor the window is placed on.</summary>
     public string Monitor { get; set; } = window.MonitorDeviceName;
     /// <summary>The recorded zone, or null when there is none.</summary>

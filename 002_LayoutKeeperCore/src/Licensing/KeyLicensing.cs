@@ -46,7 +46,7 @@ public sealed class KeyLicensing : ILicensing
                 // Unconfirmed past the grace, or confirmed more than a day ahead of a rewound clock.
                 if (now - licensed.LastValidatedAt > OfflineGrace || licensed.LastValidatedAt - now > TimeSpan.FromDays(1))
                 {
-                    return new LicenseStatus(LicenseKind.NeedsOnlineCheck, Detail: L.T("LayoutKeeper couldn't confirm your license for 30 days. Connect to the internet and it will check again."));
+                    return new LicenseStatus(LicenseKind.CheckNeeded, Detail: L.T("LayoutKeeper couldn't confirm your license for 30 days. Connect to the internet and it will check again."));
                 }
 
                 return new LicenseStatus(LicenseKind.Licensed, Detail: L.T("key {0}", Mask(licensed.Key)));
@@ -168,13 +168,13 @@ public sealed class KeyLicensing : ILicensing
 
         // Read before the await so the comparison after the server answers sees whether
         // UserChanged ran in between.
-        var user = Volatile.Read(in this._user);
+        var user = Volatile.Read(ref this._user);
 
         var result = await this.server.ValidateAsync(license.Key, license.InstanceId, cancellationToken);
 
         // The user changed while the server answered: this answer belongs to whoever asked first.
         // Leave the stored license alone; the next pass checks again.
-        if (user != Volatile.Read(in this._user))
+        if (user != Volatile.Read(ref this._user))
         {
             AppLog.Info("License: the user changed during the weekly check; checking again later");
             return;

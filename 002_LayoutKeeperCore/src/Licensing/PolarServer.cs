@@ -21,7 +21,7 @@ public sealed class PolarServer : ILicenseServer
     /// Both addresses end in a slash so relative actions such as "activate" append to the path
     /// instead of replacing its last segment.
     /// </summary>
-    public static readonly Uri BaseAddress = new("https://api.polar.sh/v1/customer-portal/license-keys/");
+    public static readonly Uri BaseAddress = new(Environment.GetEnvironmentVariable("LAYOUTKEEPER_LICENSE_SERVER") ?? "https://api.polar.sh/v1/customer-portal/license-keys/");
     public static readonly Uri SandboxAddress = new("https://sandbox-api.polar.sh/v1/customer-portal/license-keys/");
 
     private readonly HttpClient _http;
@@ -144,7 +144,7 @@ public sealed class PolarServer : ILicenseServer
         catch (JsonException)
         {
             // Any non-JSON body is reported as an unexpected answer, not as a refusal of the key.
-            return (HttpStatusCode.UnprocessableEntity, default); // an HTML page, a gateway error, ...
+            return ((HttpStatusCode)422, default); // an HTML page, a gateway error, ...
         }
     }
 

@@ -28,16 +28,16 @@ public static class GridFit
 
         // Windows without a minimum are skipped; the largest minimum along the tight direction is
         // named, and when none is left the message stops at the row or column.
-        var worst = tight.TooShort
+        var worst = tight.Boxes
                          .Where(b => windows[b]?.Minimum is not null)
                          .Select(b => windows[b]!.Value)
                          .OrderByDescending(w => tight.Item3 ? w.Minimum!.Value.Width : w.Minimum!.Value.Height)
                          .FirstOrDefault();
         // A negative index means no single row or column is at fault, so the whole direction is
         // named instead; the index is shown counting from one.
-        string what = tight.Column < 0
-            ? (tight.Rows ? L.T("The rows are too tight") : L.T("The columns are too tight"))
-            : (tight.Rows ? L.T("Row {0} is too tight", tight.Column + 1) : L.T("Column {0} is too tight", tight.Column + 1));
+        string what = tight.Shortfall < 0
+            ? (tight.AlongOverflow ? L.T("The rows are too tight") : L.T("The columns are too tight"))
+            : (tight.AlongOverflow ? L.T("Row {0} is too tight", tight.Shortfall + 1) : L.T("Column {0} is too tight", tight.Shortfall + 1));
         if (worst.Minimum is not { } need)
             return what;
         return tight.Item3

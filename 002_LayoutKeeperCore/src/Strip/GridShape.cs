@@ -24,4 +24,5 @@ public enum GridShape
 	BigMiddleSplitSides,
 	BigTopPlusThree,
 	TwoPlusThree,
+	Arbitrary,
 }

@@ -84,7 +84,7 @@ public static class GridSuggest
     /// <summary>The windows a screen's group will actually reflow: group members, then the
     /// strip's windows, that are listed right now, without repeats. Pure.</summary>
     public static IReadOnlyList<T> RealWindows<T>(IEnumerable<T> onStrip, IEnumerable<T> members,
-                                                  IReadOnlySet<T> listedNow)
+                                                  ISet<T> listedNow)
         => members.Where(listedNow.Contains).Concat(onStrip.Where(listedNow.Contains))
                   .Distinct().ToList();
 }

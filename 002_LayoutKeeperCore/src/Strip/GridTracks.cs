@@ -115,7 +115,7 @@ public sealed class GridTracks
         // a stale or corrupt save never reaches the edge maths.
         if (columns is null || rows is null || columns.Count != fallback.Columns.Count ||
             rows.Count != fallback.Rows.Count || rows.Zip(fallback.Rows).Any(p => p.First is null || p.First.Length != p.Second.Length) ||
-            columns.Any(c => !double.IsFinite(c) || c <= 0) || rows.Any(r => r.Any(x => !double.IsFinite(x) || x <= 0)))
+            columns.Any(c => double.IsNaN(c) || double.IsInfinity(c) || c <= 0) || rows.Any(r => r.Any(x => double.IsNaN(x) || double.IsInfinity(x) || x <= 0)))
         {  
             return fallback;
         }

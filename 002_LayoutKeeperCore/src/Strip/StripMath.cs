@@ -58,7 +58,7 @@ public static class StripMath
     /// </summary>
     public static double ClampFraction(double fraction)
     {
-        if (!double.IsFinite(fraction))
+        if (double.IsNaN(fraction) || double.IsInfinity(fraction))
         {
             // NaN and the infinities cannot be clamped meaningfully, so they fall back to the
             // default rather than to either bound.

@@ -56,12 +56,12 @@ public sealed class StripWatcher : IDisposable
             var hook = NativeMethods.SetWinEventHook(
                 first,
                 last,
-                nint.Zero,              // No module
+                IntPtr.Zero,              // No module
                 _callback,
                 0,                      // All processes
                 0,                      // All threads
                 WINEVENT_OUTOFCONTEXT | WINEVENT_SKIPOWNPROCESS);
-            if (hook != nint.Zero)
+            if (hook != IntPtr.Zero)
             {
                 _hooks.Add(hook);
             }
@@ -73,7 +73,7 @@ public sealed class StripWatcher : IDisposable
     private void OnEvent(nint hook, uint eventType, nint hwnd, int idObject, int idChild, uint thread, uint time)
     {
         // OBJID_WINDOW +  WinEventProc: child objects (scrollbars, title bars) also fire.
-        if (idObject != OBJID_WINDOW || idChild != 0 || hwnd == nint.Zero)
+        if (idObject != OBJID_WINDOW || idChild != 0 || hwnd == IntPtr.Zero)
         {
             return;
         }

@@ -7,7 +7,7 @@ namespace LayoutKeeper.Core.Strip;
 public static class StripWindows
 {
     /// <summary>
-    /// Returns nint.Zero when no window has focus, for example while focus is changing.
+    /// Returns IntPtr.Zero when no window has focus, for example while focus is changing.
     /// </summary>
     public static nint Foreground() => NativeMethods.GetForegroundWindow();
 
@@ -23,7 +23,7 @@ public static class StripWindows
         // WindowFromPoint can return a child control, so the hit is walked up to its root before
         // returning.
         var hit = NativeMethods.WindowFromPoint(new NativeMethods.POINT { X = x, Y = y });
-        return hit == nint.Zero ? nint.Zero : NativeMethods.GetAncestor(hit, NativeMethods.GA_ROOT);
+        return hit == IntPtr.Zero ? IntPtr.Zero : NativeMethods.GetAncestor(hit, NativeMethods.GA_ROOT);
     }
 
     /// <summary>Bring a window forward the way its own taskbar button would: restore it if
@@ -46,11 +46,11 @@ public static class StripWindows
     public static void Minimize(nint window) => NativeMethods.ShowWindow(window, NativeMethods.SW_SHOWMINNOACTIVE);
 
     /// <summary>
-    /// Passing nint.Zero as insert-after puts the window at the top of its Z band; NOACTIVATE keeps
+    /// Passing IntPtr.Zero as insert-after puts the window at the top of its Z band; NOACTIVATE keeps
     /// the focus where it is.
     /// </summary>
     public static void Raise(nint window)
-        => NativeMethods.SetWindowPos(window, nint.Zero, 0, 0, 0, 0,
+        => NativeMethods.SetWindowPos(window, IntPtr.Zero, 0, 0, 0, 0,
             NativeMethods.SWP_NOACTIVATE | NativeMethods.SWP_NOMOVE | NativeMethods.SWP_NOSIZE);
 
     /// <summary>Visible top-level windows this process owns.</summary>
@@ -70,7 +70,7 @@ public static class StripWindows
 
             // Returning true keeps EnumWindows going through every top-level window.
             return true;
-        }, nint.Zero);
+        }, IntPtr.Zero);
         return found;
     }
 
@@ -102,17 +102,17 @@ public static class StripWindows
             }
 
             return true;
-        }, nint.Zero);
+        }, IntPtr.Zero);
         return found;
     }
 
-    public static bool IsOwn(nint window) => window != nint.Zero
+    public static bool IsOwn(nint window) => window != IntPtr.Zero
         && NativeMethods.GetWindowThreadProcessId(window, out var owner) != 0
         && owner == (uint)Environment.ProcessId;
 
 
     public static void CancelDialog(nint window)
-        => NativeMethods.PostMessage(window, NativeMethods.WM_COMMAND, (nint)NativeMethods.IDCANCEL, nint.Zero);
+        => NativeMethods.PostMessage(window, NativeMethods.WM_COMMAND, (nint)NativeMethods.IDCANCEL, IntPtr.Zero);
 
 
     public static bool IsVisible(nint window) => NativeMethods.IsWindowVisible(window);
@@ -127,7 +127,7 @@ public static class StripWindows
 
     /// <summary>Top of the topmost band without moving or activating anything.</summary>
     public static bool KeepOnTop(nint window)
-        => window != nint.Zero
+        => window != IntPtr.Zero
             && NativeMethods.SetWindowPos(window, NativeMethods.HWND_TOPMOST, 0, 0, 0, 0,
                 NativeMethods.SWP_NOACTIVATE | NativeMethods.SWP_NOMOVE | NativeMethods.SWP_NOSIZE);
 
@@ -150,20 +150,20 @@ public static class StripWindows
         {
             // Once DeferWindowPos fails it frees the batch, so none of the remaining windows can
             // be added.
-            if (deferred == nint.Zero)
+            if (deferred == IntPtr.Zero)
             {
                 break;
             }
 
             // The rect gives the visible area, so it is grown by the invisible frame border before
             // the move.
-            var framed = (WindowEnumerator.FrameBorderOf(window) ?? FrameBorder.Default()).Around(rect);
-            deferred = NativeMethods.DeferWindowPos(deferred, window, nint.Zero,
+            var framed = (WindowEnumerator.FrameBorderOf(window) ?? FrameBorder.Default((int)NativeMethods.GetDpiForWindow(window))).Around(rect);
+            deferred = NativeMethods.DeferWindowPos(deferred, window, IntPtr.Zero,
                 framed.Left, framed.Top, framed.Width, framed.Height,
                 NativeMethods.SWP_NOACTIVATE | NativeMethods.SWP_NOZORDER);
         }
 
-        if (deferred != nint.Zero)
+        if (deferred != IntPtr.Zero)
         {
             NativeMethods.EndDeferWindowPos(deferred);
         }
@@ -172,8 +172,8 @@ public static class StripWindows
             // Falls back to one move per window when the batch could not be built or ended.
             foreach (var (window, rect) in live)
             {
-                var framed = (WindowEnumerator.FrameBorderOf(window) ?? FrameBorder.Default()).Around(rect);
-                NativeMethods.SetWindowPos(window, nint.Zero, framed.Left, framed.Top, framed.Width, framed.Height,
+                var framed = (WindowEnumerator.FrameBorderOf(window) ?? FrameBorder.Default((int)NativeMethods.GetDpiForWindow(window))).Around(rect);
+                NativeMethods.SetWindowPos(window, IntPtr.Zero, framed.Left, framed.Top, framed.Width, framed.Height,
                     NativeMethods.SWP_NOACTIVATE | NativeMethods.SWP_NOZORDER);
             }
         }
@@ -284,7 +284,7 @@ public static class StripWindows
         var monitor = NativeMethods.MonitorFromWindow(window, NativeMethods.MONITOR_DEFAULTTONEAREST);
         var info = new NativeMethods.MONITORINFOEX { cbSize = Marshal.SizeOf<NativeMethods.MONITORINFOEX>() };
         // Returns an empty rect on failure, which callers compare as-is.
-        if (monitor == nint.Zero || !NativeMethods.GetMonitorInfo(monitor, ref info))
+        if (monitor == IntPtr.Zero || !NativeMethods.GetMonitorInfo(monitor, ref info))
         {
             return default;
         }

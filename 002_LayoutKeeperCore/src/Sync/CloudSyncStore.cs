@@ -13,7 +13,7 @@ namespace LayoutKeeper.Core.Sync;
 public sealed class CloudSyncStore : ISyncStore
 {
     /// <summary>The server this class talks to by default.</summary>
-    public static readonly Uri DefaultEndpoint = new("https://sync-service.example/api/sync/");
+    public static readonly Uri DefaultEndpoint = new(Environment.GetEnvironmentVariable("LAYOUTKEEPER_SYNC_SERVER") ?? "https://sync-service.example/api/sync/");
 
     /// <summary>
     /// Fields beyond the crypto are left writable; the crypto is built once from the license key

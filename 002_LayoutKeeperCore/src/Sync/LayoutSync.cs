@@ -1,6 +1,12 @@
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
+using Org.BouncyCastle.Crypto;
+using Org.BouncyCastle.Crypto.Digests;
+using Org.BouncyCastle.Crypto.Engines;
+using Org.BouncyCastle.Crypto.Generators;
+using Org.BouncyCastle.Crypto.Modes;
+using Org.BouncyCastle.Crypto.Parameters;
 
 namespace LayoutKeeper.Core.Sync;
 
@@ -225,8 +231,13 @@ public sealed class SyncCrypto
     private readonly byte[] _key;
 
     public SyncCrypto(string licenseKey)
-        => _key = HKDF.DeriveKey(HashAlgorithmName.SHA256, Encoding.UTF8.GetBytes(licenseKey.Trim()), 32,
-            Encoding.UTF8.GetBytes("LayoutKeeper sync v1"), Encoding.UTF8.GetBytes("file encryption"));
+    {
+        // HKDF-SHA256: the key is the input, "LayoutKeeper sync v1" the salt, "file encryption" the info.
+        var hkdf = new HkdfBytesGenerator(new Sha256Digest());
+        hkdf.Init(new HkdfParameters(Encoding.UTF8.GetBytes(licenseKey.Trim()),
+            Encoding.UTF8.GetBytes("LayoutKeeper sync v1"), Encoding.UTF8.GetBytes("file encryption")));
+        hkdf.GenerateBytes(_key = new byte[32], 0, 32);
+    }
 
     public byte[] Encrypt(string pc, string name, byte[] plain)
     {
@@ -238,9 +249,13 @@ public sealed class SyncCrypto
         // A fresh random nonce per call matters because every file shares one key; reusing a nonce
         // under AES-GCM exposes plaintext.
         RandomNumberGenerator.Fill(nonce);
-        using var aes = new AesGcm(_key, TagSize);
-        aes.Encrypt(nonce, plain, data.AsSpan(1 + NonceSize + TagSize), data.AsSpan(1 + NonceSize, TagSize),
-            Context(pc, name));
+        var aes = new GcmBlockCipher(new AesEngine());
+        aes.Init(true, new AeadParameters(new KeyParameter(_key), TagSize * 8, nonce.ToArray(), Context(pc, name)));
+        // BouncyCastle writes the ciphertext followed by the tag; the file holds the tag first.
+        var sealedText = new byte[plain.Length + TagSize];
+        aes.DoFinal(sealedText, aes.ProcessBytes(plain, 0, plain.Length, sealedText, 0));
+        Array.Copy(sealedText, plain.Length, data, 1 + NonceSize, TagSize);
+        Array.Copy(sealedText, 0, data, 1 + NonceSize + TagSize, plain.Length);
         return data;
     }
 
@@ -255,11 +270,13 @@ public sealed class SyncCrypto
         }
 
         var plain = new byte[sealedData.Length - 1 - NonceSize - TagSize];
-        using var aes = new AesGcm(_key, TagSize);
+        var aes = new GcmBlockCipher(new AesEngine());
+        aes.Init(false, new AeadParameters(new KeyParameter(_key), TagSize * 8, sealedData.AsSpan(1, NonceSize).ToArray(), Context(pc, name)));
         // 29 is 1 + NonceSize + TagSize and 13 is 1 + NonceSize; these literals must move with the
-        // constants above.
-        aes.Decrypt(sealedData.AsSpan(1, NonceSize), sealedData.AsSpan(29), sealedData.AsSpan(13, TagSize), plain,
-            Context(pc, name));
+        // constants above. BouncyCastle reads the tag after the ciphertext.
+        var input = sealedData.Skip(29).Concat(sealedData.Skip(13).Take(TagSize)).ToArray();
+        try { aes.DoFinal(plain, aes.ProcessBytes(input, 0, input.Length, plain, 0)); }
+        catch (InvalidCipherTextException e) { throw new CryptographicException(e.Message); }
         return plain;
     }
 
