@@ -266,7 +266,7 @@ internal sealed class LayoutEditorForm : Form
 		_opensLabel.Text = explorer ? L.T("Opens this folder:")
 			: document ? L.T("Opens in: {0}", AppName(w))
 			: L.T("Opens: {0}", AppName(w));
-		_openWithBox.PlaceholderText = explorer ? L.T("Home / This PC") : L.T("Choose a file");
+		_openWithBox.AccessibleDescription = explorer ? L.T("Home / This PC") : L.T("Choose a file");
 		_openWithHint.Text = explorer ? L.T("Leave it empty for a plain File Explorer window.")
 			: document ? L.T("Used when LayoutKeeper starts the app. If the app is already open, the file isn't opened.")
 			: L.T("The app opens as usual.");
@@ -395,8 +395,8 @@ internal sealed class LayoutEditorForm : Form
 
 	void ChooseFolder()
 	{
-		using var dialog = new FolderBrowserDialog { Description = L.T("Choose the folder to open"), UseDescriptionForTitle = true };
-		if (CurrentFolder() is { } folder) dialog.InitialDirectory = folder;
+		using var dialog = new FolderBrowserDialog { Description = L.T("Choose the folder to open") };
+		if (CurrentFolder() is { } folder) dialog.SelectedPath = folder;
 		if (dialog.ShowDialog(this) == DialogResult.OK)
 			_openWithBox.Text = dialog.SelectedPath;
 	}

@@ -9,6 +9,12 @@ internal sealed class LiveZoneController : IDisposable
     /// <summary>The open Screen Wizard. While its unsaved layout fits the screens, zones are drawn from it.</summary>
     public static ILiveWizard? Wizard { get; set; }
 
+    /// <summary>The grid, and the gaps in pixels, the Screen Wizard's menu last left for the live
+    /// zones; null for the settings' own.</summary>
+    public static ScreenGrid? GridOverride { get; set; }
+    public static int? GapPxOverride { get; set; }
+    public static int? LeftGapPxOverride { get; set; }
+
     private readonly List<ZoneOverlay> _overlays = [];
     private readonly LayoutService _service;
     private readonly Func<bool> _allowed;
@@ -244,7 +250,7 @@ internal sealed class LiveZoneController : IDisposable
         _drag = null;
         _resize = null;
         _resizing = false;
-        _window = nint.Zero;
+        _window = IntPtr.Zero;
         HideOverlays();
     }
 
@@ -378,8 +384,8 @@ internal sealed class LiveZoneController : IDisposable
             // The window that sat in the zone is put back through the layout as it now stands.
             var displaced = drag.Layout.Windows.FirstOrDefault(w => !ReferenceEquals(w, drag.Saved) && w.Zone == zone &&
                 string.Equals(w.MonitorDeviceName, target.Monitor.Saved.DeviceName, StringComparison.OrdinalIgnoreCase));
-            var handle = displaced is not null && drag.Handles.TryGetValue(displaced, out var h) ? h : nint.Zero;
-            var open2 = handle == nint.Zero ? null : open.FirstOrDefault(o => o.Handle == handle);
+            var handle = displaced is not null && drag.Handles.TryGetValue(displaced, out var h) ? h : 0;
+            var open2 = handle == IntPtr.Zero ? null : open.FirstOrDefault(o => o.Handle == handle);
             // An elevated window is not moved.
             if (open2 is not null && !WindowEnumerator.IsElevated(open2.Handle))
             {

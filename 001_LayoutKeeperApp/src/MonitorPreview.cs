@@ -71,7 +71,7 @@ internal sealed class MonitorPreview : Control
 		using var icon = SideNav.IconFont(8.5f);
 		TextRenderer.DrawText(g, SideNav.Icon(locked ? 0xE72E : 0xE785),
 			icon, Rectangle.Round(control), locked ? Theme.DarkText : Theme.SoftText,
-			TextFormatFlags.Center | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding);
+			TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding);
 	}
 
 	/// <summary>Tracks which monitor the mouse is over, for the lock controls, and the lock's tooltip.</summary>
@@ -315,7 +315,7 @@ internal sealed class MonitorPreview : Control
 			var shown = live?.Snapshot ?? window;
 			bool remote = RemoteDesktop.IsRemote(window);
 			var name = remote ? L.T("Remote Desktop") : window.Label ?? ShellApps.NameOf(window);
-			string? title = remote && RemoteDesktop.IsRemoteTitle(shown.Title) ? RemoteDesktop.Placeholder : shown.Title;
+			string? title = remote && RemoteDesktop.IsRemoteTitle(shown.Title) ? RemoteDesktop.Name : shown.Title;
 			rows.Add(new ScreenContentsRow(Flat(name), Flat(title), shown.State == WindowState.Minimized, live));
 		}
 		// Null instead of an empty list, so callers have one test for "nothing to show".
@@ -378,7 +378,7 @@ internal sealed class MonitorPreview : Control
 		var badge = new RectangleF(monitor.X + pad, monitor.Y + pad, size.Width + pad, size.Height);
 		Theme.Fill(g, badge, this.LogicalToDeviceUnits(3), Theme.Highlight);
 		TextRenderer.DrawText(g, text, Font, Rectangle.Round(badge), Theme.DarkText,
-			TextFormatFlags.Center | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding);
+			TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding);
 	}
 
 	/// <summary>The screenshot on a monitor, or null when the shot does not cover the layout's
@@ -465,10 +465,10 @@ internal sealed class MonitorPreview : Control
 	/// rectangle rather than a flipped one.
 	/// </summary>
 	private static RectangleF ToRect(PreviewRect r, int pad, int inset) => new(
-		r.X + pad + inset,
-		r.Y + pad + inset,
-		Math.Max(0, r.Width - inset * 2),
-		Math.Max(0, r.Height - inset * 2));
+		(float)(r.X + pad + inset),
+		(float)(r.Y + pad + inset),
+		(float)Math.Max(0, r.Width - inset * 2),
+		(float)Math.Max(0, r.Height - inset * 2));
 
 	/// <summary>A flat icon button drawn over the picture, optionally a toggle with its own glyph when off.</summary>
 	internal sealed class IconButton : Button
@@ -537,7 +537,7 @@ internal sealed class MonitorPreview : Control
 			int glyph = !_on && OffGlyph is { } off ? off : _glyph;
 			TextRenderer.DrawText(e.Graphics, SideNav.Icon(glyph), _icon, ClientRectangle,
 				!Enabled ? Theme.SoftText : lit ? Theme.DarkText : Toggle ? Theme.SoftText : Theme.Text,
-				TextFormatFlags.Center | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding);
+				TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding);
 		}
 
 		protected override void Dispose(bool disposing)

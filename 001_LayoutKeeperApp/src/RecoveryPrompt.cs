@@ -26,7 +26,7 @@ internal sealed class RecoveryPrompt : SmallDialog
         var check = new PasscodeCheck();
         // The profile's own address comes first, then the store-wide one.
         var email = user.Email ?? users.Email;
-        var hint = PasscodeRecovery.Hint(email);
+        var hint = PasscodeRecovery.MaskEmail(email ?? "");
 
         AddText(L.T("Type the recovery code you were shown when you set a passcode. That works here, and it logs you in at the same time. Otherwise, we can email a code to {0}.", hint), soft: true);
         _box = AddSecretBox(L.T("Recovery code"));

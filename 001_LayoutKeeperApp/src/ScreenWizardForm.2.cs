@@ -95,7 +95,7 @@ internal sealed partial class ScreenWizardForm : Form, ILiveWizard
         AppSettings settings = _service.Settings.Load();
         // Windows that aren't running have no handle, and these are left out so a zero handle
         // never matches an open window.
-        HashSet<nint> inPlan = _plan.Windows.Where(w => w.Handle != nint.Zero)
+        HashSet<nint> inPlan = _plan.Windows.Where(w => w.Handle != IntPtr.Zero)
             .Select(w => w.Handle).ToHashSet();
         return WindowEnumerator.GetOpenWindows()
             .Where(o => !inPlan.Contains(o.Handle)
@@ -194,7 +194,7 @@ internal sealed partial class ScreenWizardForm : Form, ILiveWizard
             }
             else
             {
-                var (freed, outcome) = WizardEdits.PlaceForNew(_plan, screen, window);
+                var (_, freed, outcome) = WizardEdits.PlaceForNew(_plan, screen, window);
                 if (outcome is { } split)
                 {
                     // The window that was in the freed spot is passed along so the split can share
@@ -439,7 +439,7 @@ internal sealed partial class ScreenWizardForm : Form, ILiveWizard
                 // Elevated windows can't be moved, so they are left as they are.
                 List<(nint Handle, WindowSnapshot Window)> pairs = _plan.Windows
                     .Select((w, i) => (w.Handle, Window: layout.Windows[i]))
-                    .Where(p => p.Handle != nint.Zero && !_elevated.Contains(p.Handle))
+                    .Where(p => p.Handle != IntPtr.Zero && !_elevated.Contains(p.Handle))
                     .ToList();
                 await Task.Run(() => Place(layout, pairs));
                 if (!IsDisposed)
@@ -501,7 +501,7 @@ internal sealed partial class ScreenWizardForm : Form, ILiveWizard
         Layout layout = ScreenWizard.Build(_plan, _layoutName);
         List<(nint Handle, WindowSnapshot Window)> pairs = _plan.Windows
             .Select((w, i) => (w.Handle, Window: layout.Windows[i]))
-            .Where(p => p.Handle != nint.Zero).ToList();
+            .Where(p => p.Handle != IntPtr.Zero).ToList();
         await CheckFits(layout, pairs);
     }
 }

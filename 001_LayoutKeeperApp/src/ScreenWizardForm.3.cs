@@ -74,7 +74,7 @@ internal sealed partial class ScreenWizardForm : Form, ILiveWizard
         foreach (var (key, s) in _plan.MinimumSizes)
             sizes[key] = [s.Width, s.Height];
         _service.Settings.Save(settings with { MinimumWindowSizes = sizes });
-        ShowPlan(colors: false, focus: false);
+        ShowPlan(moveNow: false, changed: false);
     }
 
     /// <summary>
@@ -98,10 +98,10 @@ internal sealed partial class ScreenWizardForm : Form, ILiveWizard
         if (screen.Snap == on) return;
         if (screen.Locked)
         {
-            Status(L.T("{0} is locked: it stays as saved.", ScreenName(screen)), warn: true);
+            Status(L.T("{0} is locked: it stays as saved.", ScreenName(screen)), warning: true);
             // The plan is redrawn so the control that asked for the change shows the unchanged
             // state again.
-            ShowPlan(colors: false, focus: false);
+            ShowPlan(moveNow: false, changed: false);
             return;
         }
 
@@ -112,23 +112,23 @@ internal sealed partial class ScreenWizardForm : Form, ILiveWizard
             WizardEdits.SnapOn(_plan, screen);
             var waiting = _plan.On(screen.Monitor.DeviceName).Count(w => w.Waiting);
             Status(waiting > 0 ? L.T("{0}: Snap on. {1} window(s) wait for a spot.", ScreenName(screen), waiting) : L.T("{0}: Snap on. Every window is in a spot.", ScreenName(screen)),
-                warn: false);
+                warning: false);
         }
         else
         {
             WizardEdits.SnapOff(_plan, screen);
-            Status(L.T("{0}: Snap off. Windows are back where they were.", ScreenName(screen)), warn: false);
+            Status(L.T("{0}: Snap off. Windows are back where they were.", ScreenName(screen)), warning: false);
         }
         AppLog.Info("Screen Wizard: " + ScreenName(screen) + " Snap " + (on ? "on" : "off"));
-        ShowPlan(colors: true, focus: true);
+        ShowPlan(moveNow: true, changed: true);
     }
 
     internal void ToggleLock(WizardScreen screen)
     {
         Remember();
         screen.Locked = !screen.Locked;
-        Status(screen.Locked ? L.T("{0} is locked: it stays as saved.", ScreenName(screen)) : L.T("{0} is unlocked.", ScreenName(screen)), warn: false);
-        ShowPlan(colors: false, focus: true);
+        Status(screen.Locked ? L.T("{0} is locked: it stays as saved.", ScreenName(screen)) : L.T("{0} is unlocked.", ScreenName(screen)), warning: false);
+        ShowPlan(moveNow: false, changed: true);
     }
 
     /// <summary>
@@ -138,7 +138,7 @@ internal sealed partial class ScreenWizardForm : Form, ILiveWizard
     {
         if (screen.Locked)
         {
-            Status(L.T("{0} is locked: it stays as saved.", ScreenName(screen)), warn: true);
+            Status(L.T("{0} is locked: it stays as saved.", ScreenName(screen)), warning: true);
             return;
         }
         Remember();
@@ -147,8 +147,8 @@ internal sealed partial class ScreenWizardForm : Form, ILiveWizard
         AppLog.Info("Screen Wizard: " + ScreenName(screen) + " set to " + (grid?.Name ?? (grid == null ? "free" : "a grid made here")));
         var waiting = _plan.On(screen.Monitor.DeviceName).Count(w => w.Waiting);
         Status(grid == null ? L.T("{0} is free: windows stay where you put them.", ScreenName(screen)) : waiting > 0 ? L.T("{0} is now {1}. {2} window(s) wait for a spot.", ScreenName(screen), ShapeName(grid), waiting) : L.T("{0} is now {1}.", ScreenName(screen), ShapeName(grid))
-            , warn: false);
-        ShowPlan(colors: true, focus: true);
+            , warning: false);
+        ShowPlan(moveNow: true, changed: true);
     }
 
     /// <summary>
@@ -171,8 +171,8 @@ internal sealed partial class ScreenWizardForm : Form, ILiveWizard
         if (screen.Locked || screen.Gap == gap) return;
         Remember();
         screen.Gap = gap;
-        Status(L.T("{0}: gap between windows {1}", ScreenName(screen), GapName(gap)), warn: false);
-        ShowPlan(colors: true, focus: true);
+        Status(L.T("{0}: gap between windows {1}", ScreenName(screen), GapName(gap)), warning: false);
+        ShowPlan(moveNow: true, changed: true);
     }
 
     private void BuildShapes()
@@ -371,7 +371,7 @@ internal sealed partial class ScreenWizardForm : Form, ILiveWizard
 
             if (!_allowedProtected)
             {
-                Status(L.T("This layout is kept as saved, so changes aren't saved."), warn: true);
+                Status(L.T("This layout is kept as saved, so changes aren't saved."), warning: true);
                 return;
             }
         }

@@ -142,7 +142,7 @@ sealed partial class ScreenWizardForm : Form, ILiveWizard
 
         // The edits go into the open layout first, then the copy is written under the new name:
         // the editor carries on, on the copy.
-        SaveNow(close: false);
+        SaveNow(force: false);
         Saved = Write(prompt.Value);
         _layoutName = prompt.Value;
         // Set while the box is filled in code, so the change is not taken as a rename typed by the
@@ -191,7 +191,7 @@ sealed partial class ScreenWizardForm : Form, ILiveWizard
             gap.DropDownItems.Add(new ToolStripMenuItem(GapName(choice), null, (_, _) =>
             {
                 Remember();
-                WizardEdits.SetGap(_plan, screen, choice);
+                screen.Gap = choice;
                 ShowPlan(false, false);
                 Status(L.T("Adding windows makes room {0} apart (single click: fit the open windows)", GapName(choice)), warning: false);
             })
@@ -207,9 +207,9 @@ sealed partial class ScreenWizardForm : Form, ILiveWizard
             bool was = _service.Settings.Load().SaveWindowMoves ?? _service.Settings.Load().AutoUpdateLayout;
             // This layout's own setting is kept so it can be put back after the global flag is
             // turned off.
-            int? perLayout = _service.Settings.Load().PerLayout.TryGetValue(_plan.Name, out var per) ? per.SaveWindowMoves : null;
+            bool? perLayout = _service.Layouts.Load(_layoutName)?.SaveWindowMoves;
             Saved = SaveFlow.RecordWindowMovesMode(v, save: false, wroteNow: false, _service,
-                keepOpen: true, layoutNameIfPerLayout: _plan.Name);
+                keepOpen: true, layoutNameIfPerLayout: _layoutName);
             // Turning it on closes the wizard and lets the live plan take over.
             if (v && !was)
             {
@@ -226,20 +226,18 @@ sealed partial class ScreenWizardForm : Form, ILiveWizard
                     _service.Settings.Save(_service.Settings.Load() with
                     {
                         AutoUpdateLayout = false,
-                        PerLayout = _service.Settings.Load().PerLayout.SetItem(
-                            _plan.Name,
-                            _service.Settings.Load().PerLayout[_plan.Name] with { SaveWindowMoves = perLayout }),
                     });
+                    _service.Layouts.Save(_service.Layouts.Load(_layoutName)! with { SaveWindowMoves = perLayout });
                 }
                 else
                 {
                     // The null-forgiving load assumes a layout file exists under this plan's name.
-                    _service.Layouts.Save(_service.Layouts.Load(_plan.Name)! with { SaveWindowMoves = null });
+                    _service.Layouts.Save(_service.Layouts.Load(_layoutName)! with { SaveWindowMoves = null });
                 }
 
-                SaveFlow.ApplyToLayout(_service, _plan.Name, save: false);
-                SaveFlow.ApplyAutoApplyToLayout(_service, _plan.Name, autoApply: false);
-                OpenPlan(_plan.Name);
+                SaveFlow.ApplyToLayout(_service, _layoutName, save: false);
+                SaveFlow.ApplyAutoApplyToLayout(_service, _layoutName, autoApply: false);
+                OpenPlan(_layoutName);
             }
             else
             {
@@ -247,15 +245,15 @@ sealed partial class ScreenWizardForm : Form, ILiveWizard
                 ShowGear();
             }
         }));
-        GearToggle(L.T("Hold Shift to snap while dragging"), settings.SnapWhileDragging, v => BeginInvoke(() => { SaveFlow.RecordSnapWhileDragging(v, save: false, _service, StyledAlert, layoutNameIfPerLayout: _plan.Name); ShowGear(); }));
-        GearToggle(L.T("Resize neighbours with it"), settings.ResizeNeighbours, v => BeginInvoke(() => { SaveFlow.RecordResizeNeighbours(v, save: false, _service, layoutNameIfPerLayout: _plan.Name); ShowGear(); }));
-        GearToggle(L.T("Un-maximizing puts a window back in its spot"), settings.ZoneAfterUnmaximize, v => BeginInvoke(() => { SaveFlow.RecordZoneAfterUnmaximize(v, save: false, _service, StyledAlert, layoutNameIfPerLayout: _plan.Name, showNotes: _plan.ShowZoneNotes); ShowGear(); }));
+        GearToggle(L.T("Hold Shift to snap while dragging"), settings.SnapWhileDragging, v => BeginInvoke(() => { SaveFlow.RecordSnapWhileDragging(v, save: false, _service, StyledAlert, layoutNameIfPerLayout: _layoutName); ShowGear(); }));
+        GearToggle(L.T("Resize neighbours with it"), settings.ResizeNeighbours, v => BeginInvoke(() => { SaveFlow.RecordResizeNeighbours(v, save: false, _service, layoutNameIfPerLayout: _layoutName); ShowGear(); }));
+        GearToggle(L.T("Un-maximizing puts a window back in its spot"), settings.ZoneAfterUnmaximize, v => BeginInvoke(() => { SaveFlow.RecordZoneAfterUnmaximize(v, save: false, _service, StyledAlert, layoutNameIfPerLayout: _layoutName, showNotes: settings.MoveSavedNotes); ShowGear(); }));
         GearToggle(L.T("Minimized windows come back to their spot (when you restore them or switch layouts)"), settings.MinimizedBackToSpot, v => BeginInvoke(() => { SaveFlow.RecordMinimizedBackToSpot(v, save: false, _service); ShowGear(); }));
         GearToggle(L.T("Open apps that aren't running (when you switch to this layout)"), _plan.RelaunchMissingApps ?? _plan.Source.RelaunchMissingApps, v => BeginInvoke(() =>
         {
             // Saved at once only when this layout already has per-layout settings.
-            bool has = _service.Settings.Load().PerLayout.ContainsKey(_plan.Name);
-            SaveFlow.RecordRelaunchAppsForLayout(v, save: has, _plan.Name, _service);
+            bool has = _service.Layouts.Load(_layoutName)?.SaveWindowMoves is not null;
+            SaveFlow.RecordRelaunchAppsForLayout(v, save: has, _layoutName, _service);
             ShowGear();
         }));
         menu.Closed += delegate
@@ -271,8 +269,7 @@ sealed partial class ScreenWizardForm : Form, ILiveWizard
             }
 
             Remember();
-            _plan.RenderWindows(Monitor.AllMonitors, _layoutPicture);
-            _plan.RenderRim(Monitor.AllMonitors);
+            ShowPlan(false, false);
             InvalidateAll();
         };
         return menu;
@@ -341,7 +338,7 @@ sealed partial class ScreenWizardForm : Form, ILiveWizard
         };
 
         AppLog.Info("Screen Wizard: a window moved outside it; the plan follows");
-        ShowPlan(rerender: false, baseline: true);
+        ShowPlan(moveNow: false, changed: true);
     }
 
     /// <summary>
@@ -365,7 +362,7 @@ sealed partial class ScreenWizardForm : Form, ILiveWizard
         if (plan is not null)
         {
             Status(L.T("{0} moved to {1}", DisplayName(plan), ScreenName(_plan.ScreenOf(monitorDeviceName))), warning: false);
-            ShowPlan(rerender: true, baseline: true);
+            ShowPlan(moveNow: true, changed: true);
         }
         else
         {
@@ -386,7 +383,7 @@ sealed partial class ScreenWizardForm : Form, ILiveWizard
         bool moved = ScreenWizard.MovedFree(_plan, handle, monitorDeviceName, normalBounds) is not null;
         if (moved)
         {
-            ShowPlan(rerender: false, baseline: true);
+            ShowPlan(moveNow: false, changed: true);
         }
         else
         {
@@ -409,7 +406,7 @@ sealed partial class ScreenWizardForm : Form, ILiveWizard
 
         Remember();
         screen.Grid = grid;
-        ShowPlan(rerender: false, baseline: true);
+        ShowPlan(moveNow: false, changed: true);
     }
 
     internal string SpotName(WizardScreen screen, int zone) => L.T("spot {0} on {1}", zone + 1, ScreenName(screen));
@@ -434,7 +431,7 @@ sealed partial class ScreenWizardForm : Form, ILiveWizard
         }
 
         menu.Items.Add(L.T("Rename..."), null, delegate { NameWindow(w); });
-        foreach (var screen in _plan.Screens.Where(s => s != w.Screen))
+        foreach (var screen in _plan.Screens.Where(s => s != _plan.ScreenOf(w.Monitor)))
         {
             menu.Items.Add(L.T("Move to {0}", ScreenName(screen)), null, delegate { MoveToScreen(w, screen); });
         }
@@ -442,7 +439,7 @@ sealed partial class ScreenWizardForm : Form, ILiveWizard
         menu.Items.Add(new ToolStripSeparator());
         // A window with no handle is not open, so it can only be removed from the layout, not
         // closed.
-        menu.Items.Add(w.Handle == nint.Zero ? L.T("Remove from the layout") : L.T("Close"), null, delegate { CloseWindow(w); });
+        menu.Items.Add(w.Handle == IntPtr.Zero ? L.T("Remove from the layout") : L.T("Close"), null, delegate { CloseWindow(w); });
         menu.Closed += delegate { ScheduleClosed(); };
         return menu;
     }
@@ -517,7 +514,7 @@ sealed partial class ScreenWizardForm : Form, ILiveWizard
         ScreenWizard.MoveToScreen(_plan, w, screen);
         if (screen.Snap && w.Zone is null)
         {
-            WizardEdits.Wait(w, unzoned: false);
+            WizardEdits.Wait(w, isNew: false);
         }
 
         Status(
@@ -543,7 +540,7 @@ sealed partial class ScreenWizardForm : Form, ILiveWizard
 
         Remember();
         ScreenWizard.Rename(w, prompt.Value);
-        ShowPlan(rerender: false, baseline: true);
+        ShowPlan(moveNow: false, changed: true);
     }
 
     protected override void Dispose(bool disposing)

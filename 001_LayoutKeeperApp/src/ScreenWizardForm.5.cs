@@ -18,7 +18,7 @@ internal sealed partial class ScreenWizardForm : Form, ILiveWizard
             Remember();
             ScreenWizard.Remove(_plan, w);
             Status(L.T("{0} is out of the layout", DisplayName(w)), false);
-            ShowPlan(imageChanged: false, changed: true);
+            ShowPlan(moveNow: false, changed: true);
             return;
         }
         // This check comes before anything is sent to the window, so a window that may not be
@@ -108,7 +108,7 @@ internal sealed partial class ScreenWizardForm : Form, ILiveWizard
             AppLog.Info($"Screen Wizard: {file} closed; out of the layout");
         }
         Status(L.T("{0} closed", DisplayName(w)), false);
-        ShowPlan(imageChanged: false, changed: true);
+        ShowPlan(moveNow: false, changed: true);
     }
 
     private void BuildWaiting()
@@ -149,7 +149,7 @@ internal sealed partial class ScreenWizardForm : Form, ILiveWizard
         _armed = ReferenceEquals(_armed, w) ? null : w;
         if (_armed is not null)
             Status(L.T("Now click a spot or a window for {0}", DisplayName(w)), false);
-        ShowPlan(imageChanged: false, changed: false);
+        ShowPlan(moveNow: false, changed: false);
     }
 
     internal void AddApp(WizardScreen screen, int? zone)
@@ -287,12 +287,12 @@ internal sealed partial class ScreenWizardForm : Form, ILiveWizard
         if (!_plan.OnScreen)
         {
             // The plan isn't on screen: the app is only added, not started.
-            ShowPlan(imageChanged: false, changed: true);
+            ShowPlan(moveNow: false, changed: true);
             return;
         }
         // The app is marked as starting before the plan is drawn, so it shows as starting at once.
         _starting.Add(added);
-        ShowPlan(imageChanged: false, changed: true);
+        ShowPlan(moveNow: false, changed: true);
         // Handles open before the start are noted so that only windows that appear afterwards can
         // be taken as the app's.
         var before = WindowEnumerator.GetOpenWindows().Select(o => o.Handle).ToHashSet();
@@ -382,7 +382,7 @@ internal sealed partial class ScreenWizardForm : Form, ILiveWizard
                 _starting.Remove(added);
                 AppLog.Info($"Screen Wizard: {Path.GetFileName(added.Window.ProcessPath)} showed no window in a minute");
                 Status(L.T("{0} didn't open a window. It stays in the layout and opens with it.", DisplayName(added)), true);
-                ShowPlan(imageChanged: false, changed: false);
+                ShowPlan(moveNow: false, changed: false);
             }
         }
     }
@@ -410,7 +410,7 @@ internal sealed partial class ScreenWizardForm : Form, ILiveWizard
                 _elevated.Add(opened.Handle);
         }
         // A picture is taken anew, since the window now has a live capture.
-        ShowPlan(imageChanged: true, changed: true);
+        ShowPlan(moveNow: true, changed: true);
     }
 
     /// <summary>Whether a window is an app that was started and whose window hasn't been found yet.</summary>
@@ -451,7 +451,7 @@ internal sealed partial class ScreenWizardForm : Form, ILiveWizard
         // The picture is only trusted when its width-to-height ratio is within 0.05 of the
         // monitors' combined box. For example, monitors spanning 3840 x 1080 give 3.56, so a 1920
         // x 540 picture passes and one of 1920 x 1080 (1.78) gives no cut.
-        if (width <= 0 || height <= 0 || MathF.Abs((float)_layoutPicture.Width / _layoutPicture.Height - (float)width / height) > 0.05f)
+        if (width <= 0 || height <= 0 || Math.Abs((float)_layoutPicture.Width / _layoutPicture.Height - (float)width / height) > 0.05f)
             return null;
         // A maximized window fills its work area; any other's normal bounds are offset by the work area.
         var scale = (float)_layoutPicture.Width / width;

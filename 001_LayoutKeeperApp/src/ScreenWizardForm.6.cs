@@ -158,7 +158,7 @@ internal sealed partial class ScreenWizardForm : Form, ILiveWizard
         // still exists. Otherwise a zero handle makes the popup fall back to the held picture.
         var handle = w.Handle != IntPtr.Zero && !w.Minimized && !RemoteDesktop.IsRemote(w.Window) && WindowEnumerator.Exists(w.Handle)
             ? w.Handle
-            : IntPtr.Zero;
+            : 0;
         var name = w.Window.Label is { } label ? $"{label} · {AppName(w.Window)}" : AppName(w.Window);
         // A remote window whose title is itself a remote-session title shows no title.
         var shown = RemoteDesktop.IsRemote(w.Window) && RemoteDesktop.IsRemoteTitle(w.Window.Title)

@@ -135,7 +135,7 @@ internal sealed partial class ScreenWizardForm : Form, ILiveWizard
         /// Finds the close mark of an empty zone under the point. Zones with a placed, non-waiting
         /// window count as taken, and screens with only one zone are skipped.
         /// </summary>
-        private (Drawn D, int Z, RectangleF Area)? SpotXAt(Point p)
+        private (Drawn D, int Z, RectangleF X)? SpotXAt(Point p)
         {
             if (_isStrip) return null;
             foreach (var d in Screens().Where(d => d.Screen is { Snap: true, Locked: false, Grid.Zones.Count: > 1 }))
@@ -199,13 +199,13 @@ internal sealed partial class ScreenWizardForm : Form, ILiveWizard
             for (var i = 1; i < grid.Cols; i++)
             {
                 var x = d.Rect.X + (wa.Left - d.Screen.Monitor.Bounds.Left + grid.ColumnEdge(i) * wa.Width) * d.Scale;
-                using var h = Theme.Rounded(new RectangleF(x - thick / 2f, d.Rect.Y + d.Rect.Height / 2 - span / 2f, thick, span), thick / 2f);
+                using var h = Theme.Rounded(new RectangleF((float)x - thick / 2f, d.Rect.Y + d.Rect.Height / 2 - span / 2f, thick, span), thick / 2f);
                 g.FillPath(color, h);
             }
             for (var i = 1; i < grid.Rows; i++)
             {
                 var y = d.Rect.Y + (wa.Top - d.Screen.Monitor.Bounds.Top + grid.RowEdge(i) * wa.Height) * d.Scale;
-                using var v = Theme.Rounded(new RectangleF(d.Rect.X + d.Rect.Width / 2 - span / 2f, y - thick / 2f, span, thick), thick / 2f);
+                using var v = Theme.Rounded(new RectangleF(d.Rect.X + d.Rect.Width / 2 - span / 2f, (float)y - thick / 2f, span, thick), thick / 2f);
                 g.FillPath(color, v);
             }
         }
@@ -225,7 +225,7 @@ internal sealed partial class ScreenWizardForm : Form, ILiveWizard
             var pos = divider.Vertical
                 ? (float)(p.X - d.Rect.X - (wa.Left - d.Screen.Monitor.Bounds.Left) * d.Scale) / (wa.Width * d.Scale)
                 : (float)(p.Y - d.Rect.Y - (wa.Top - d.Screen.Monitor.Bounds.Top) * d.Scale) / (wa.Height * d.Scale);
-            var next = LiveZones.MoveDivider(grid, divider, pos, MinimumsOf(d, grid, divider.Vertical), clamp: true);
+            var next = LiveZones.MoveDivider(grid, divider, pos, MinimumsOf(d, grid, divider.Vertical), push: false);
             // Say when the shape stops the line (so letting go leaves it put).
             var stopped = Math.Abs((divider.Vertical ? next.ColumnEdge(divider.Index) : next.RowEdge(divider.Index)) - pos) > 0.004
                 ? StoppedBy(d, next)

@@ -238,7 +238,7 @@ internal sealed partial class ScreenWizardForm : Form, ILiveWizard
 				// The pointer as a fraction of the work area, with the width kept at least 1 so an
 				// empty area cannot divide by zero.
 				double fraction = (double)(x - workArea.Left) / Math.Max(1, workArea.Width);
-				edited = LiveZones.MoveDivider(edited, new Divider(true, col), fraction, MinimumsOf(d, edited, true), snap: true);
+				edited = LiveZones.MoveDivider(edited, new Divider(true, col), GridBuilder.SnapFraction(fraction), MinimumsOf(d, edited, true));
 				// If the divider ends more than 0.4% away from the pointer, snapping or a minimum
 				// held it, and the drag counts as stopped.
 				clamped |= Math.Abs(edited.ColumnEdge(col) - fraction) > .004;
@@ -249,7 +249,7 @@ internal sealed partial class ScreenWizardForm : Form, ILiveWizard
 				double fraction = (double)(y - workArea.Top) / Math.Max(1, workArea.Height);
 				// The row move starts from the grid the column move already gave, so a corner drag
 				// moves both dividers in one edit.
-				edited = LiveZones.MoveDivider(edited, new Divider(false, row), fraction, MinimumsOf(d, edited, false), snap: true);
+				edited = LiveZones.MoveDivider(edited, new Divider(false, row), GridBuilder.SnapFraction(fraction), MinimumsOf(d, edited, false));
 				clamped |= Math.Abs(edited.RowEdge(row) - fraction) > .004;
 			}
 			g.Clamped = clamped;
@@ -263,7 +263,7 @@ internal sealed partial class ScreenWizardForm : Form, ILiveWizard
 		/// What stopped a divider short, by name: the first window on the
 		/// screen that is at its minimum width or height.
 		/// </summary>
-		private string? StoppedBy(Drawn d, ScreenGrid grid, WizardWindow dragged)
+		private string? StoppedBy(Drawn d, ScreenGrid grid, WizardWindow? dragged = null)
 		{
 			int gap = ScreenWizard.ScaledGap(d.Screen.Gap, d.Screen.Monitor);
 			foreach (WizardWindow other in Plan.On(d.Screen.Monitor.DeviceName)

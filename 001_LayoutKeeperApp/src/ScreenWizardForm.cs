@@ -11,7 +11,7 @@ namespace LayoutKeeper.App;
 /// </summary>
 internal sealed partial class ScreenWizardForm : Form, ILiveWizard
 {
-    private const string DragFormat = "LayoutKeeper wizard window";
+    internal const string DragFormat = "LayoutKeeper wizard window";
     private const int UndoSteps = 30;
     internal const int LockGlyph = 0xE72E;
     internal const int UnlockGlyph = 0xE785;
@@ -278,8 +278,8 @@ internal sealed partial class ScreenWizardForm : Form, ILiveWizard
         _shapeTitle.Text = L.T("Grids");
         _gridsHint.Text = L.T("Windows go to the nearest spot.");
         _tips.SetToolTip(_saveMine, L.T("Keep this screen's spots (or where its windows are) as a grid of your own"));
-        _saveMine.Click += (_, _) => SaveMine();
-        _moreShapes.Click += (_, _) => MoreShapes();
+        _saveMine.Click += (_, _) => SaveMine(_selected);
+        _moreShapes.Click += (_, _) => OpenMoreShapes(_selected);
         _grids.Controls.AddRange([_shapeTitle, _gridsHint, _shapes, _moreShapes, _saveMine]);
         _grids.Resize += (_, _) => BuildShapes();
         const int gridsWidth = 300;
@@ -329,11 +329,11 @@ internal sealed partial class ScreenWizardForm : Form, ILiveWizard
         Controls.Add(stack);
 
         _undoButton.Click += (_, _) => Undo();
-        _done.Click += (_, _) => Finish();
+        _done.Click += (_, _) => Close();
         _saveAsNew.Click += (_, _) => SaveAsNew();
         _tips.SetToolTip(_saveAsNew, L.T("Save this as a new layout and keep editing that one"));
-        _addButton.Click += (_, _) => Add();
-        _gearButton.Click += (_, _) => Settings();
+        _addButton.Click += (_, _) => AddMenu(_selected).Show(_addButton, new Point(0, _addButton.Height));
+        _gearButton.Click += (_, _) => ShowGear();
         _nameBox.TextChanged += (_, _) => Rename();
         _renameTimer.Tick += (_, _) => { _renameTimer.Stop(); SaveInPlace(); };
         _saveTimer.Tick += (_, _) => { _saveTimer.Stop(); SaveInPlace(); };
@@ -356,7 +356,7 @@ internal sealed partial class ScreenWizardForm : Form, ILiveWizard
         if (plan.OnScreen)
         {
             _shotTimer.Tick += (_, _) => TimerShoot();
-            _closedTimer.Tick += (_, _) => Closed();
+            _closedTimer.Tick += (_, _) => CheckClosed();
             // The first pictures are taken once the form is shown. That repaint passes changed:
             // false so it doesn't save.
             Shown += (_, _) => { FirstShoot(); CutGlass(); ShowPlan(false, changed: false); };
@@ -600,4 +600,165 @@ internal sealed partial class ScreenWizardForm : Form, ILiveWizard
 
     /// <summary>Not open at the moment: closed, or still being brought up.</summary>
     internal bool IsNotOpen(WizardWindow w) => _plan.OnScreen && w.Handle == IntPtr.Zero && !_starting.Contains(w);
+
+    /// <summary>Turning on Save window moves closed the wizard: the live plan took over.</summary>
+    internal bool ToggledOn { get; private set; }
+
+    /// <summary>Opens or folds the list of this screen's windows that are not in the layout.</summary>
+    private void ShowOutsiders()
+    {
+        _outsidersOpen = !_outsidersOpen;
+        BuildOutsiders();
+    }
+
+    /// <summary>The name box changed: the rename waits for a pause in the typing.</summary>
+    private void Rename()
+    {
+        // A name filled in by code is not a rename.
+        if (_loading)
+            return;
+        _renameTimer.Stop();
+        _renameTimer.Start();
+    }
+
+    /// <summary>Keeps the name, the plan and the window's size as they are now.</summary>
+    private void SaveInPlace()
+    {
+        RenameNow();
+        SaveNow();
+        RememberSize();
+    }
+
+    /// <summary>The hover wait is over: the preview shows only while the pointer is still on its control.</summary>
+    private void MaybeShowPreview()
+    {
+        var (control, bounds) = _hoverSpot;
+        if (control is null || control.IsDisposed || !control.RectangleToScreen(bounds).Contains(Cursor.Position))
+            return;
+        ShowPreview();
+    }
+
+    /// <summary>The wizard's keys: Ctrl+Z undoes the last change.</summary>
+    private void Shortcut(KeyEventArgs e)
+    {
+        if (e.Control && e.KeyCode == Keys.Z)
+        {
+            e.Handled = true;
+            Undo();
+        }
+    }
+
+    /// <summary>The pictures are taken again, and apps still starting are looked for.</summary>
+    private void TimerShoot()
+    {
+        _ticks++;
+        TakeShots();
+        LookForLaunched();
+        // Every tenth round the windows' fits are checked again.
+        if (_ticks % 10 == 0)
+            CheckFits();
+    }
+
+    /// <summary>The first pictures, once the form is shown; then the timers take over.</summary>
+    private void FirstShoot()
+    {
+        TakeShots();
+        _shotTimer.Start();
+        _closedTimer.Start();
+    }
+
+    /// <summary>
+    /// Cuts every open window's portrait from the screen once, as the wizard opens, so a window
+    /// keeps showing what it was after it's gone.
+    /// </summary>
+    private void CutGlass()
+    {
+        foreach (var w in _plan.Windows.Where(w => w.Handle != IntPtr.Zero && !w.Minimized && !_cuts.ContainsKey(w)))
+        {
+            if (WindowPictures.VisibleFrame(w.Handle) is not { Width: >= 4, Height: >= 4 } r)
+                continue;
+            try
+            {
+                using var whole = new Bitmap(r.Width, r.Height);
+                using (var g = Graphics.FromImage(whole))
+                    g.CopyFromScreen(r.Left, r.Top, 0, 0, whole.Size);
+                // Kept small, like the pictures: at most 480 wide.
+                var scale = Math.Min(1d, 480d / r.Width);
+                _cuts[w] = new Bitmap(whole, Math.Max(1, (int)(r.Width * scale)), Math.Max(1, (int)(r.Height * scale)));
+            }
+            catch (Exception e) when (e is System.ComponentModel.Win32Exception or ArgumentException or System.Runtime.InteropServices.ExternalException)
+            {
+                // The screen couldn't be read: the window shows its picture or its icon instead.
+            }
+        }
+    }
+
+    /// <summary>Shows the gear's menu under the gear.</summary>
+    private void ShowGear() => GearMenu().Show(_gearButton, new Point(0, _gearButton.Height));
+
+    /// <summary>Back to editing the layout once its window moves are no longer saved live.</summary>
+    private void OpenPlan(string name)
+    {
+        Status(L.T("Window moves aren't saved to {0} any more. Edit it here.", name));
+        ShowPlan(false, false);
+    }
+
+    private void InvalidateAll()
+    {
+        _canvas.Invalidate();
+        _strip.Invalidate();
+    }
+
+    /// <summary>After a window's menu, whatever closed meanwhile leaves the plan.</summary>
+    private void ScheduleClosed() => BeginInvoke(CheckClosed);
+
+    /// <summary>Whether a catalogue shape is for this screen: the quick shapes have their own tiles,
+    /// and shapes made for ultrawide or portrait screens show only on those.</summary>
+    private bool ShapeFits(Shape shape)
+    {
+        if (shape.Name is "Halves" or "Thirds" or "Big + 2" or "Four" or "Six")
+            return false;
+        var kind = ScreenWizard.ShapeOf(_selected.Monitor);
+        return shape.Category switch
+        {
+            ShapeCatalog.Ultrawide => kind == ScreenShape.Ultrawide,
+            ShapeCatalog.Portrait => kind == ScreenShape.Portrait,
+            _ => true,
+        };
+    }
+
+    /// <summary>
+    /// A grid's tile: its spots drawn to the selected screen's shape, and its name. Lit while
+    /// <paramref name="isOn"/> says the screen has it; a click chooses it.
+    /// </summary>
+    private Control MakeTile(ScreenGrid? grid, string label, Func<bool> isOn, Action choose, string name)
+    {
+        var tile = new Panel { AccessibleName = name, AccessibleRole = AccessibleRole.PushButton, Cursor = Cursors.Hand, Enabled = !_selected.Locked };
+        _tips.SetToolTip(tile, label);
+        var wa = _selected.Monitor.WorkArea;
+        var area = new Rect(0, 0, Math.Max(1, wa.Width), Math.Max(1, wa.Height));
+        tile.Paint += (_, e) =>
+        {
+            var g = e.Graphics;
+            g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
+            var lit = isOn();
+            Theme.Fill(g, new RectangleF(0, 0, tile.Width - 1, tile.Height - 1), this.LogicalToDeviceUnits(6), lit ? Theme.Highlight : Theme.Panel);
+            var textHeight = tile.Font.Height + this.LogicalToDeviceUnits(4);
+            var pad = this.LogicalToDeviceUnits(6);
+            var box = new RectangleF(pad, pad, tile.Width - pad * 2, Math.Max(1, tile.Height - pad * 2 - textHeight));
+            // One scale for both sides keeps the screen's shape.
+            var scale = Math.Min(box.Width / area.Width, box.Height / area.Height);
+            var ox = box.X + (box.Width - area.Width * scale) / 2;
+            var oy = box.Y + (box.Height - area.Height * scale) / 2;
+            var zones = grid is null ? [area] : grid.Zones.Select(z => ScreenWizard.ZoneRect(area, grid, z)).ToList();
+            foreach (var z in zones)
+                Theme.Fill(g, new RectangleF(ox + z.Left * scale + 1, oy + z.Top * scale + 1, z.Width * scale - 2, z.Height * scale - 2), 2,
+                    lit ? Theme.Accent : Theme.PreviewWindow);
+            TextRenderer.DrawText(g, label, tile.Font, new Rectangle(0, tile.Height - textHeight - 2, tile.Width, textHeight),
+                lit ? Theme.DarkText : Theme.Text, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPrefix | TextFormatFlags.EndEllipsis);
+        };
+        tile.Resize += (_, _) => tile.Invalidate();
+        tile.Click += (_, _) => choose();
+        return tile;
+    }
 }

@@ -386,18 +386,18 @@ internal sealed partial class SettingsForm : Form
         Item(L.T("Restore"), RestoreSelected);
         Item(L.T("Update with Open Windows"), OverwriteSelected);
         Item(L.T("Edit..."), EditSelected);
-        Item(L.T("Screen Wizard..."), ChangeScreens);
+        Item(L.T("Screen Wizard..."), () => OpenScreenWizard(SelectedLayout()));
         Item(L.T("Rename..."), RenameSelected);
         _gearMenu.Items.Add(new ToolStripSeparator());
 
         var hotkeyItem = new ToolStripMenuItem(L.T("Hotkey...")) { ShortcutKeyDisplayString = layout?.Hotkey, ShowShortcutKeys = layout?.Hotkey is not null };
-        hotkeyItem.Click += (_, _) => SetHotkey();
+        hotkeyItem.Click += (_, _) => ChooseHotkey();
         _gearMenu.Items.Add(hotkeyItem);
         var defaultItem = new ToolStripMenuItem(L.T("Default")) { Checked = IsDefault(tile.LayoutName, _service.DefaultLayout) };
         defaultItem.Click += (_, _) => ToggleDefault();
         _gearMenu.Items.Add(defaultItem);
         var relaunchItem = new ToolStripMenuItem(L.T("Relaunch apps that aren't running")) { Checked = layout?.RelaunchMissingApps == true };
-        relaunchItem.Click += (_, _) => ToggleRelaunchMissingApps();
+        relaunchItem.Click += (_, _) => ToggleRelaunch();
         _gearMenu.Items.Add(relaunchItem);
         if (ShowsPin(layout))
         {
@@ -413,7 +413,7 @@ internal sealed partial class SettingsForm : Form
         // The undo item is only offered when a backup exists for the layout.
         if (_service.Layouts.HasBackup(tile.LayoutName))
             MoreItem(L.T("Undo automatic updates"), UndoAutomaticUpdates);
-        MoreItem(L.T("Change screens..."), ChangeScreensOnCommand);
+        MoreItem(L.T("Change screens..."), () => ShowLayoutBuilder(SelectedLayout()));
         MoreItem(L.T("Create desktop shortcut"), CreateShortcut);
         MoreItem(L.T("Export to a file..."), ExportSelected);
         more.DropDownItems.Add(new ToolStripSeparator());

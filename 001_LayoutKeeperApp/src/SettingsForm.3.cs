@@ -74,7 +74,7 @@ internal sealed partial class SettingsForm : Form
         // it just as it is.
         if (_service.IsProtected(name))
         {
-            if (SaveFlow.AskAboutProtected(this, _service, name) != ProtectedSaveChoice.OverwriteAnyway) return;
+            if (SaveFlow.AskAboutProtected(this, _service, name) != ProtectedAnswer.Unlocked) return;
             ShowProtected(name, false);
         }
         if (!SaveFlow.ConfirmOverwrite(this, name)) return;
@@ -208,7 +208,7 @@ internal sealed partial class SettingsForm : Form
             WrapContents = false,
             Margin = new Padding(0, 10, 0, 10),
         };
-        actions.Controls.AddRange(sharing, place);
+        actions.Controls.AddRange(new Control[] { sharing, place });
 
         var panel = new FlowLayoutPanel
         {
@@ -216,7 +216,7 @@ internal sealed partial class SettingsForm : Form
             WrapContents = false,
             Padding = new Padding(3),
         };
-        panel.Controls.AddRange(
+        panel.Controls.AddRange(new Control[] {
             new Label
             {
                 Text = browser is null
@@ -233,7 +233,7 @@ internal sealed partial class SettingsForm : Form
                 MaximumSize = new Size(620, 0),
                 ForeColor = Theme.SoftText,
             },
-            BuildRemotePrivacy());
+            BuildRemotePrivacy() });
         return panel;
     }
 
@@ -264,9 +264,9 @@ internal sealed partial class SettingsForm : Form
             WrapContents = false,
             Margin = new Padding(20, 0, 0, 6),
         };
-        when.Controls.AddRange(
+        when.Controls.AddRange(new Control[] {
             new Label { Text = L.T("Away after"), AutoSize = true, Margin = new Padding(3, 6, 6, 3) },
-            _remoteAwayMinutes);
+            _remoteAwayMinutes });
 
         var hotkey = new FlowLayoutPanel
         {
@@ -274,7 +274,7 @@ internal sealed partial class SettingsForm : Form
             WrapContents = false,
             Margin = new Padding(0, 4, 0, 2),
         };
-        hotkey.Controls.AddRange(
+        hotkey.Controls.AddRange(new Control[] {
             new Label { Text = L.T("Privacy cover"), AutoSize = true, Font = new Font(Font, FontStyle.Bold), Margin = new Padding(3, 6, 0, 3) },
             _coverBox,
             new Label
@@ -284,7 +284,7 @@ internal sealed partial class SettingsForm : Form
                 MaximumSize = new Size(420, 0),
                 ForeColor = Theme.SoftText,
                 Margin = new Padding(0, 6, 3, 3),
-            });
+            } });
 
         var panel = new FlowLayoutPanel
         {
@@ -293,7 +293,7 @@ internal sealed partial class SettingsForm : Form
             AutoSize = true,
             Margin = new Padding(0, 18, 0, 0),
         };
-        panel.Controls.AddRange(
+        panel.Controls.AddRange(new Control[] {
             new Label
             {
                 Text = L.T("Privacy"),
@@ -311,7 +311,7 @@ internal sealed partial class SettingsForm : Form
                 MaximumSize = new Size(620, 0),
                 ForeColor = Theme.SoftText,
                 Margin = new Padding(3, 6, 3, 3),
-            });
+            } });
         return panel;
     }
 
@@ -384,7 +384,7 @@ internal sealed partial class SettingsForm : Form
             AutoSize = true,
             Dock = DockStyle.Fill,
         };
-        column.Controls.AddRange(refresh, settings);
+        column.Controls.AddRange(new Control[] { refresh, settings });
         foreach (Control control in column.Controls) control.MinimumSize = new Size(200, 0);
 
         var explain = new Label

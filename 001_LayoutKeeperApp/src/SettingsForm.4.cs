@@ -19,7 +19,7 @@ internal sealed partial class SettingsForm : Form
             _ = RefreshIgnoredWithInstalledAppsAsync();
         }
         var rows = windows
-            .Select(c => (row: c, name: ShellApps.NameOf(c.Windows[0], installed)))
+            .Select(c => (row: c, name: ShellApps.NameOf(c, installed)))
             .OrderByDescending(r => OpenAppRanks.IsOpenApp(r.row))
             .ThenBy(r => r.name, StringComparer.CurrentCultureIgnoreCase)
             .ToList();
@@ -198,7 +198,7 @@ internal sealed partial class SettingsForm : Form
             .Where(r => !r.Windows.Any(w =>
                 string.Equals(Path.GetFileName(w.ProcessPath), Path.GetFileName(Environment.ProcessPath),
                     StringComparison.OrdinalIgnoreCase)))
-            .Select(r => (row: r, name: ShellApps.NameOf(r.Windows[0], installed)))
+            .Select(r => (row: r, name: ShellApps.NameOf(r, installed)))
             .OrderByDescending(r => OpenAppRanks.IsOpenApp(r.row))
             .ThenBy(r => r.name, StringComparer.CurrentCultureIgnoreCase)
             .ToList();
@@ -292,6 +292,10 @@ internal sealed partial class SettingsForm : Form
         if (scrollTarget is not null && _triggerRows.Parent is ScrollableControl scroller)
             scroller.ScrollControlIntoView(scrollTarget);
     }
+
+    /// <summary>The stored trigger that stands for this row's app, or null when it has none.</summary>
+    string? TriggerKeyFor(IgnoreCandidate row) =>
+        _service.Settings.Load().AppTriggers.Keys.FirstOrDefault(k => row.MatchingEntries([k]).Count > 0);
 
     void SetTrigger(string entry, string layout) => SaveSettings(s =>
     {

@@ -8,14 +8,12 @@ using System.Threading.Tasks;
 using System.Windows.Forms;
 using LayoutKeeper.Core;
 using LayoutKeeper.Core.Licensing;
-using LayoutKeeper.Core.ScreenWizard;
+using static LayoutKeeper.Core.ScreenWizard;
 
 namespace LayoutKeeper.App;
 
 sealed partial class SettingsForm : Form
 {
-    Form? _pagePopup;
-
     /// <summary>Re-read the license and show it.</summary>
     public void RefreshLicense()
     {

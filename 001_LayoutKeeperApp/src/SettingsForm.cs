@@ -25,6 +25,7 @@ sealed partial class SettingsForm : Form
     private const string AutomaticTab = "Automatic";
     private const string YourPcsTab = "Your PCs";
     public const string IgnoredTab = "Ignored apps";
+    private const string UsersTab = "Users";
 
     private readonly LayoutService _service;
     private readonly ILicensing _licensing;
@@ -117,6 +118,239 @@ sealed partial class SettingsForm : Form
             combo.Width = choices.Max(c => TextRenderer.MeasureText(c, Control.DefaultFont).Width)
                 + SystemInformation.VerticalScrollBarWidth + 16;
         return combo;
+    }
+
+    public SettingsForm(LayoutService service, ILicensing licensing, UpdateFlow updates, Action<Layout> restore,
+        Func<IReadOnlyList<string>> reloadHotkeys, SyncRunner sync)
+    {
+        _service = service;
+        _licensing = licensing;
+        _updates = updates;
+        _restore = restore;
+        _reloadHotkeys = reloadHotkeys;
+        _sync = sync;
+
+        SuspendLayout();
+        Text = "LayoutKeeper";
+        Icon = AppIcon.Window;
+        AutoScaleMode = AutoScaleMode.None;
+        StartPosition = FormStartPosition.CenterScreen;
+        _windowTips = new ToolTip();
+        _sections = new Dictionary<string, Control>();
+
+        // The layouts page: the tiles, and the line that shows where a dragged tile drops.
+        _tiles = new FlowLayoutPanel { Dock = DockStyle.Fill, FlowDirection = FlowDirection.TopDown, WrapContents = false, Padding = new Padding(0, this.LogicalToDeviceUnits(13), 0, 0) };
+        _noLayouts = new Label { Text = L.T("No layouts yet. Click + New Layout to save the windows you have open now."), AutoSize = true, ForeColor = Theme.SoftText, Margin = new Padding(3, 10, 3, 3) };
+        _gearMenu = new ContextMenuStrip();
+        Theme.StyleMenu(_gearMenu);
+        _dropLine = new Panel { BackColor = Theme.Accent, Visible = false };
+
+        // What the layouts page offers in the top row.
+        _newLayoutButton = new ThemedButton(L.T("+ New Layout"), primary: true);
+        _newLayoutButton.Click += SaveLayoutClicked;
+        _updateButton = new ThemedButton(L.T("Update with Open Windows"));
+        _updateButton.Click += OverwriteDefaultClicked;
+        var wizardButton = new ThemedButton(L.T("Screen Wizard"));
+        wizardButton.Click += EditScreensClicked;
+        var moreButton = new ThemedButton(L.T("More") + "  ▾");
+        var moreMenu = new ContextMenuStrip();
+        Theme.StyleMenu(moreMenu);
+        moreMenu.Items.Add(SideNav.Display(BuilderTab) + "...", null, BuildLayoutClicked);
+        moreMenu.Items.Add(L.T("New layout with the Screen Wizard..."), null, NewScreenWizardClicked);
+        moreMenu.Items.Add(L.T("Import layout..."), null, ImportClicked);
+        moreButton.Click += (_, _) => moreMenu.Show(moreButton, new Point(0, moreButton.Height));
+        _layoutActions = new FlowLayoutPanel { AutoSize = true, WrapContents = false, Anchor = AnchorStyles.Left, Margin = new Padding(0, 6, 0, 6) };
+        _layoutActions.Controls.AddRange(new Control[] { _newLayoutButton, _updateButton, wizardButton, moreButton });
+        foreach (Control action in _layoutActions.Controls) action.Margin = new Padding(0, 0, this.LogicalToDeviceUnits(16), 0);
+        _layoutActions.Resize += LayoutActionsResized;
+
+        // The lists of the popup pages.
+        _startupList = NewList();
+        _ignoredList = NewList();
+        _startupApps = new StartupApps();
+        _triggerRows = new TableLayoutPanel { AutoSize = true, ColumnCount = 4, BackColor = Theme.Panel };
+
+        // The settings, each filled by LoadSettings and saved by its handler.
+        _startupBox = new ToggleSwitch { Text = L.T("LayoutKeeper starts when you sign in to Windows and puts your default layout back.") };
+        _delayAutomaticRadio = new ThemedRadio { Text = L.T("Automatic"), AutoSize = true };
+        _delayTimeRadio = new ThemedRadio { Text = L.T("Wait"), AutoSize = true, Anchor = AnchorStyles.Left };
+        _delayMinutes = NewDelayBox(L.T("Minutes"));
+        _delaySeconds = NewDelayBox(L.T("Seconds"));
+        _screenshotsBox = new ToggleSwitch { Text = L.T("Each layout's tile shows a screenshot of its windows, taken when it's saved or on screen.") };
+        _minimizedChoice = NewChoice(L.T("Minimized windows"), L.T("Restore them"), L.T("Leave them minimized"));
+        _rememberBox = new ToggleSwitch();
+        _autoUpdateEvery = NewChoice(L.T("Keep layouts up to date"));
+        _placeOpenedBox = new ToggleSwitch();
+        _iconsBox = new ToggleSwitch();
+        _zoneBackBox = new ToggleSwitch();
+        _resizeNeighboursBox = new ToggleSwitch();
+        _shiftSnapBox = new ToggleSwitch { Text = L.T("Hold Shift while you drag a window, and the spots of the screen show; let go over one to put the window there.") };
+        _saveMovesBox = new ToggleSwitch();
+        _minimizedBackBox = new ToggleSwitch { Text = L.T("A window you minimize comes back to its spot in the layout, not wherever it was moved to.") };
+        _closeOthersBox = new ToggleSwitch { Text = L.T("When you choose a layout, windows that aren't part of it are closed.") };
+        _documentChoice = NewChoice(L.T("If a document is open"), L.T("Leave the window open"), L.T("Ask me"), L.T("Save it and close"));
+        _monitorChoice = NewChoice(L.T("When monitors change"), L.T("Do nothing"), L.T("Ask first"), L.T("Put my windows back"));
+        _updatesBox = new ToggleSwitch { Text = L.T("LayoutKeeper checks once a day whether a new version is out, and tells you.") };
+        _checkNowButton = new ThemedButton(L.T("Check now"));
+        _remoteAwayBox = new ThemedCheck(L.T("Disconnect my remote desktops when I'm away")) { AutoSize = true };
+        _remoteAwayMinutes = NewChoice(L.T("Away after"));
+        _coverBox = new HotkeyBox { AccessibleName = L.T("Privacy cover") };
+        _switcherBox = new HotkeyBox { AccessibleName = L.T("LK Hotkey") };
+        _switcherProblem = new Label { AutoSize = true, MaximumSize = new Size(this.LogicalToDeviceUnits(620), 0), ForeColor = Theme.Danger, Visible = false };
+        _automaticPage = new FlowLayoutPanel { FlowDirection = FlowDirection.TopDown, WrapContents = false, Padding = new Padding(10) };
+
+        // The license page.
+        _licenseStatus = new Label { AutoSize = true, Margin = new Padding(3, 3, 3, 6) };
+        _licenseDetail = new Label { AutoSize = true, MaximumSize = new Size(this.LogicalToDeviceUnits(620), 0), Margin = new Padding(3, 0, 3, 10) };
+        _keyBox = new TextBox { Width = this.LogicalToDeviceUnits(320), AccessibleName = L.T("License key") };
+        _activateButton = new ThemedButton(L.T("Activate"), primary: true);
+        _keyRow = new FlowLayoutPanel { AutoSize = true, WrapContents = false };
+        _findKeyLink = new LinkLabel { Text = L.T("Where do I find my license key?"), AutoSize = true };
+        _licenseMessage = new Label { AutoSize = true, MaximumSize = new Size(this.LogicalToDeviceUnits(620), 0) };
+        _deactivateButton = new ThemedButton(L.T("Remove from this PC"));
+        _buyLink = new LinkLabel { Text = L.T("Buy a license"), AutoSize = true };
+        _licenseHint = new Label { Text = L.T("One license key works on your own PCs."), AutoSize = true, ForeColor = Theme.SoftText, Margin = new Padding(3, 10, 3, 3) };
+
+        // The top row: the brand and its menu over the nav, then the page's name, the layout
+        // actions, the user, and the window's own buttons.
+        _sectionTitle = new Label { AutoSize = true, Anchor = AnchorStyles.Left, Font = new Font(Font.FontFamily, Font.Size * 1.4f, FontStyle.Bold), Margin = new Padding(0, 0, this.LogicalToDeviceUnits(Gap), 0) };
+        _userButton = new ThemedButton("", secondary: true) { Anchor = AnchorStyles.Left, Visible = false };
+        _userButton.Click += UserMenuClicked;
+        _lockedLabel = new Label { AutoSize = true, Anchor = AnchorStyles.Left, ForeColor = Theme.Highlight, Visible = false };
+        _lockButton = new WindowButton(UnlockedGlyph, L.T("Lock LayoutKeeper"));
+        _lockButton.Click += LockButtonClicked;
+        _windowTips.SetToolTip(_lockButton, L.T("Lock LayoutKeeper"));
+        var minimizeButton = new WindowButton(MinimizeGlyph, "Minimize");
+        minimizeButton.Click += MinimizeClicked;
+        _maximizeButton = new WindowButton(MaximizeGlyph, "Maximize");
+        _maximizeButton.Click += MaximizeClicked;
+        var closeButton = new WindowButton(CloseGlyph, "Close");
+        closeButton.Click += CloseClicked;
+        _windowButtons = new FlowLayoutPanel { AutoSize = true, WrapContents = false, Anchor = AnchorStyles.Top | AnchorStyles.Right, Margin = Padding.Empty };
+        _windowButtons.Controls.AddRange(new Control[] { _lockButton, minimizeButton, _maximizeButton, closeButton });
+        foreach (Control button in _windowButtons.Controls) button.Margin = Padding.Empty;
+        _header = new TableLayoutPanel { Dock = DockStyle.Top, AutoSize = true, ColumnCount = 6, RowCount = 1, Padding = new Padding(this.LogicalToDeviceUnits(Gap), 0, 0, 0) };
+        foreach (var width in new[] { SizeType.AutoSize, SizeType.AutoSize, SizeType.Percent, SizeType.AutoSize, SizeType.AutoSize, SizeType.AutoSize })
+            _header.ColumnStyles.Add(new ColumnStyle(width, 100));
+        _header.Controls.Add(_sectionTitle, 0, 0);
+        _header.Controls.Add(_layoutActions, 1, 0);
+        _header.Controls.Add(_lockedLabel, 3, 0);
+        _header.Controls.Add(_userButton, 4, 0);
+        _header.Controls.Add(_windowButtons, 5, 0);
+        MoveWindowFrom(_header);
+        MoveWindowFrom(_sectionTitle);
+
+        _nav = new FlowLayoutPanel
+        {
+            Dock = DockStyle.Left, Width = this.LogicalToDeviceUnits(200), FlowDirection = FlowDirection.TopDown, WrapContents = false,
+            AutoScroll = true, Padding = new Padding(0, this.LogicalToDeviceUnits(16), 0, this.LogicalToDeviceUnits(12)),
+        };
+        _nav.HandleCreated += NavHandleCreated;
+        _nav.Resize += NavResized;
+        _sectionHost = new Panel { Dock = DockStyle.Fill, Padding = new Padding(this.LogicalToDeviceUnits(NavRightMargin), 0, this.LogicalToDeviceUnits(Gap), this.LogicalToDeviceUnits(Gap)) };
+
+        // Every page, in the nav's order; the last five have no nav entry and open from the menu or
+        // from a row of another page.
+        _builder = new LayoutBuilderPage(_service, LayoutBuilt);
+        _yourPcs = new YourPcsPage(_service, _sync, RefreshAllLayouts, ShowSyncSettings);
+        var general = BuildGeneralTab();
+        AddSection("Layouts", "\uE80A", BuildLayoutsTab());
+        AddSection(AutomaticTab, "\uE945", BuildAutomaticTab());
+        AddSection("Settings", "\uE713", general);
+        AddSection(BuilderTab, "\uE8A9", _builder);
+        AddSection(YourPcsTab, "\uE977", _yourPcs);
+        AddPage(RemoteTab, BuildRemoteTab());
+        AddPage(LicenseTab, BuildLicenseTab());
+        AddPage(StartupTab, BuildStartupTab());
+        AddPage(IgnoredTab, BuildIgnoredTab());
+        AddPage(TriggersTab, BuildTriggersTab());
+        foreach (var entry in _nav.Controls.OfType<SideNavButton>())
+        {
+            entry.Width = _nav.Width - this.LogicalToDeviceUnits(20);
+            entry.Margin = new Padding(this.LogicalToDeviceUnits(10), 0, this.LogicalToDeviceUnits(10), this.LogicalToDeviceUnits(4));
+        }
+
+        _brandRow = BuildBrandRow();
+        _brandRow.Width = _nav.Width;
+        _topRow = new Panel { Dock = DockStyle.Top, Height = this.LogicalToDeviceUnits(50) };
+        _topRow.Controls.Add(_header);
+        _topRow.Controls.Add(_brandRow);
+        // The row grows when the layout actions stack, and never gets lower than 50.
+        _header.SizeChanged += (_, _) => _topRow.Height = Math.Max(this.LogicalToDeviceUnits(50), _header.Height);
+        MoveWindowFrom(_topRow);
+
+        // Sized once the window's buttons exist, since a resize updates them.
+        Size = new Size(this.LogicalToDeviceUnits(WindowWidth), this.LogicalToDeviceUnits(WindowHeight));
+        MinimumSize = new Size(this.LogicalToDeviceUnits(560), this.LogicalToDeviceUnits(420));
+        Controls.Add(_sectionHost);
+        Controls.Add(_nav);
+        Controls.Add(_topRow);
+        _lockedParts = [_nav, _sectionHost, _layoutActions, _hamburger!];
+        Theme.ApplyWindow(this);
+        ResumeLayout(performLayout: false);
+
+        _sync.Changed += SyncChanged;
+        FormClosed += UnhookSync;
+        LoadSettings();
+        RefreshLicense();
+        RefreshLayouts();
+        ShowYourPcsEntry();
+        SelectTab("Layouts");
+
+        static ListView NewList() => new()
+        {
+            View = View.Details, CheckBoxes = true, FullRowSelect = true, Dock = DockStyle.Fill,
+            HeaderStyle = ColumnHeaderStyle.Nonclickable, BorderStyle = BorderStyle.None,
+        };
+    }
+
+    /// <summary>Puts every saved setting into the control that shows it. The controls' own
+    /// handlers don't save meanwhile.</summary>
+    public void LoadSettings()
+    {
+        if (IsDisposed) return;
+        var settings = _service.Settings.Load();
+        _loading = true;
+        try
+        {
+            try { _startupBox.Checked = StartupRegistration.IsEnabled; }
+            catch (Exception e) when (e is UnauthorizedAccessException or System.Security.SecurityException or IOException) { }
+            if (_delayOptions is not null) _delayOptions.Enabled = _startupBox.Checked;
+            _delayTimeRadio.Checked = settings.SignInDelaySeconds is not null;
+            _delayAutomaticRadio.Checked = settings.SignInDelaySeconds is null;
+            _delayMinutes.Enabled = _delaySeconds.Enabled = _delayTimeRadio.Checked;
+            _delayMinutes.Text = settings.SignInDelaySeconds is int delay ? (delay / 60).ToString() : "0";
+            _delaySeconds.Text = settings.SignInDelaySeconds is int delaySeconds ? (delaySeconds % 60).ToString() : "30";
+            _monitorChoice.SelectedIndex = Array.IndexOf(MonitorModes, settings.AutoRestore);
+            _closeOthersBox.Checked = settings.CloseOtherWindows == true;
+            _documentChoice.SelectedIndex = Array.IndexOf(DocumentModes, settings.CloseDocuments);
+            _minimizedChoice.SelectedIndex = Array.IndexOf(MinimizedModes, settings.MinimizedWindows);
+            _screenshotsBox.Checked = settings.ShowScreenshots;
+            _rememberBox.Checked = settings.RememberWindows;
+            _placeOpenedBox.Checked = settings.PlaceOpenedApps;
+            _zoneBackBox.Checked = settings.ZoneAfterUnmaximize;
+            _resizeNeighboursBox.Checked = settings.ResizeNeighbours;
+            _saveMovesBox.Checked = settings.SaveWindowMoves == true;
+            _shiftSnapBox.Checked = settings.SnapWhileDragging;
+            _minimizedBackBox.Checked = settings.MinimizedBackToSpot;
+            _iconsBox.Checked = settings.DesktopIcons;
+            if (_autoUpdateEvery.Items.Count > 0)
+                _autoUpdateEvery.SelectedIndex = settings.AutoUpdateLayout
+                    ? 1 + Math.Max(0, Array.IndexOf(LayoutAutoUpdate.IntervalChoices, LayoutAutoUpdate.Interval(settings.AutoUpdateMinutes)))
+                    : 0;
+            _updatesBox.Checked = settings.CheckForUpdates;
+            _remoteAwayBox.Checked = settings.DisconnectRemoteWhenAway;
+            _remoteAwayMinutes.SelectedIndex = Array.IndexOf(RemotePrivacy.AwayChoices, settings.RemoteAwayMinutes);
+            _coverBox.Value = Hotkey.TryParse(settings.PrivacyCoverHotkey ?? "", out var cover) ? cover : null;
+            _switcherBox.Value = LayoutSwitcher.HotkeyInEffect(settings) is { } switcher && Hotkey.TryParse(switcher, out var key) ? key : null;
+            _switcherProblem.Text = LayoutSwitcher.Problem(settings, _service.Layouts.LoadAll()) ?? "";
+            _switcherProblem.Visible = _switcherProblem.Text.Length > 0;
+            _syncBox?.Reload();
+        }
+        finally
+        {
+            _loading = false;
+        }
     }
 
     [DesignerSerializationVisibility(DesignerSerializationVisibility.Hidden)]
@@ -311,12 +545,12 @@ sealed partial class SettingsForm : Form
 
         // Each layout's preview width is measured at its tile width less the tile's padding;
         // DefaultIfEmpty keeps Max from throwing when there are no layouts.
-        int previews = layouts.Select(l => (int)Math.Ceiling(LayoutPreview.WidthFor(l, Scaled(l) - 6 - 20))).DefaultIfEmpty(0).Max();
+        int previews = layouts.Select(l => (int)Math.Ceiling(LayoutPreview.WidthFor(l, TileHeight(l) - 6 - 20))).DefaultIfEmpty(0).Max();
         int listColumnWidth = 20 + previews + 76;
 
         int homeWidth = 381 + listColumnWidth + NavRightMargin + 4;
         // Only the first four tiles set the height, one row's worth, plus their gaps and margins.
-        int fourTiles = 13 + layouts.Take(4).Sum(l => Scaled(l) + 10) + 12;
+        int fourTiles = 13 + layouts.Take(4).Sum(l => TileHeight(l) + 10) + 12;
         int navBelow = 16 + _nav.Controls.OfType<SideNavButton>().Count(InMenu) * 44 + 12;
         // The top row's height is in device pixels and is turned back into logical ones, because
         // everything here is summed in logical units and scaled once at the end. Before the row
@@ -420,6 +654,14 @@ sealed partial class SettingsForm : Form
         AddLanguageItem(menu, chosen, L.T("Windows language"), null);
         menu.Items.Add(new ToolStripSeparator());
         foreach (var language in L.Languages) AddLanguageItem(menu, chosen, language.NativeName, language.Code);
+    }
+
+    private void AddLanguageItem(ToolStripDropDown menu, string? chosen, string text, string? code)
+    {
+        var item = new ToolStripMenuItem(text) { Checked = chosen == code };
+        // Posted, so the menu has closed before the window is rebuilt in the new language.
+        item.Click += (_, _) => BeginInvoke(() => ChooseLanguage(code));
+        menu.Items.Add(item);
     }
 
     private void ChooseLanguage(string? code)

@@ -18,21 +18,22 @@ internal sealed partial class SettingsForm
     {
         var menu = new ContextMenuStrip();
         Theme.StyleMenu(menu);
+        bool menuClosing = false;
         // A caption that starts each group of the menu.
         void Section(string title) => menu.Items.Add(new ToolStripLabel(title));
         Section(SideNav.Display("Layouts"));
-        menu.Items.Add(L.T("Import layout..."), null, (_, _) => LayoutBuilderPage.ImportFile());
+        menu.Items.Add(L.T("Import layout..."), null, (_, _) => ImportLayouts());
         var undo = menu.Items.Add(L.T("Undo layout switch"), null, (_, _) =>
         {
-            _service.Restore(_service.UndoFolder);
-            RefreshAll();
+            UndoSwitch!();
+            RefreshAllLayouts();
         });
         // The folder name doubles as the label; the handler restores that folder, so a stale label
         // can never name a snapshot it no longer describes.
         var lastSession = menu.Items.Add("", null, (_, _) =>
         {
-            _service.Restore(_service.SessionFolder);
-            RefreshAll();
+            PutBackLastSession!();
+            RefreshAllLayouts();
         });
         Section(L.T("Screens"));
         menu.Items.Add(L.T("Identify Screens"), null, (_, _) => IdentifyScreens.Show());
@@ -43,7 +44,7 @@ internal sealed partial class SettingsForm
         // sub-window that would otherwise open looks broken.
         var language = new ToolStripMenuItem(L.T("Language"));
         Theme.StyleMenu(language.DropDown);
-        language.DropDownOpening += (_, _) => FillLanguages();
+        language.DropDownOpening += (_, _) => FillLanguageMenu(language.DropDown);
         // Keeps the submenu expandable while it's still being filled.
         language.DropDownItems.Add("");
         menu.Items.Add(language);
@@ -60,12 +61,22 @@ internal sealed partial class SettingsForm
         });
         menu.Items.Add(L.T("Tour: save your first layout"), null, (_, _) => StartScreenTour());
         menu.Items.Add(L.T("Tour: look around"), null, (_, _) => StartScreenTour());
-        menu.Items.Add(ReportProblemForm.MenuText, null, (_, _) => ReportProblem());
+        menu.Items.Add(ReportProblemForm.MenuText, null, (_, _) => ReportProblem!(this));
         var review = menu.Items.Add(L.T("Leave a Review..."), null, (_, _) => LeaveReview());
         menu.Items.Add(L.T("About LayoutKeeper"), null, (_, _) => ShowAbout());
         // A menuClosing set while the click is handled cancels this reopening, so the click that
         // closed the menu can't open it again.
         menu.Opening += (_, e) => e.Cancel = menuClosing;
+        // What the menu offers follows what can be done right now.
+        menu.Opening += (_, _) =>
+        {
+            undo.Enabled = CanUndoSwitch!();
+            lastSession.Text = LastSessionLabel!() ?? "";
+            lastSession.Visible = lastSession.Text.Length > 0;
+            review.Visible = ReviewLicense() is not null;
+        };
+        // Closed by a click on the hamburger itself: that click must not open it again.
+        menu.Closed += (_, _) => menuClosing = _hamburger!.ClientRectangle.Contains(_hamburger.PointToClient(Cursor.Position));
 
         var hamburger = new Button { Size = new Size(30, 30), FlatStyle = FlatStyle.Flat, ForeColor = Theme.Text, AccessibleName = "Menu", Anchor = AnchorStyles.Left, Margin = new Padding(4, 0, 0, 0), Cursor = Cursors.Hand };
         hamburger.Paint += (_, e) => DrawLines(e.Graphics, hamburger.ClientRectangle, Theme.Text);
@@ -86,6 +97,20 @@ internal sealed partial class SettingsForm
         MoveWindowFrom(name);
         _brandName = name;
         return row;
+
+        void ToggleMenu()
+        {
+            if (menuClosing) { menuClosing = false; return; }
+            menu.Show(hamburger, new Point(0, hamburger.Height));
+        }
+    }
+
+    /// <summary>The three lines of a hamburger button, centred in <paramref name="bounds"/>.</summary>
+    private static void DrawLines(Graphics g, Rectangle bounds, Color color)
+    {
+        using var pen = new Pen(color, 2);
+        int x = bounds.Left + bounds.Width / 2, y = bounds.Top + bounds.Height / 2;
+        for (int dy = -6; dy <= 6; dy += 6) g.DrawLine(pen, x - 8, y + dy, x + 8, y + dy);
     }
 
     // The license a review is written under. A license that hasn't been issued yet has no key,
@@ -386,28 +411,28 @@ internal sealed partial class SettingsForm
                 L.T("Your layouts"),
                 L.T("Each tile is a layout. Click one to switch to it. Drag tiles to put them in order: the one on top is your default.")),
             new("Layouts", () => firstRow is { IsDisposed: false } r && !r.IsDisposed
-                ? r.RectangleToScreen(((PadPanel)r.Controls[0]).Graph.Bounds) : null,
+                ? r.RectangleToScreen(r.Controls[1].Bounds) : null,
                 L.T("A picture of each layout"), L.T("Rest the mouse on a screen to see the apps and windows on it. The arrows in the corner take a new picture.")),
             new("Layouts", () => firstRow is { IsDisposed: false } r && !r.IsDisposed
-                ? r.RectangleToScreen(((Button)((SidebarHost)((PadPanel)r.Controls[0]).SidebarView).Controls["ktn-kpb-Button-table-0-1"]!).Bounds) : null,
+                ? r.RectangleToScreen(((LayoutTile)r.Controls[0]).Gear.Bounds) : null,
                 L.T("The gear"), L.T("Everything for one layout: rename it, give it a hotkey, choose which apps and files reopen, export it or delete it.")),
-            new("Layouts", () => (_userButton.Visible ? _userButton : _layoutActions) is { IsDisposed: false } control
+            new("Layouts", () => (_userButton.Visible ? (Control)_userButton : _layoutActions) is { IsDisposed: false } control
                 ? control.RectangleToScreen(control.ClientRectangle) : null,
                 L.T("Save and update"), L.T("+ New Layout saves the windows you have open now as a new layout. Update with Open Windows saves them into your default layout.")),
-            new("Settings", () => RectangleToScreen(((Control[])[_hotkeyPanel.Controls[DefaultLayoutView.ChooseControl(_hotkeyPanel)].Parent!, _hotkeyButton]).Select(c => c.Bounds).Union())!, L.T("One key for every layout"), L.T("Press {0} anywhere to see all your layouts and pick one, without opening this window. You can change the key here.", hotkey)),
-            new(AutomaticTab, () => _defaultLayoutGroup.Parent is not null ? RectangleToScreen(_defaultLayoutGroup.Bounds) : null,
+            new("Settings", () => ScreenBounds(_switcherRow), L.T("One key for every layout"), L.T("Press {0} anywhere to see all your layouts and pick one, without opening this window. You can change the key here.", hotkey)),
+            new(AutomaticTab, () => ScreenBounds(_monitorGroup),
                 L.T("When monitors change"), L.T("Choose whether LayoutKeeper puts your windows back by itself when a monitor is plugged in or out, asks first, or does nothing.")),
             new("Layouts", () => _hamburger is { IsDisposed: false } control
                 ? control.RectangleToScreen(control.ClientRectangle) : null,
                 L.T("More in this menu"), L.T("Automatic is everything LayoutKeeper does by itself: monitor changes, signing in, App Triggers. Settings has the rest, with Start Up Apps and Ignored Apps.")),
             new("Layouts", () => _hamburger is { IsDisposed: false } control
-                ? _layoutButtons.RectangleToScreen(_layoutButtons.ClientRectangle) : null,
+                ? control.RectangleToScreen(control.ClientRectangle) : null,
                 L.T("The menu"), L.T("Identify Screens, Remote Desktop and the language; Users, for several people on one PC; Report a problem, if something goes wrong; and both tours, to see this again."))
         ];
         // The tour asks for a section per step; null means Layouts.
         _tour = new ScreenTour(this, steps, section => { if (!IsDisposed && !Disposing) SelectTab(section ?? "Layouts"); });
         // Not while this form is closing, or it answers a close that is already gone.
-        _tour.Closed += () => { if (!IsDisposed && !Disposing) SelectTab("Layouts"); };
+        _tour.Closed += () => { _tour = null; if (!IsDisposed && !Disposing) SelectTab("Layouts"); };
         _tour.Start();
     }
 
@@ -419,6 +444,7 @@ internal sealed partial class SettingsForm
         if (name == StartupTab) { BeginInvoke(ShowStartupApps); return; }
         if (name == IgnoredTab) { BeginInvoke(ShowIgnoredApps); return; }
         if (name == TriggersTab) { BeginInvoke(ShowTriggers); return; }
+        if (name == UsersTab) { BeginInvoke(OpenUsers); return; }
         if (_nav.Controls[name] is SideNavButton button && InMenu(button))
         {
             // Checking the button shows the page through its CheckedChanged handler.

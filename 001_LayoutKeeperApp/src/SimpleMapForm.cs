@@ -271,7 +271,7 @@ internal sealed class SimpleMapForm : Form
             var monitors = DisplayEnumerator.GetMonitors();
             // What it shows must be what switching to it would produce, or the two differ.
             onScreen = string.Equals(_host.OnScreenLayout, layout.Name, StringComparison.OrdinalIgnoreCase) && MonitorSetup.Fits(layout, monitors);
-            plan = ScreenWizard.StartFrom(layout, onScreen ? OpenWindows() : null, monitors, includeWindowsOnOtherScreens: true);
+            plan = ScreenWizard.StartFrom(layout, onScreen ? OpenWindows() : null, monitors, includeOthers: IncludeOthers);
             // Strip windows are on every layout (they live in the whole strip region), so
             // they aren't part of this layout's arrangement and don't show here.
             foreach (var window in plan.Windows)
@@ -681,7 +681,7 @@ internal sealed class SimpleMapForm : Form
         {
             return;
         }
-        if (layout.Protected && SaveFlow.AskAboutProtected(this, _service, layout.Name, false) != SaveResult.Saved)
+        if (layout.Protected && SaveFlow.AskAboutProtected(this, _service, layout.Name, false) != ProtectedAnswer.Unlocked)
         {
             Note(L.T("This layout is kept as saved, so changes aren't saved."));
             Reload(force: true);
@@ -830,7 +830,7 @@ internal sealed class SimpleMapForm : Form
             }
             Minimums[key] = value;
             changed = true;
-            AppLog.Info($"Simple: {Path.GetFileName(snapshot.ProcessPath)} needs at least {value.W} x {value.H} (0 = no minimum)");
+            AppLog.Info($"Simple: {Path.GetFileName(snapshot.ProcessPath)} needs at least {value.Width} x {value.Height} (0 = no minimum)");
         }
         if (!changed)
         {

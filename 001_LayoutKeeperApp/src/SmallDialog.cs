@@ -51,6 +51,13 @@ internal class SmallDialog : Form
         return label;
     }
 
+    protected TextBox AddBox(string text, string name)
+    {
+        var box = new TextBox { Width = 260, Text = text, AccessibleName = name, Margin = new Padding(0, 2, 0, 6) };
+        Body.Controls.Add(box);
+        return box;
+    }
+
     protected TextBox AddSecretBox(string name)
     {
         var box = new TextBox { Width = 260, UseSystemPasswordChar = true };

@@ -10,7 +10,7 @@ internal sealed partial class StripController : IDisposable
 {
     /// <summary>One undoable action: a human label, the placements to restore afterwards
     /// (null = the action is the reverse move itself, re-run as is), and the re-run.</summary>
-    private sealed partial record UndoStep(string What, IReadOnlyList<StripPlacement>? Before, Action Then);
+    private sealed partial record UndoStep;
 
     /// <summary>One fixed grid on one screen. While any exist, strip autosnap is frozen on
     /// that screen — see AttachedToGrid/RemoteFriendly. Windows live only in the grid's
@@ -53,12 +53,12 @@ internal sealed partial class StripController : IDisposable
         /// docked in, moved between boxes or dragged out by hand.</summary>
         public Dictionary<nint, StripPlacement> Before { get; } = new();
         /// <summary>In-box moves, box and the host's conflict suspension captured with each.</summary>
-        public Dictionary<nint, (string Device, int Box, Rect Width, string? Gap, int Margin)> InBoxBefore { get; set; }
+        public Dictionary<nint, (string Device, int Box, Rect Frame, string App, int Grid)> InBoxBefore { get; set; }
         /// <summary>Whole groups moved as a unit, old geometry when the first member moved.</summary>
         public GroupInfo? GroupBefore { get; set; }
         /// <summary>Windows taken (not closed away) when this grid caught them, with their exact
         /// spot: Close puts each back and any window since added to the grid is closed away.</summary>
-        public Dictionary<nint, (string Device, int Box, Rect Width, string? Gap, int Margin)> TakenFrom { get; }
+        public Dictionary<nint, (string Device, int Box, Rect Frame, string App, int Grid)> TakenFrom { get; }
         /// <summary>Set while the grid's own window is being carried to another screen, so the
         /// source-grid finds and its windows stay home this drag.</summary>
         public int? CarriedFrom { get; set; }
@@ -68,7 +68,7 @@ internal sealed partial class StripController : IDisposable
         /// </summary>
         public Dictionary<int, GroupInfo> TakenGroups { get; }
         /// <summary>Windows the reflow minimized, restored when their box empties again.</summary>
-        public List<(nint Hwnd, StripPlacement Placement)> MinimizedByGrid { get; }
+        public List<(nint Handle, StripPlacement Place)> MinimizedByGrid { get; }
         /// <summary>The bottom-right escape handle — its drags snap colored group boxes off.</summary>
         public StripEscape? Escape { get; set; }
 

@@ -44,7 +44,7 @@ internal sealed partial class StripController : IDisposable
         Task.WhenAny(work, Task.Delay(3000)).ContinueWith(_ =>
         {
             _capturing = false;
-            if (!_disposed && work.IsCompletedSuccessfully && work.Result is { } bmp)
+            if (!_disposed && work.Status == TaskStatus.RanToCompletion && work.Result is { } bmp)
             {
                 // The replaced bitmap is disposed here because nothing else holds it after the
                 // swap.
@@ -140,7 +140,7 @@ internal sealed partial class StripController : IDisposable
         if (taken is null) return false;
         if (StripWindows.IsMinimized(window) || StripWindows.IsMaximized(window))
             StripWindows.Restore(window);
-        StripWindows.PlaceFrame(window, home.Rect);
+        StripWindows.PlaceFrame(window, home.Frame);
         StripWindows.Raise(window);
         StripWindows.Activate(window);
         _foreground = window;
@@ -453,7 +453,7 @@ internal sealed partial class StripController : IDisposable
             .OrderByDescending(b => b.Value.Box).ToList())
             StripWindows.Raise(w);
         // nint.Zero means no window is brought to the front.
-        if (front != nint.Zero) { StripWindows.Raise(front); StripWindows.Activate(front); }
+        if (front != IntPtr.Zero) { StripWindows.Raise(front); StripWindows.Activate(front); }
         KeepGridOnTop();
     }
 
@@ -465,7 +465,7 @@ internal sealed partial class StripController : IDisposable
     {
         if (_grid is { } g)
         {
-            if (g.Overlay.CatcherHandle != nint.Zero) StripWindows.KeepOnTop(g.Overlay.CatcherHandle);
+            if (g.Overlay.CatcherHandle != IntPtr.Zero) StripWindows.KeepOnTop(g.Overlay.CatcherHandle);
             if (g.Overlay.IsHandleCreated) StripWindows.KeepOnTop(g.Overlay.Handle);
             if (g.Bar.IsHandleCreated) StripWindows.KeepOnTop(g.Bar.Handle);
             LiftOwnWindows(g);

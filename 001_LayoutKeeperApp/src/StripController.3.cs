@@ -19,8 +19,8 @@ internal sealed partial class StripController : IDisposable
         // where they are and only the other own windows get lifted.
         var skip = new HashSet<nint>
         {
-            grid.Overlay.IsHandleCreated ? grid.Overlay.Handle : nint.Zero,
-            grid.Bar.IsHandleCreated ? grid.Bar.Handle : nint.Zero,
+            grid.Overlay.IsHandleCreated ? grid.Overlay.Handle : IntPtr.Zero,
+            grid.Bar.IsHandleCreated ? grid.Bar.Handle : IntPtr.Zero,
             grid.Overlay.CatcherHandle,
         };
         // From the bottom up, so the gallery and the drop zone keep their order: each lift puts the window on top.
@@ -40,7 +40,7 @@ internal sealed partial class StripController : IDisposable
             // The owner right under it stays in the loop, else it would land above our window (Phase 7).
             var owner = StripWindows.OwnerOf(w);
             // A topmost owner is left alone and not recorded, so it stays topmost afterwards.
-            if (owner != nint.Zero && !StripWindows.IsTopmost(owner))
+            if (owner != IntPtr.Zero && !StripWindows.IsTopmost(owner))
             {
                 _lifted.Add(owner);
                 StripWindows.KeepOnTop(owner);
@@ -99,7 +99,7 @@ internal sealed partial class StripController : IDisposable
             var owner = StripWindows.OwnerOf(w);
             // A window whose owner is still topmost and wasn't lifted by us stays topmost, so it
             // doesn't sink below its owner.
-            if (owner == nint.Zero || _lifted.Contains(owner) || !StripWindows.IsTopmost(owner))
+            if (owner == IntPtr.Zero || _lifted.Contains(owner) || !StripWindows.IsTopmost(owner))
             {
                 // A window closed meanwhile is skipped rather than restyled.
                 if (WindowEnumerator.Exists(w))
@@ -115,10 +115,14 @@ internal sealed partial class StripController : IDisposable
 
     /// <summary>The tiler's windows and where it has put them, box by box: a minimized one is not in a box (Phase 7).</summary>
     private Dictionary<int, nint> WindowsInBoxes(GridSession grid) => _inBox
-        .Where(b => b.Value.GroupId == grid.Id
+        .Where(b => b.Value.Grid == grid.Id
                     && string.Equals(b.Value.Device, grid.Device, StringComparison.OrdinalIgnoreCase))
-        .GroupBy(b => b.Value.BoxIndex)
+        .GroupBy(b => b.Value.Box)
         .ToDictionary(g => g.Key, g => g.Last().Key);
+
+    /// <summary>What a box of the open grid is called in a message: its window's app, or its number.</summary>
+    private string BoxName(int box) => _grid is { } grid && WindowsInBoxes(grid).TryGetValue(box, out var w) && _inBox.TryGetValue(w, out var b)
+        ? b.App : L.T("Box {0}", box + 1);
 
     /// <summary>What each box needs, including the window being refit; a problem window takes what it really needs.</summary>
     private List<(int Width, int Height)?> BoxMinimums(GridSession grid, int box = -1, nint window = 0, bool learned = true)
@@ -203,7 +207,7 @@ internal sealed partial class StripController : IDisposable
                 return;
             // The copy keeps the ignore-case comparer so that keys differing only in case stay the
             // same entry.
-            var wellSizes = new Dictionary<string, int[]>(settings.MinimumWindowSizes, StringComparer.OrdinalIgnoreCase);
+            var wellSizes = settings.MinimumWindowSizes.ToDictionary(kv => kv.Key, kv => kv.Value, StringComparer.OrdinalIgnoreCase);
             wellSizes.Remove(key);
             _host.Service.Settings.Save(settings with { MinimumWindowSizes = wellSizes });
             AppLog.Info($"Strip: minimum size of {Path.GetFileName(open.Snapshot.ProcessPath)} forgotten");
@@ -258,7 +262,7 @@ internal sealed partial class StripController : IDisposable
             {
                 // At most three shapes are offered, in the order Suggestions gives them.
                 grid.Bar.ShowProblem(problem,
-                    [.. suggestions.Take(3).Select(s => (L.T("Switch to grid {0}", L.T(StripGrid.Name(s))), () => SwitchGrid(strip, s, box, window)))]);
+                    [.. suggestions.Take(3).Select(s => (L.T("Switch to grid {0}", L.T(StripGrid.Name(s))), (Action)(() => SwitchGrid(strip, s, box, window))))]);
             }
             return false;
         }

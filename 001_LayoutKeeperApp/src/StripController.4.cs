@@ -21,7 +21,7 @@ internal sealed partial class StripController : IDisposable
             AppSettings settings = _host.Service.Settings.Load();
             // The map is copied before the key is set, so the loaded settings object is not
             // changed in place. A repeated key overwrites the older minimum.
-            Dictionary<string, int[]> sizes = new(settings.MinimumWindowSizes) { [ScreenWizard.MinimumKey(w)] = logical };
+            Dictionary<string, int[]> sizes = new(settings.MinimumWindowSizes.ToDictionary(kv => kv.Key, kv => kv.Value)) { [ScreenWizard.MinimumKey(w)] = logical };
             _host.Service.Settings.Save(settings with { MinimumWindowSizes = sizes });
         }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException)

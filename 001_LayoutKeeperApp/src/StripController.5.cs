@@ -262,7 +262,7 @@ sealed partial class StripController : IDisposable
         ShowGridCore(s, tracks, ++_gridSession);
         // Fills the boxes with windows already on the screen; suppressHide keeps that first fill
         // from hiding those windows.
-        if (autoPlace) AutoFill(suppressHide: true);
+        if (autoPlace) AutoFill(placedAtOnce: true);
     }
 
     void ShowGridCore(StripForm s, GridTracks tracks, int id)
@@ -277,7 +277,7 @@ sealed partial class StripController : IDisposable
         _tracksOf[s.Device] = tracks;
 
         var rects = tracks.Boxes(area);
-        var overlay = new StripGridOverlay(area, rects, showHelp: true);
+        var overlay = new StripGridOverlay(area, rects, interactive: true);
         overlay.DividerDragged += DividerDragged;
         overlay.DividerReset += DividerReset;
         overlay.LabelDropped += LabelDropped;
@@ -313,7 +313,7 @@ sealed partial class StripController : IDisposable
         _grid.Escape = new StripEscape();
         _grid.Escape.Pressed += EscapePressed;
         // Drawn before it shows, or it opens on whatever was behind it.
-        Retile(_grid, 0, rebuild: false);
+        Retile(_grid, 0, place: false);
         CheckBoxed();
         overlay.Show();
         bar.ShowAt(area);
@@ -357,7 +357,7 @@ sealed partial class StripController : IDisposable
         // Dropping a label on an empty box does nothing; only a box holding a window can be
         // dragged out.
         if (_grid is { } grid && WindowsInBoxes(grid).TryGetValue(box, out var window))
-            GridWindowDropped(grid, window, box, at, snapBack: false);
+            GridWindowDropped(grid, window, box, at, byWindow: false, startedAt: null);
     }
 
     /// <summary>
@@ -401,7 +401,7 @@ sealed partial class StripController : IDisposable
         // Swapping is offered only when the target box's window is also recorded in _inBox; any
         // other target reads as a plain move.
         return inBoxes.TryGetValue(toBox, out var other) && _inBox.TryGetValue(other, out var there)
-            ? (L.T("Switch with {0}", there.Title), false)
+            ? (L.T("Switch with {0}", there.App), false)
             : (L.T("Move here"), false);
     }
 
@@ -424,9 +424,9 @@ sealed partial class StripController : IDisposable
         // One entry per track in box order, null where a box is empty or its window isn't
         // recorded, so index b lines up with box b in the check.
         var apps = Enumerable.Range(0, grid.Tracks.Count)
-            .Select(b => inBoxes.TryGetValue(b, out var w) && _inBox.TryGetValue(w, out var m) ? m.Title : null)
+            .Select(b => inBoxes.TryGetValue(b, out var w) && _inBox.TryGetValue(w, out var m) ? m.App : null)
             .ToList();
         return GridDrop.Check(grid.Tracks, grid.Inner,
-            BoxMinimums(grid, exclude: -1, except: 0, asDropped: true), apps, fromBox, toBox);
+            BoxMinimums(grid, box: -1, window: 0, learned: true), apps, fromBox, toBox);
     }
 }

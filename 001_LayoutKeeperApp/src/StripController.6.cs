@@ -48,7 +48,7 @@ internal sealed partial class StripController
         grid.Tracks = tracks;
         _tracksOf[grid.Device] = tracks;
         AppLog.Info("Strip: bars shifted for the drop (" + string.Join(", ", grid.Boxes.Select(r => $"{r.Width}x{r.Height}")) + ")");
-        Retile(grid, 0, retileWindow: true, clearLayout: true);
+        Retile(grid, 0, place: true, live: false);
       }
     }
     switch(kind)
@@ -168,6 +168,19 @@ internal sealed partial class StripController
     }
     RaiseBoxed(grid.Device, held.Select(m => m.Value).FirstOrDefault(), grid.Id);
     AppLog.Info($"Strip: grid {grid.Id} opened for editing; {held.Count} window(s) brought to the front in their boxes");
+  }
+
+  /// <summary>The screen's other windows minimized as its grid opens, each with where it stood, so
+  /// Cancel can put them back; the grid's own windows stay.</summary>
+  private void MinimizeOthers(GridSession grid)
+  {
+    foreach(var o in StripLive.Windows(_host.Service).Where(o => string.Equals(o.Snapshot.MonitorDeviceName, grid.Device, StringComparison.OrdinalIgnoreCase)
+      && !grid.InBoxBefore.ContainsKey(o.Handle) && !StripWindows.IsMinimized(o.Handle)))
+    {
+      if(StripWindows.PlacementOf(o.Handle) is not { } was) continue;
+      grid.MinimizedByGrid.Add((o.Handle, was));
+      StripWindows.Minimize(o.Handle);
+    }
   }
 
   /// <summary>The windows the grid minimized when it opened, back where they were, the last one first.</summary>

@@ -31,7 +31,7 @@ internal sealed partial class StripController : IDisposable
 
 		// The ones the grid picked up leave their boxes
 		foreach (var b in _inBox.Where(
-			b => b.Value.Group == id || b.Value.Group == grid.CarriedFrom).Select(b => b.Key).ToList())
+			b => b.Value.Grid == id || b.Value.Grid == grid.CarriedFrom).Select(b => b.Key).ToList())
 			_inBox.Remove(b);
 
 		// Windows that still exist go back into the boxes they were in before
@@ -83,7 +83,7 @@ internal sealed partial class StripController : IDisposable
 		if (grid is null || !_strips.TryGetValue(grid.Device, out var strip)) return;
 		// Windows this grid minimized itself still count as in use. Only windows that were already
 		// minimized count as free in the pool.
-		var minimizedByGrid = grid.MinimizedByGrid.Select(m => m.Window).ToHashSet();
+		var minimizedByGrid = grid.MinimizedByGrid.Select(m => m.Handle).ToHashSet();
 		var pool = strip.Items.Where(i => WindowEnumerator.Exists(i.Handle))
 			.Select(i => (Item: i, Free: i.Minimized && !minimizedByGrid.Contains(i.Handle))).ToList();
 		// As current data, so a window on the strip that was closed since doesn't cost
@@ -284,7 +284,7 @@ internal sealed partial class StripController : IDisposable
 		SystemEvents.DisplaySettingsChanged -= DisplayChanged;
 		SystemEvents.UserPreferenceChanged -= PreferenceChanged;
 		_refresh.Dispose(); _soon.Dispose(); _capture.Dispose(); _watcher?.Dispose();
-		foreach (var still in _stills.Values) still.Picture?.Dispose();
+		foreach (var still in _stills.Values) still.Image?.Dispose();
 		_stills.Clear();
 		_focus.Dispose(); _windowDragTimer.Dispose(); _rebuild.Dispose(); _reposition.Dispose();
 		CloseGrid();
@@ -337,7 +337,7 @@ internal sealed partial class StripController : IDisposable
 
 	/// <summary>The group's windows, by their box</summary>
 	private IReadOnlyList<(int Box, nint Window)> MembersOf(int id) =>
-		_inBox.Where(b => b.Value.Group == id).Select(b => (b.Value.Index, b.Key)).OrderBy(b => b.Item1).ToList();
+		_inBox.Where(b => b.Value.Grid == id).Select(b => (b.Value.Box, b.Key)).OrderBy(b => b.Item1).ToList();
 
 	/// <summary>The work area a group fills</summary>
 	private Rect AreaOf(GroupInfo g)

@@ -315,7 +315,6 @@ internal sealed partial class StripController : IDisposable
                     using (var folders = new FolderBrowserDialog
                            {
                                Description = L.T("Choose a folder to open"),
-                               UseDescriptionForTitle = true,
                            })
                     {
                         if (folders.ShowDialog(s) == DialogResult.OK)

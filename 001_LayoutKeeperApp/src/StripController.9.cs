@@ -102,7 +102,7 @@ internal sealed partial class StripController : IDisposable
                 var real = WindowPictures.VisibleFrame(o.Handle);
                 // A window that has moved out of its box since the last run is left alone; a
                 // minimized one has no usable frame, so it is restored into the box anyway.
-                if (!StripWindows.IsMinimized(o.Handle) && !StripBoxes.StillInBox(frame, real)) continue;
+                if (!StripWindows.IsMinimized(o.Handle) && !StripBoxes.StillInBox(frame, real, false)) continue;
                 taken.Add(o.Handle);
                 _inBox[o.Handle] = (g.Device, sg.Members[i].Box, real ?? frame, SimpleMapForm.AppName(o.Snapshot), g.Id);
             }
@@ -183,7 +183,7 @@ internal sealed partial class StripController : IDisposable
         // Steps pushed while the grid was shown are trimmed back to this depth below, leaving one
         // undo step for the whole apply.
         var root = _undo.Count;
-        ShowGrid(s, shape, tailored: false);
+        ShowGrid(s, shape, autoPlace: false);
         var entering = _grid;
         // ShowGrid can refuse; it has already told the user why.
         if (entering is null) return;   // whatever stopped it was already said
@@ -192,15 +192,15 @@ internal sealed partial class StripController : IDisposable
         // in the new grid count as placed.
         for (var i = 0; i < windows.Count && i < entering.Boxes.Count; i++)
         {
-            PutInBox(ItemOf(windows[i]), i, raise: false);
-            if (_inBox.TryGetValue(windows[i].Handle, out var b) && b.Group == entering.Id) put++;
+            PutInBox(ItemOf(windows[i]), i, false, []);
+            if (_inBox.TryGetValue(windows[i].Handle, out var b) && b.Grid == entering.Id) put++;
         }
         // These windows now sit in the new grid, so this screen's old grid goes: keeping it would make
         // the next refresh suggest the screen's own grid back to it.
         var gid = entering.Id;
         if (gridId is int old)
         {
-            foreach (var h in _inBox.Where(b => b.Value.Group == old).Select(b => b.Key).ToList()) _inBox.Remove(h);
+            foreach (var h in _inBox.Where(b => b.Value.Grid == old).Select(b => b.Key).ToList()) _inBox.Remove(h);
             _groups.Remove(old);
         }
         RaiseBoxed(device, windows.Count > 0 ? windows[0].Handle : 0, gid);

@@ -36,7 +36,7 @@ internal sealed partial class StripController : IDisposable
     private readonly Dictionary<string, GridTracks> _tracksOf = new(StringComparer.OrdinalIgnoreCase);
     private readonly Dictionary<nint, (int Width, int Height)> _minimumOf = new();
     // A strip whose window is being dragged: where it is, and what to set it to.
-    private readonly Dictionary<nint, (string Device, int Index, Rect Rect, string SetName, int SetCount)> _inBox = new();
+    private readonly Dictionary<nint, (string Device, int Box, Rect Frame, string App, int Grid)> _inBox = new();
     private readonly HashSet<nint> _lifted = new();                                        // the pictures moved into the grid, by handle
     private readonly List<Form> _liftedForms = new();                                      // the same pictures, for the end of it
     private readonly HashSet<nint> _learned = new();                                       // the ones that already know they are in a grid
@@ -44,7 +44,7 @@ internal sealed partial class StripController : IDisposable
     private readonly HashSet<nint> _maximizedMembers = new();                          // windows that were maximized at some point while on the desktop
     private readonly Dictionary<nint, StripPlacement> _placedFrom = new();             // where each window was when the session began
     private GridSession _grid;
-    private nint _foreground = nint.Zero;
+    private nint _foreground = IntPtr.Zero;
     private bool _previewDragging;                               // the mouse is on a preview
     private bool _stripDragging;                                 // a strip is being dragged
     private int _menusOpen;                                      // a menu is open: a menu closing must not hide the grid or refresh
@@ -309,7 +309,7 @@ internal sealed partial class StripController : IDisposable
         }
         // Each window is keyed with its virtual desktop id, or an empty string when there is none,
         // so the order kept for each strip survives windows moving between desktops.
-        _order = StripMath.Order(_order, all.Select(o => (o.Handle, o.Snapshot.Explorer?.DesktopId ?? string.Empty)).ToList());
+        _order = StripMath.Order(_order, all.Select(o => (o.Handle, o.Snapshot.MonitorDeviceName)).ToList());
         var byHandle = all.ToDictionary(o => o.Handle);
         _lastOpen = byHandle;                    // the windows, for naming a group's member while it is away
         // This has to come after _order and _lastOpen are set, since it reads which windows the
@@ -336,6 +336,10 @@ internal sealed partial class StripController : IDisposable
         foreach (var h in _triedAt.Keys.Where(h => !byHandle.TryGetValue(h, out var o) || !WantsStrip(o)).ToList()) _triedAt.Remove(h);
     }
 
+    /// <summary>Whether a window gets a picture on its screen's strip: not while it sits in a grid
+    /// box and boxed windows are kept off the strip.</summary>
+    private bool WantsStrip(OpenWindow o) => !(_settings.HideBoxed && _inBox.ContainsKey(o.Handle));
+
     private static StripItem ItemOf(OpenWindow o)
         => new StripItem(o.Handle, o.Snapshot, SimpleMapForm.AppName(o.Snapshot), o.Snapshot.State == WindowState.Minimized, o.Snapshot.State == WindowState.Maximized);
 
@@ -349,7 +353,7 @@ internal sealed partial class StripController : IDisposable
             foreach (var s in _strips.Values) s.EnsurePlaced();
         var f = StripWindows.Foreground();
         // Our own forms never become the remembered foreground window.
-        if (f == nint.Zero || Control.FromHandle(f) is not null) return;       // ours
+        if (f == IntPtr.Zero || Control.FromHandle(f) is not null) return;       // ours
         // Nothing more is done until the foreground window changes.
         if (f == _foreground) return;
         _foreground = f;

@@ -417,7 +417,7 @@ internal sealed class StripGridCatcher : StripPopup
 {
     private readonly StripGridOverlay _overlay;
 
-    public StripGridCatcher(StripGridOverlay overlay, Rect area) : base(interactive: false)
+    public StripGridCatcher(StripGridOverlay overlay, Rect area) : base(focusable: false)
     {
         _overlay = overlay;
         // This title is what the window is listed under in other programs' window lists.

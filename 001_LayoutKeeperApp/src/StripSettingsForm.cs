@@ -260,9 +260,9 @@ internal sealed class StripSettingsForm : Form
             {
                 Width = S(300), BackColor = StripForm.Raised, ForeColor = StripForm.Ink,
                 BorderStyle = BorderStyle.FixedSingle, AccessibleName = L.T("License key"),
-                PlaceholderText = L.T("License key (LK-...)"),
             };
             keyRow.Controls.Add(_keyBox);
+            WindowChrome.SetCueBanner(_keyBox.Handle, L.T("License key (LK-...)"));
             Button(L.T("Activate"), () => _ = ActivateAsync(), keyRow);
             FlowLayoutPanel linkRow = Row();
             Button(L.T("Remove from this PC"), () => _ = DeactivateAsync(), linkRow);

@@ -23,7 +23,7 @@ internal sealed class StripZonesOverlay : StripCanvas
     {
         this.taskbarBelow = taskbarBelow;
         // Same 16% the drag hit-test uses — what you see lit is what you get.
-        _zones = StripMath.SnapZones(screen, StripMath.SnapZoneFraction);
+        _zones = StripMath.SnapZones(screen, StripMath.SnapZone);
     }
 
     public void Highlight(StripEdge edge)

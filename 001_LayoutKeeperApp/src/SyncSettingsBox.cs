@@ -43,7 +43,7 @@ internal sealed class SyncSettingsBox : Card
 			WrapContents = false,
 			Margin = new Padding(18, 0, 3, 4)
 		};
-		folderRow.Controls.AddRange(_choose, _folderText);
+		folderRow.Controls.AddRange(new Control[] { _choose, _folderText });
 
 		var body = new FlowLayoutPanel
 		{
@@ -53,7 +53,7 @@ internal sealed class SyncSettingsBox : Card
 			Dock = DockStyle.Top,
 			Padding = new Padding(2)
 		};
-		body.Controls.AddRange(
+		body.Controls.AddRange(new Control[] {
 			_off,
 			_cloud,
 			new Label
@@ -73,7 +73,7 @@ internal sealed class SyncSettingsBox : Card
 				ForeColor = Theme.SoftText,
 				Margin = new Padding(21, 0, 3, 2)
 			},
-			folderRow);
+			folderRow });
 		Controls.Add(body);
 
 		foreach ((ThemedRadio radio, SyncMode mode) in new[] { (_off, SyncMode.Off),
@@ -152,7 +152,6 @@ internal sealed class SyncSettingsBox : Card
 		{
 			Description = L.T("Choose a folder all your PCs can reach. LayoutKeeper puts a \"LayoutKeeper Sync\" folder in it."),
 			SelectedPath = _service.Settings.Load().SyncFolder ?? "",
-			UseDescriptionForTitle = true
 		};
 		Form? host = FindForm();
 		// A cancelled dialog or a blank path leaves settings untouched and returns false.

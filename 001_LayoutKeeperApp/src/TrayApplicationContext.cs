@@ -489,6 +489,34 @@ internal sealed partial class TrayApplicationContext : ApplicationContext, ISimp
         }
     }
 
+    /// <summary>
+    /// A window left its maximized or minimized state: it goes back to its spot in the layout on
+    /// screen, when the setting for that asks for it.
+    /// </summary>
+    private void BackToZone(nint hwnd, bool unminimized = false)
+    {
+        var settings = _service.Settings.Load();
+        if (!(unminimized ? settings.MinimizedBackToSpot : settings.ZoneAfterUnmaximize)
+            || _restoring || _screenLocked || _sessionEnding
+            || _service.ActiveLayout is not { } name || _service.Layouts.Load(name) is not { } layout
+            || !MonitorSetup.Fits(layout, DisplayEnumerator.GetMonitors()))
+        {
+            return;
+        }
+
+        var open = WindowEnumerator.GetOpenWindows();
+        // Only a window the layout keeps in a normal spot; a maximized one is where it belongs.
+        if (open.FirstOrDefault(o => o.Handle == hwnd) is { } now
+            && WindowMatcher.Match(layout.Windows, open).FirstOrDefault(m => m.Open?.Handle == hwnd)?.Saved
+                is { State: WindowState.Normal } saved)
+        {
+            LayoutRestorer.PlaceOne(layout, saved, now);
+        }
+    }
+
+    /// <summary>The user stopped moving or sizing a window.</summary>
+    private void WindowMoveEnded(nint hwnd) => SimpleMoveEnded(hwnd);
+
     /// <summary>A move ended: in Simple, a window for the map and a save once the moves stop.</summary>
     private void SimpleMoveEnded(nint hwnd)
     {
@@ -680,7 +708,7 @@ internal sealed partial class TrayApplicationContext : ApplicationContext, ISimp
         var open = WindowEnumerator.GetOpenWindows();
         var monitors = DisplayEnumerator.GetMonitors();
         // A copy is looped over so entries can be removed while going through it.
-        foreach (var (hwnd, (layoutName, _)) in _pending.ToList())
+        foreach (var (hwnd, (layoutName, _)) in _pending.Select(p => (p.Key, p.Value)).ToList())
         {
             var o = open.FirstOrDefault(w => w.Handle == hwnd);
             var layout = _service.Layouts.Load(layoutName);
@@ -2256,7 +2284,7 @@ internal sealed partial class TrayApplicationContext : ApplicationContext, ISimp
         _map.Activate();
     }
 
-    Layout ISimpleHost.Service => _service;
+    LayoutService ISimpleHost.Service => _service;
     SimpleHistory ISimpleHost.History => _history;
     string? ISimpleHost.OnScreenLayout => _service.ActiveLayout;
     Task ISimpleHost.SwitchTo(Layout layout) => Restore(layout, "Simple map");
@@ -2319,7 +2347,7 @@ internal sealed partial class TrayApplicationContext : ApplicationContext, ISimp
     void ISimpleHost.PutBack(nint window)
     {
         // Removed even when the layout is gone, so a stale entry can't stay pending.
-        if (!_pending.Remove(window, out var pending) || _service.Layouts.Load(pending.Layout) is not { } layout)
+        if (!(_pending.TryGetValue(window, out var pending) && _pending.Remove(window)) || _service.Layouts.Load(pending.Layout) is not { } layout)
         {
             return;
         }
@@ -2343,7 +2371,7 @@ internal sealed partial class TrayApplicationContext : ApplicationContext, ISimp
     /// <summary>Unlocks the screens the window was moved between, then saves the move.</summary>
     void ISimpleHost.UnlockAndSave(nint window)
     {
-        if (!_pending.Remove(window, out var pending) || _service.Layouts.Load(pending.Layout) is not { } layout)
+        if (!(_pending.TryGetValue(window, out var pending) && _pending.Remove(window)) || _service.Layouts.Load(pending.Layout) is not { } layout)
         {
             return;
         }

@@ -306,7 +306,7 @@ internal sealed class YourPcsPage : FlowLayoutPanel
         // Settings are loaded again after the dialog closes, and the map is rebuilt with
         // case-insensitive keys. Saving a new record leaves the loaded settings unchanged. Only
         // this PC's entry is replaced.
-        Dictionary<string, ConnectChoice> connect = new(_service.Settings.Load().ConnectTo, StringComparer.OrdinalIgnoreCase)
+        Dictionary<string, ConnectChoice> connect = new(_service.Settings.Load().ConnectTo.ToDictionary(p => p.Key, p => p.Value), StringComparer.OrdinalIgnoreCase)
         {
             [pc.Key] = choice
         };

@@ -208,6 +208,9 @@ public sealed record AppSettings
     /// <summary>Custom screen grids.</summary>
     public IReadOnlyList<ScreenGrid> CustomGrids { get; set; } = [];
 
+    /// <summary>The grid of one's own the live zones use, by name; null for none.</summary>
+    public string? ZoneGridName { get; init; }
+
     /// <summary>When a window's size changes inside its zone, the windows beside it are resized to what's left.
     /// On by default.</summary>
     public bool ResizeNeighbours { get; init; } = true;

@@ -9,4 +9,7 @@ public sealed record InstalledApp(string Name, string Entry, string IconSource)
     public bool IsIgnored(IEnumerable<string> ignored)
         => ignored.Any(entry => string.Equals(entry, Entry, StringComparison.OrdinalIgnoreCase)
             || (entry.Contains('\\') && string.Equals(Path.GetFileName(entry), Entry, StringComparison.OrdinalIgnoreCase)));
+
+    /// <summary>Whether this is the app of a row of Settings' app lists.</summary>
+    public bool Matches(IgnoreCandidate row) => IsIgnored([row.Entry]) || row.MatchingEntries([Entry]).Count > 0;
 }

@@ -45,6 +45,9 @@ public sealed record Layout(
     /// <summary>Locked against renaming and deleting from the UI.</summary>
     public bool Protected { get; init; }
 
+    /// <summary>This layout's own choice for saving window moves; null follows the setting.</summary>
+    public bool? SaveWindowMoves { get; init; }
+
     /// <summary>Desktop icons saved with the layout; their positions are relative to the monitors.</summary>
     public IReadOnlyList<DesktopIcon> Icons { get; init; } = Array.Empty<DesktopIcon>();
 

@@ -146,7 +146,7 @@ public sealed class LayoutService
     }
 
     /// <summary>How long a window has to have been open before its place is saved.</summary>
-    public TimeSpan NewWindowAge { get; init; }
+    public TimeSpan NewWindowAge { get; set; }
 
     /// <summary>Whether the last update held back because windows were still moving.</summary>
     public bool WaitingToSettle { get; private set; }

@@ -771,7 +771,7 @@ public static class ScreenWizard
         return Core.ScreenWizard.ZoneRect(screen.Monitor.WorkArea, grid, grid.Zones[zone], Core.ScreenWizard.ScaledGap(screen.Gap, screen.Monitor));
     }
 
-    public static System.Nullable<System.ValueTuple<int, int>> TooSmall(Core.WizardPlan plan, Core.WizardWindow w)
+    public static (int Width, int Height)? TooSmall(Core.WizardPlan plan, Core.WizardWindow w)
         {
         System.Nullable<int> zone = w.Zone;
         System.Nullable<System.ValueTuple<int, int>> result;
@@ -863,7 +863,7 @@ public static class ScreenWizard
             .ToList();
         }
 
-    public static System.Nullable<System.ValueTuple<int, int>> MeasuredMinimum(Core.Rect zone, Core.Rect frame, Core.MonitorSnapshot monitor, System.Nullable<System.ValueTuple<int, int>> known)
+    public static (int Width, int Height)? MeasuredMinimum(Core.Rect zone, Core.Rect frame, Core.MonitorSnapshot monitor, System.Nullable<System.ValueTuple<int, int>> known)
         {
         // A frame that fits the zone, allowing 4 px, shows no minimum.
         if (frame.Width <= zone.Width + 4 && frame.Height <= zone.Height + 4)

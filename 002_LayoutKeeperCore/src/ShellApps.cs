@@ -42,6 +42,10 @@ public static class ShellApps
         return Path.GetFileNameWithoutExtension(app.Entry);
     }
 
+    /// <summary>A row with no window is named by the installed app it stands for, when known.</summary>
+    public static string NameOf(IgnoreCandidate app, IReadOnlyList<InstalledApp>? installed) =>
+        app.Windows.Count == 0 && installed?.FirstOrDefault(a => a.Matches(app)) is { } found ? found.Name : NameOf(app);
+
     public static string NameOf(WindowSnapshot w)
     {
         // A window from a packaged app is named the same way as a packaged entry, before its

@@ -191,6 +191,9 @@ public sealed class UserStore
 	public void SetEmail(string id, string? email)
 		=> Update(id, u => u with { Email = string.IsNullOrWhiteSpace(email) ? null : email.Trim() });
 
+	/// <summary>The address kept for this computer: the first user's.</summary>
+	public string? Email => Find(MainId)?.Email;
+
 	public UserProfile? Find(string id) => Load().Users.FirstOrDefault(u => u.Id == id);
 
 	private void Update(string id, Func<UserProfile, UserProfile> change)

@@ -57,6 +57,8 @@ public sealed class WizardPlan
     /// <summary>Minimum window sizes, keyed case-insensitively.</summary>
     public System.Collections.Generic.Dictionary<string, (int Width, int Height)> MinimumSizes { get; } = new(System.StringComparer.OrdinalIgnoreCase);
     public bool OnScreen { get; init; }
+    /// <summary>The plan is handed to the live zones when its editor closes.</summary>
+    public bool Connect { get; set; }
 
     /// <summary>
     /// Matches device names case-insensitively and returns the first match, or null when no screen

@@ -65,7 +65,7 @@ public static class GridSuggest
     /// <summary>The suggestions with the one a grid is using now kept at the front and flagged
     /// as current, so reopening the picker on a grid offers it again even once there are
     /// more layouts than fit. Empty when the screens have nowhere to go.</summary>
-    public static IReadOnlyList<ValueTuple<GridShape, bool>> ForScreen(int windows, GridShape? current,
+    public static IReadOnlyList<(GridShape Shape, bool Current)> ForScreen(int windows, GridShape? current,
                                               Rect area, IReadOnlyList<ValueTuple<int, int>?> minimums,
                                               int most = 2)
     {

@@ -628,6 +628,11 @@ public static class StripGroups
     /// </summary>
     public static (int Width, int Height)? WithGap((int Width, int Height)? minimum, int gap) =>
         minimum is var (width, height) ? (width + gap, height + gap) : null;
+
+    /// <summary>The chosen windows in the order they stand: screen by screen in the order given,
+    /// and along each screen's strip.</summary>
+    public static IEnumerable<T> SelectionOrder<T>(IReadOnlyList<IReadOnlyList<T>> screens, ICollection<T> selected) =>
+        screens.SelectMany(s => s).Where(selected.Contains).Distinct();
 }
 
 /// <summary>
