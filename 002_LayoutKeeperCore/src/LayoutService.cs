@@ -490,6 +490,7 @@ public sealed class LayoutService
         _lastSeen = null;
         _backedUp = false;
         _watch = [];
+        UseFolder(AppPaths.DataDirectory);
     }
 
     private int _dropChecks;
