@@ -17,8 +17,9 @@
  *   # a comment (kept when the file is written back)
  *   monitor <device> <l> <t> <r> <b> <wl> <wt> <wr> <wb> <dpi> <primary 0|1> [<edid> [<path>]] [| <friendly name>]
  *       Bounds l t r b and work area wl wt wr wb in screen pixels (right/bottom exclusive),
- *       e.g. "monitor \\.\DISPLAY1 0 0 1280 800 0 0 1280 760 96 1 DEL:40F2 - | DELL P2419H".
- *       <edid> is "MMMM:PPPP" (manufacturer and product code, hex) or "-"; <path> is the
+ *       e.g. "monitor \\.\DISPLAY1 0 0 1280 800 0 0 1280 760 96 1 10AC:40F2 - | DELL P2419H".
+ *       <edid> is "MMMM:PPPP", the EDID manufacturer and product codes in hex as the
+ *       display-config calls report them (10AC is "DEL"), or "-"; <path> is the
  *       monitor's device path or "-". The display-config calls report these.
  *   window <hwnd> <pid> <show> <flags> <owner> <exstyle> <l> <t> <r> <b> <exe> | <class> | <title>
  *       One top-level window. Window lines are the z-order, top window first.

@@ -1,3 +1,4 @@
+using System.Reflection;
 using System.Runtime.InteropServices;
 using LayoutKeeper.Core.Interop;
 
@@ -82,7 +83,7 @@ public static class DesktopIcons
     private static T? Safe<T>(Func<T> work)
     {
         try { return work(); }
-        catch (Exception ex) when (ex is COMException or InvalidCastException or ArgumentException or UnauthorizedAccessException)
+        catch (Exception ex) when (ex is COMException or TargetInvocationException or InvalidCastException or ArgumentException or UnauthorizedAccessException)
         {
             AppLog.Info($"Desktop icons: {ex.GetType().Name} {ex.Message}");
             return default;
