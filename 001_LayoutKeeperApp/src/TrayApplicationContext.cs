@@ -1855,9 +1855,9 @@ internal sealed partial class TrayApplicationContext : ApplicationContext, ISimp
         }
 
         // Trial and license ends have separate flags; each is shown once.
-        if (status.Kind != LicenseKind.Trial || (status.LicenseEnded ? settings.LicenseEndedNoticeShown : settings.TrialEndedNoticeShown))
+        if (status.Kind != LicenseKind.TrialEnded || (status.LicenseEnded ? settings.LicenseEndedNoticeShown : settings.TrialEndedNoticeShown))
         {
-            return;   // not a trial, or already announced
+            return;   // not ended, or already announced
         }
 
         _service.Settings.Save(status.LicenseEnded
