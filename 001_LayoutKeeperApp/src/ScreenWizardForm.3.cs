@@ -274,11 +274,11 @@ internal sealed partial class ScreenWizardForm : Form, ILiveWizard
         if (!a.SameAs(b)) return false;
         // Only the inner cuts are compared, from index 1 to count - 1, as the outer edges are
         // always the same; cuts within 0.0001 count as equal.
-        return Same(a.ColumnFractions, b.ColumnFractions, a.Cols) && Same(a.RowFractions, b.RowFractions, a.Rows);
+        return Same(a.ColumnEdge, b.ColumnEdge, a.Cols) && Same(a.RowEdge, b.RowEdge, a.Rows);
     }
 
-    private static bool Same(IReadOnlyList<double> a, IReadOnlyList<double> b, int count) =>
-        Enumerable.Range(1, Math.Max(0, count - 1)).All(i => Math.Abs(a[i] - b[i]) < 0.0001);
+    private static bool Same(Func<int, double> a, Func<int, double> b, int count) =>
+        Enumerable.Range(1, Math.Max(0, count - 1)).All(i => Math.Abs(a(i) - b(i)) < 0.0001);
 
     /// <summary>
     /// Every shape that fits, to pick from. Clicking one is the same as if it had been one in the row. "Make my

@@ -686,7 +686,7 @@ internal sealed partial class ScreenWizardForm : Form, ILiveWizard
                 var scale = Math.Min(1d, 480d / r.Width);
                 _cuts[w] = new Bitmap(whole, Math.Max(1, (int)(r.Width * scale)), Math.Max(1, (int)(r.Height * scale)));
             }
-            catch (Exception e) when (e is System.ComponentModel.Win32Exception or ArgumentException or System.Runtime.InteropServices.ExternalException)
+            catch (Exception e) when (e is System.ComponentModel.Win32Exception or ArgumentException or System.Runtime.InteropServices.ExternalException or InvalidOperationException)
             {
                 // The screen couldn't be read: the window shows its picture or its icon instead.
             }

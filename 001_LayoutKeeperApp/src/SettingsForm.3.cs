@@ -17,7 +17,7 @@ internal sealed partial class SettingsForm : Form
                     Path.GetFileNameWithoutExtension(path), name),
                 "LayoutKeeper", MessageBoxButtons.OK, MessageBoxIcon.Information);
         }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidOperationException or System.Runtime.InteropServices.COMException)
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidOperationException or System.Runtime.InteropServices.COMException or NotImplementedException)
         {
             ShowError(L.T("Couldn't create the shortcut: {0}", ex.Message));
         }
