@@ -7,6 +7,6 @@ for out in 002_LayoutKeeperCore/bin/Release/net48 001_LayoutKeeperApp/bin/Releas
   [ -d "$out" ] && bash stubs/build.sh "$out"
 done
 if [ "${1:-}" = test ]; then
-  runner=$(ls -d ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net48)
+  runner=${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net48
   mono "$runner/xunit.console.exe" tests/LayoutKeeper.Tests/bin/Release/net48/LayoutKeeper.Tests.dll -noshadow
 fi
