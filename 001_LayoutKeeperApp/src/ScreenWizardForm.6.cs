@@ -74,7 +74,7 @@ internal sealed partial class ScreenWizardForm : Form, ILiveWizard
     /// <summary>Grabs a window's frame, clipped to the part of it that is actually visible and
     /// scaled down to thumbnail size, so a tile costs bytes rather than a full window's
     /// worth.</summary>
-    private static Bitmap? Shoot(IntPtr window)
+    internal static Bitmap? Shoot(IntPtr window)
     {
         // A null bounds or one larger than 10000 on either side fails the pattern, so no frame
         // bitmap is made for it.
