@@ -6,7 +6,7 @@ namespace LayoutKeeper.App;
 /// Every shape that fits a screen, by category, to pick from, and "Make my own" for the shape
 /// builder. <see cref="Chosen"/> or <see cref="MakeMyOwn"/> holds the answer.
 /// </summary>
-internal sealed class MoreShapesForm : Form
+internal sealed class MoreShapesForm : SmallDialog
 {
     private readonly ListBox _list = new() { Width = 360, Height = 320, IntegralHeight = false, AccessibleName = "Shapes", BorderStyle = BorderStyle.FixedSingle };
     private readonly List<Shape> _shapes;
@@ -18,20 +18,8 @@ internal sealed class MoreShapesForm : Form
     public bool MakeMyOwn { get; private set; }
 
     public MoreShapesForm(ScreenWizardForm wizard, WizardPlan plan, WizardScreen screen, IReadOnlyList<ScreenGrid> mine)
+        : base(L.T("Grids for {0}", wizard.ScreenName(screen)))
     {
-        SuspendLayout();
-        AutoScaleDimensions = new SizeF(96F, 96F);
-        AutoScaleMode = AutoScaleMode.Dpi;
-        Text = L.T("Grids for {0}", wizard.ScreenName(screen));
-        FormBorderStyle = FormBorderStyle.FixedDialog;
-        MaximizeBox = false;
-        MinimizeBox = false;
-        ShowInTaskbar = false;
-        StartPosition = FormStartPosition.CenterParent;
-        AutoSize = true;
-        AutoSizeMode = AutoSizeMode.GrowAndShrink;
-        Padding = new Padding(12);
-
         // Shapes made for ultrawide or portrait screens are offered only on those.
         var kind = ScreenWizard.ShapeOf(screen.Monitor);
         _shapes = ShapeCatalog.Everything(mine)
@@ -48,9 +36,11 @@ internal sealed class MoreShapesForm : Form
         if (screen.Grid is { } grid)
             _list.SelectedIndex = _shapes.FindIndex(s => ScreenWizardForm.SameShape(s.Grid, grid));
 
-        var ok = new ThemedButton(L.T("Use"), true) { DialogResult = DialogResult.OK, Enabled = _list.SelectedIndex >= 0 };
-        var cancel = new ThemedButton(L.T("Cancel")) { DialogResult = DialogResult.Cancel };
-        var own = new ThemedButton(L.T("Make my own...")) { DialogResult = DialogResult.OK, Enabled = !screen.Locked };
+        var cancel = AddButton(L.T("Cancel"), DialogResult.Cancel);
+        var ok = AddButton(L.T("Use"), DialogResult.OK, primary: true);
+        ok.Enabled = _list.SelectedIndex >= 0;
+        var own = AddButton(L.T("Make my own..."), DialogResult.OK);
+        own.Enabled = !screen.Locked;
         own.Click += (_, _) => MakeMyOwn = true;
         _list.SelectedIndexChanged += (_, _) => ok.Enabled = _list.SelectedIndex >= 0;
         _list.DoubleClick += (_, _) =>
@@ -61,16 +51,8 @@ internal sealed class MoreShapesForm : Form
         };
         AcceptButton = ok;
         CancelButton = cancel;
-        var buttons = new FlowLayoutPanel { FlowDirection = FlowDirection.RightToLeft, AutoSize = true, Dock = DockStyle.Fill, Margin = new Padding(0, 12, 0, 0) };
-        buttons.Controls.AddRange([cancel, ok, own]);
-
-        var layout = new TableLayoutPanel { ColumnCount = 1, AutoSize = true, Dock = DockStyle.Fill };
-        layout.Controls.Add(new Label { Text = L.T("Every grid that fits this screen ({0} window(s) on it):", plan.On(screen.Monitor.DeviceName).Count()), AutoSize = true, Margin = new Padding(0, 0, 0, 6) });
-        layout.Controls.Add(_list);
-        layout.Controls.Add(buttons);
-        Controls.Add(layout);
-        ResumeLayout(false);
-        PerformLayout();
-        Theme.ApplyWindow(this);
+        Body.Controls.Add(new Label { Text = L.T("Every grid that fits this screen ({0} window(s) on it):", plan.On(screen.Monitor.DeviceName).Count()), AutoSize = true, Margin = new Padding(0, 0, 0, 6) });
+        Body.Controls.Add(_list);
+        Finish();
     }
 }
