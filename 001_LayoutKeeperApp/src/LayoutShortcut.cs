@@ -51,7 +51,7 @@ internal static class LayoutShortcut
     /// </summary>
     public static string Create(string layoutName)
     {
-        string exe = Application.ExecutablePath
+        string exe = Environment.ProcessPath
             ?? throw new InvalidOperationException("Couldn't find LayoutKeeper's program file.");
         // Double quotes are removed from the name so that it cannot end the quoted argument early.
         // RequestedLayout then gets the name without them.

@@ -708,7 +708,7 @@ internal sealed partial class TrayApplicationContext : ApplicationContext, ISimp
         var open = WindowEnumerator.GetOpenWindows();
         var monitors = DisplayEnumerator.GetMonitors();
         // A copy is looped over so entries can be removed while going through it.
-        foreach (var (hwnd, (layoutName, _)) in _pending.Select(p => (p.Key, p.Value)).ToList())
+        foreach (var (hwnd, (layoutName, _)) in _pending.ToList())
         {
             var o = open.FirstOrDefault(w => w.Handle == hwnd);
             var layout = _service.Layouts.Load(layoutName);
@@ -2347,7 +2347,7 @@ internal sealed partial class TrayApplicationContext : ApplicationContext, ISimp
     void ISimpleHost.PutBack(nint window)
     {
         // Removed even when the layout is gone, so a stale entry can't stay pending.
-        if (!(_pending.TryGetValue(window, out var pending) && _pending.Remove(window)) || _service.Layouts.Load(pending.Layout) is not { } layout)
+        if (!_pending.Remove(window, out var pending) || _service.Layouts.Load(pending.Layout) is not { } layout)
         {
             return;
         }
@@ -2371,7 +2371,7 @@ internal sealed partial class TrayApplicationContext : ApplicationContext, ISimp
     /// <summary>Unlocks the screens the window was moved between, then saves the move.</summary>
     void ISimpleHost.UnlockAndSave(nint window)
     {
-        if (!(_pending.TryGetValue(window, out var pending) && _pending.Remove(window)) || _service.Layouts.Load(pending.Layout) is not { } layout)
+        if (!_pending.Remove(window, out var pending) || _service.Layouts.Load(pending.Layout) is not { } layout)
         {
             return;
         }
