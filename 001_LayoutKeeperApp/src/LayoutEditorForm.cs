@@ -266,7 +266,7 @@ internal sealed class LayoutEditorForm : Form
 		_opensLabel.Text = explorer ? L.T("Opens this folder:")
 			: document ? L.T("Opens in: {0}", AppName(w))
 			: L.T("Opens: {0}", AppName(w));
-		_openWithBox.AccessibleDescription = explorer ? L.T("Home / This PC") : L.T("Choose a file");
+		WindowChrome.SetCueBanner(_openWithBox.Handle, explorer ? L.T("Home / This PC") : L.T("Choose a file"));
 		_openWithHint.Text = explorer ? L.T("Leave it empty for a plain File Explorer window.")
 			: document ? L.T("Used when LayoutKeeper starts the app. If the app is already open, the file isn't opened.")
 			: L.T("The app opens as usual.");
