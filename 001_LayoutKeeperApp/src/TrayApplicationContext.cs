@@ -351,6 +351,7 @@ internal sealed partial class TrayApplicationContext : ApplicationContext, ISimp
             _settings?.RefreshLayouts();
             if (firstRun.WantsScreenTour)
             {
+                ShowFullSettings();
                 // Posted, so the tour starts after the first-run window has gone.
                 _settings?.BeginInvoke(() => _settings?.StartScreenTour());
             }
@@ -1519,7 +1520,7 @@ internal sealed partial class TrayApplicationContext : ApplicationContext, ISimp
         if (_settings is { IsDisposed: false } f)
         {
             _settings.Close();
-            ShowSettings();
+            ShowFullSettings();
         }
         return true;
     }
@@ -2171,7 +2172,7 @@ internal sealed partial class TrayApplicationContext : ApplicationContext, ISimp
             _settings.LanguageChanged += () =>
             {
                 _settings?.Close();
-                ShowSettings();
+                ShowFullSettings();
             };
         }
 
@@ -2289,7 +2290,7 @@ internal sealed partial class TrayApplicationContext : ApplicationContext, ISimp
     string? ISimpleHost.OnScreenLayout => _service.ActiveLayout;
     Task ISimpleHost.SwitchTo(Layout layout) => Restore(layout, "Simple map");
     IReadOnlyList<string> ISimpleHost.ReloadHotkeys() => RegisterHotkeys(notifyFailures: false);
-    void ISimpleHost.MoreSettings() => _strips?.OpenSettingsHere();
+    void ISimpleHost.MoreSettings() => ShowFullSettings();
 
     IReadOnlyCollection<nint> ISimpleHost.PendingLocked => _pending.Keys;
     bool ISimpleHost.SavingMoves => _movedTimer.Enabled || _savingMoves;
@@ -2489,7 +2490,7 @@ internal sealed partial class TrayApplicationContext : ApplicationContext, ISimp
     void IStripHost.ShowLayoutSwitcher() => ShowSwitcher();
     ILicensing IStripHost.Licensing => _licensing;
     IReadOnlyList<string> IStripHost.ReloadHotkeys() => RegisterHotkeys(notifyFailures: false);
-    void IStripHost.MoreSettings() => _strips?.OpenSettingsHere();
+    void IStripHost.MoreSettings() => ShowFullSettings();
     void IStripHost.LayoutsChanged()
     {
         RegisterHotkeys(notifyFailures: false);
