@@ -69,6 +69,7 @@ internal sealed class TidyMenu : ToolStripDropDown
         }
 
         // A ToolStripDropDown holds only items, so the panel of rows is wrapped in a control host.
+        layout.Size = layout.PreferredSize;
         var host = new ToolStripControlHost(layout)
         {
             AutoSize = true,
