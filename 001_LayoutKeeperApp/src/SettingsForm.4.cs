@@ -259,17 +259,19 @@ internal sealed partial class SettingsForm : Form
             var entry = key ?? row.Entry;
             check.CheckedChanged += (_, _) =>
             {
+                picker.Enabled = check.Checked;
                 if (check.Checked && picker.SelectedItem is string chosen)
                     SetTrigger(entry, chosen);
                 else if (check.Checked)
                 {
-                    // Ticking with no layout chosen selects the first one; the resulting selection
-                    // change does not save by itself, so the row is not saved yet.
-                    picker.SelectedIndex = 0;
+                    // Ticking with no layout chosen shows the first one, if any, in the box it
+                    // enables; a selection set in code does not save, so the row is saved when
+                    // a layout is chosen there.
+                    if (picker.Items.Count > 0) picker.SelectedIndex = 0;
                 }
                 else SaveSettings(s => s with
                 {
-                    AppTriggers = s.AppTriggers.Where(t => t.Key != key!)
+                    AppTriggers = s.AppTriggers.Where(t => t.Key != entry)
                         .ToDictionary(t => t.Key, t => t.Value, StringComparer.OrdinalIgnoreCase),
                 });
             };
