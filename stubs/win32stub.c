@@ -283,13 +283,13 @@ static POINT_ ws_off(int m)
 
 /* ---------- events for WinEvent hooks ---------- */
 
-typedef struct { uint32_t ev; H h; uint32_t tid, time; } Ev;
+typedef struct { uint32_t ev; H h; uint32_t tid, time, seq; } Ev;
 typedef struct {
     H id; uint32_t min, max, pid, tid, flags; void *proc; pthread_t thread;
     Ev *q; int nq, capq;
 } Hook;
 static Hook hooks[64]; static int nhooks; static H next_hook = 0x00E00001;
-static __thread int delivering;
+static __thread int delivering; static uint32_t next_seq;
 
 static void raise_ev(uint32_t ev, const Win *w)
 {
@@ -301,7 +301,7 @@ static void raise_ev(uint32_t ev, const Win *w)
         if ((k->flags & 2) && w->pid == (uint32_t)getpid()) continue; /* WINEVENT_SKIPOWNPROCESS */
         if (k->nq >= 10000) { memmove(k->q, k->q + 1, sizeof(Ev) * --k->nq); }
         if (k->nq == k->capq) { k->capq = k->capq ? k->capq * 2 : 16; k->q = realloc(k->q, sizeof(Ev) * k->capq); }
-        Ev e = { ev, w->h, w->pid, tick() };
+        Ev e = { ev, w->h, w->pid, tick(), next_seq++ };
         k->q[k->nq++] = e;
     }
 }
@@ -330,8 +330,8 @@ static void flush_events(void)
     for (;;) {
         pthread_mutex_lock(&mu);
         Hook *k = NULL;
-        for (int i = 0; i < nhooks && !k; i++)
-            if (hooks[i].nq && pthread_equal(hooks[i].thread, pthread_self())) k = &hooks[i];
+        for (int i = 0; i < nhooks; i++) /* the oldest event first, across hooks */
+            if (hooks[i].nq && pthread_equal(hooks[i].thread, pthread_self()) && (!k || hooks[i].q[0].seq < k->q[0].seq)) k = &hooks[i];
         if (!k) { pthread_mutex_unlock(&mu); break; }
         Ev e = k->q[0]; memmove(k->q, k->q + 1, sizeof(Ev) * --k->nq);
         void (*proc)(H, uint32_t, H, int32_t, int32_t, uint32_t, uint32_t) = k->proc;

@@ -170,7 +170,7 @@ internal sealed partial class TrayApplicationContext : ApplicationContext, ISimp
         }
         // The zones are built after the migration above, so they read the settings it brought
         // over.
-        _liveZones = new LiveZoneController(_service, _unmaximized, () => false);
+        _liveZones = new LiveZoneController(_service, _unmaximized, () => !_restoring && !_screenLocked);
         // SimpleStart runs before the strips start, so a fitting default layout is already active
         // when they first ask.
         SimpleStart();

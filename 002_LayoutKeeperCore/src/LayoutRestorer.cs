@@ -463,8 +463,8 @@ public static class LayoutRestorer
             saved.PanX ?? 0, saved.PanY ?? 0, monitor.Target.DeviceName);
     }
 
-    /// <summary>No zones: every window is placed where its monitor has it.</summary>
-    private static ZoneLookup? ZonesOf(Layout layout) => null;
+    /// <summary>A window's zone on its target monitor, from the grid the layout saves for its monitor.</summary>
+    private static ZoneLookup? ZonesOf(Layout layout) => (saved, target) => ScreenWizard.ZoneOnTarget(layout, saved, target);
 
     /// <summary>Which saved rect a window belongs to, where that matters. Null means none: placed where
     /// its monitor has it.</summary>

@@ -9,7 +9,7 @@ namespace LayoutKeeper.Tests;
 /// stand-in (stubs/win32stub.c) reads. The stand-in follows LAYOUTKEEPER_DESKTOP, a process-wide
 /// variable, so these tests stay in one class and run one after another.
 /// </summary>
-public class DesktopJobTests
+public partial class DesktopJobTests
 {
     private const string Monitors =
         "monitor \\\\.\\DISPLAY1 0 0 1280 800 0 0 1280 760 96 1\n" +
