@@ -492,13 +492,13 @@ internal sealed partial class TrayApplicationContext : ApplicationContext, ISimp
 
     /// <summary>
     /// A window left its maximized or minimized state: it goes back to its spot in the layout on
-    /// screen, when the setting for that asks for it.
+    /// screen, when the setting for that asks for it and no restore or strip grid is placing it.
     /// </summary>
     private void BackToZone(nint hwnd, bool unminimized = false)
     {
         var settings = _service.Settings.Load();
         if (!(unminimized ? settings.MinimizedBackToSpot : settings.ZoneAfterUnmaximize)
-            || _restoring || _screenLocked || _sessionEnding
+            || _restoring || _strips?.GridShowing == true || _screenLocked || _sessionEnding
             || _service.ActiveLayout is not { } name || _service.Layouts.Load(name) is not { } layout
             || !MonitorSetup.Fits(layout, DisplayEnumerator.GetMonitors()))
         {
