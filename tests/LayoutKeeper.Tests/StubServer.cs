@@ -16,12 +16,12 @@ internal sealed class StubServer : IDisposable
     /// <summary>The server's root, ending in a slash so relative paths append to it.</summary>
     public Uri Address { get; }
 
-    public static StubServer Start(string script)
+    public static StubServer Start(string script, string? folder = null)
     {
         // The repository's stubs/ folder, found upwards from the test assembly.
         var dir = new DirectoryInfo(AppContext.BaseDirectory);
         while (!File.Exists(Path.Combine(dir.FullName, "stubs", script))) dir = dir.Parent!;
-        var process = Process.Start(new ProcessStartInfo("python3", $"\"{Path.Combine(dir.FullName, "stubs", script)}\" 0")
+        var process = Process.Start(new ProcessStartInfo("python3", $"\"{Path.Combine(dir.FullName, "stubs", script)}\" 0 {(folder is null ? "" : $"\"{folder}\"")}")
         {
             UseShellExecute = false,
             RedirectStandardOutput = true,
