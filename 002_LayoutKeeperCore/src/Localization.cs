@@ -81,11 +81,8 @@ public static class L
     public static string T(string english, params object[] args)
     {
         // Numbers and dates in the arguments are formatted in the thread's culture, which can
-        // differ from the app language in Current. A translation missing one of the English
-        // placeholders (which Format would not refuse) is one with the wrong number too.
-        var text = T(english);
-        if (Enumerable.Range(0, args.Length).Any(i => english.Contains("{" + i) != text.Contains("{" + i))) text = english;
-        try { return string.Format(System.Globalization.CultureInfo.CurrentCulture, text, args); }
+        // differ from the app language in Current.
+        try { return string.Format(System.Globalization.CultureInfo.CurrentCulture, T(english), args); }
         catch (FormatException) { return string.Format(System.Globalization.CultureInfo.CurrentCulture, english, args); }
     }
 

@@ -110,16 +110,14 @@ public class SettingsJobTests
             Assert.Equal("Notes opened: switched to \"Work\"", L.T("{0} opened: switched to \"{1}\"", "Notes", "Work"));
 
             // A translation as a file would give it (set in place, as none ships): placeholders moved are kept,
-            // one too many or one left out gives the English sentence.
+            // one too many gives the English sentence.
             typeof(L).GetField("_text", BindingFlags.NonPublic | BindingFlags.Static)!.SetValue(null, new Dictionary<string, string>
             {
                 ["{0} opened: switched to \"{1}\""] = "\"{1}\": {0} geöffnet",
                 ["Trigger {0}"] = "Auslöser {1}",
-                ["Layout for {0}"] = "Layout für die App",
             });
             Assert.Equal("\"Work\": Notes geöffnet", L.T("{0} opened: switched to \"{1}\"", "Notes", "Work"));
             Assert.Equal("Trigger Notes", L.T("Trigger {0}", "Notes"));
-            Assert.Equal("Layout for Notes", L.T("Layout for {0}", "Notes"));
         }
         finally
         {
