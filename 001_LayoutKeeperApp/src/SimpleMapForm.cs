@@ -1177,7 +1177,7 @@ internal sealed class SimpleMapForm : Form
                 if (option.Spots.TryGetValue(i.ToString(System.Globalization.CultureInfo.InvariantCulture), out var rect))
                 {
                     var window = windows[i];
-                    window.Window = window.Window with { NormalBounds = ScreenWizard.NormalBoundsFor(rect, WindowEnumerator.FrameBorderOf(window.Handle) ?? FrameBorder.Default(monitor.Dpi), monitor), State = Core.WindowState.Normal, RestoreToMaximized = false };
+                    window.Window = window.Window with { NormalBounds = ScreenWizard.NormalBoundsFor(rect, FrameBorder.Default(monitor.Dpi), monitor), State = Core.WindowState.Normal, RestoreToMaximized = false };
                 }
             }
         }, windows.Where((_, i) => option.Spots.ContainsKey(i.ToString(System.Globalization.CultureInfo.InvariantCulture))).ToList());

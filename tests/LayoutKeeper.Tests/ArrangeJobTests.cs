@@ -59,23 +59,20 @@ public partial class DesktopJobTests
         Assert.Equal(["Halves", "60/40", "Stacked", "Thirds", "Big + 2", "2 + Big"], choices.Select(c => c.Option.Shape.Name));
         Assert.Equal([false, false, false, true, true, true], choices.Select(c => c.BringsBack));
 
-        // ApplyTidy with Thirds: each window its spot, around it the border it has (the default where none can be
-        // read), shown; then Edit's MoveNow places the built layout's windows.
+        // ApplyTidy with Thirds: each window its spot with the default frame border around it, shown; then Edit's
+        // MoveNow places the built layout's windows.
         var option = choices[3].Option;
         for (var i = 0; i < windows.Count; i++)
-        {
-            var border = WindowEnumerator.FrameBorderOf(windows[i].Handle) ?? FrameBorder.Default(monitor.Dpi);
-            windows[i].Window = windows[i].Window with { NormalBounds = ScreenWizard.NormalBoundsFor(option.Spots[i.ToString()], border, monitor), State = WindowState.Normal, RestoreToMaximized = false };
-        }
+            windows[i].Window = windows[i].Window with { NormalBounds = ScreenWizard.NormalBoundsFor(option.Spots[i.ToString()], FrameBorder.Default(monitor.Dpi), monitor), State = WindowState.Normal, RestoreToMaximized = false };
         var layout = ScreenWizard.Build(plan, "Work");
         var open = WindowEnumerator.GetOpenWindows().ToDictionary(o => o.Handle);
         foreach (var w in windows)
             LayoutRestorer.PlaceOne(layout, layout.Windows[plan.Windows.IndexOf(w)], open[w.Handle]);
 
-        Assert.Equal("normal 0 0 427 760", Place(WindowLine(desktop, "Notes - ideas.txt")));
-        // Minimized, its border couldn't be read: the default 7 px one beside and below is put around its spot.
+        // The stand-in's windows have no invisible border, so each frame stands 7 px past its spot beside and below.
+        Assert.Equal("normal -7 0 434 767", Place(WindowLine(desktop, "Notes - ideas.txt")));
         Assert.Equal("normal 420 0 860 767", Place(WindowLine(desktop, "Paint - sketch.png")));
-        Assert.Equal("normal 853 0 1280 760", Place(WindowLine(desktop, "Notes - todo.txt")));
+        Assert.Equal("normal 846 0 1287 767", Place(WindowLine(desktop, "Notes - todo.txt")));
     }
 
     [Fact]
