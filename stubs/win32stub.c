@@ -155,7 +155,8 @@ static uint32_t start_tick;
 
 static uint32_t tick(void)
 {
-    struct timespec ts; clock_gettime(CLOCK_MONOTONIC, &ts);
+    /* The coarse clock Mono's Environment.TickCount reads, so a tick given out is never ahead of it. */
+    struct timespec ts; clock_gettime(CLOCK_MONOTONIC_COARSE, &ts);
     return (uint32_t)((uint64_t)ts.tv_sec * 1000 + ts.tv_nsec / 1000000);
 }
 

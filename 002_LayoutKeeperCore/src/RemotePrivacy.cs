@@ -33,9 +33,8 @@ public static class RemotePrivacy
         var info = new NativeMethods.LASTINPUTINFO { cbSize = (uint)Marshal.SizeOf<NativeMethods.LASTINPUTINFO>() };
         if (!NativeMethods.GetLastInputInfo(ref info)) return TimeSpan.Zero;
         // Both values are milliseconds since boot held in 32 bits; the unchecked subtraction stays
-        // right when the counter wraps after about 49.7 days. Read as signed, a last input stamped
-        // a little after now (SendInput brings its own tick count) is no idle time, not 49.7 days.
-        return TimeSpan.FromMilliseconds(Math.Max(0, unchecked((int)((uint)Environment.TickCount - info.dwTime))));
+        // right when the counter wraps after about 49.7 days.
+        return TimeSpan.FromMilliseconds(unchecked((uint)Environment.TickCount - info.dwTime));
     }
 
     /// <summary>
