@@ -7,7 +7,7 @@ namespace LayoutKeeper.App;
 /// set a new one. A code can also be emailed to the saved address.
 internal sealed class RecoveryPrompt : SmallDialog
 {
-    private static Uri Endpoint() => new(new Uri(Environment.GetEnvironmentVariable("LAYOUTKEEPER_WEBSITE") ?? "https://vendor.example/"), "api/lock-code");
+    private static Uri Endpoint() => new(ProductInfo.Website, "api/lock-code");
 
     public static bool Ask(IWin32Window? owner, UserStore users, UserProfile user)
     {

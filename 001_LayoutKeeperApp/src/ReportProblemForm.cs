@@ -9,7 +9,7 @@ namespace LayoutKeeper.App;
 /// </summary>
 internal sealed class ReportProblemForm : SmallDialog
 {
-    private static Uri Endpoint() => new(new Uri(Environment.GetEnvironmentVariable("LAYOUTKEEPER_WEBSITE") ?? "https://vendor.example/"), "api/report");
+    private static Uri Endpoint() => new(ProductInfo.Website, "api/report");
 
     /// <summary>The menu item that opens it, the same in the tray and in Settings.</summary>
     public static string MenuText => L.T("Report a problem...");

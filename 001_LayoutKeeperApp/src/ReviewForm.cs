@@ -5,7 +5,7 @@ namespace LayoutKeeper.App;
 /// <summary>A review under a paid license: the name to show, a rating from 1 to 5 and a few words.</summary>
 internal sealed class ReviewForm : SmallDialog
 {
-    private static Uri Endpoint() => new(new Uri(Environment.GetEnvironmentVariable("LAYOUTKEEPER_WEBSITE") ?? "https://vendor.example/"), "api/review");
+    private static Uri Endpoint() => new(ProductInfo.Website, "api/review");
 
     /// <summary>The review is in: sent now, or the server already had one for this license.</summary>
     public bool Done { get; private set; }

@@ -8,4 +8,7 @@ public static class ProductInfo
     /// configured here, like the product id they go with.
     /// </summary>
     public static readonly IReadOnlyList<string> PolarBenefitIds = [];
+
+    /// <summary>The product's website, whose api/ takes problem reports, reviews and emailed passcode codes.</summary>
+    public static readonly Uri Website = new(Environment.GetEnvironmentVariable("LAYOUTKEEPER_WEBSITE") ?? "https://vendor.example/");
 }
