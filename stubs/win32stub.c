@@ -35,8 +35,10 @@
  *       <exstyle> extended style, e.g. 0x100 (WS_EX_WINDOWEDGE); 0x8 topmost, 0x80 tool window.
  *       <l> <t> <r> <b> the restored (normal) rectangle in screen pixels. A maximized window
  *                fills the work area of the monitor its normal rectangle is on; a minimized one
- *                sits at (-32000,-32000) 160x28. DWM's frame bounds are the window rectangle
- *                (no invisible border).
+ *                sits at (-32000,-32000) 160x28. DWM's frame bounds of a normal window are its
+ *                rectangle less Windows 10's invisible resize border (7 px at 96 DPI left, right
+ *                and bottom, scaled by its monitor's DPI); of a maximized or minimized one, the
+ *                window rectangle.
  *       <exe>    the process's executable; a relative path is taken from the desktop file's
  *                folder (e.g. "fakewin" next to desktop.txt). Ends at " | ".
  *       <class>, <title>  window class and title (UTF-8); the title runs to the end of the line.
@@ -1525,7 +1527,12 @@ API int32_t DwmGetWindowAttribute(H h, int attr, void *out, int cb)
     if (!out) RET(0, HR_E_INVALIDARG);
     if (attr == 9) { /* DWMWA_EXTENDED_FRAME_BOUNDS */
         if (cb != (int)sizeof(RECT_)) RET(0, HR_E_INVALIDARG);
-        RECT_ r = cur_rect(w); memcpy(out, &r, sizeof r); RET(0, 0);
+        RECT_ r = cur_rect(w);
+        if (w->show == SH_NORMAL) { /* Windows 10's invisible resize border: left, right and bottom */
+            int m = win_mon(w, 2), f = scale(7, m >= 0 ? D.mon[m].dpi : 96);
+            r.l += f; r.r -= f; r.b -= f;
+        }
+        memcpy(out, &r, sizeof r); RET(0, 0);
     }
     if (attr == 14 || attr == 1) { /* DWMWA_CLOAKED (never: no virtual desktops here), DWMWA_NCRENDERING_ENABLED */
         if (cb != 4) RET(0, HR_E_INVALIDARG);

@@ -35,8 +35,8 @@ public partial class DesktopJobTests
             if (snap.State == WindowState.Minimized && !WindowPictures.IsMinimized(w.Handle)) WindowCloser.Minimize(w.Handle);
         }
 
-        Assert.Equal("normal 640 0 1280 760", Place(WindowLine(desktop, "Notes - todo.txt")));
-        Assert.Equal("normal 0 0 640 760", Place(WindowLine(desktop, "Notes - ideas.txt")));
+        Assert.Equal("normal 633 0 1287 767", Place(WindowLine(desktop, "Notes - todo.txt")));
+        Assert.Equal("normal -7 0 647 767", Place(WindowLine(desktop, "Notes - ideas.txt")));
         Assert.Equal("minimized 300 200 900 650", Place(WindowLine(desktop, "Paint - sketch.png")));
         Assert.Equal("normal 1400 100 2100 700", Place(WindowLine(desktop, "Paint - logo.png")));
     }
@@ -69,7 +69,7 @@ public partial class DesktopJobTests
         foreach (var w in windows)
             LayoutRestorer.PlaceOne(layout, layout.Windows[plan.Windows.IndexOf(w)], open[w.Handle]);
 
-        // The stand-in's windows have no invisible border, so each frame stands 7 px past its spot beside and below.
+        // Each window's rectangle holds its spot and the invisible border around it, 7 px beside and below.
         Assert.Equal("normal -7 0 434 767", Place(WindowLine(desktop, "Notes - ideas.txt")));
         Assert.Equal("normal 420 0 860 767", Place(WindowLine(desktop, "Paint - sketch.png")));
         Assert.Equal("normal 846 0 1287 767", Place(WindowLine(desktop, "Notes - todo.txt")));
@@ -93,6 +93,6 @@ public partial class DesktopJobTests
         Assert.True(StripWindows.PlaceFrame(handle, boxes[1]));
 
         Assert.True(StripBoxes.Landed(boxes[1], WindowPictures.VisibleFrame(handle)));
-        Assert.Equal("normal 698 8 1272 752", Place(WindowLine(desktop, "Notes - todo.txt")));
+        Assert.Equal("normal 691 8 1279 759", Place(WindowLine(desktop, "Notes - todo.txt")));
     }
 }

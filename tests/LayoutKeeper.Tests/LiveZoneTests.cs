@@ -17,11 +17,11 @@ public partial class DesktopJobTests
         // Dropped in the right column, it is placed as LiveZoneController.Snap places it.
         var next = LiveZones.Snap(layout, saved, saved, layout.Monitors.Single(m => m.DeviceName == saved.MonitorDeviceName), 1, out _)!;
         LayoutRestorer.PlaceOne(next, next.Windows[0], WindowEnumerator.GetOpenWindows().Single());
-        Assert.Equal("normal 640 0 1280 760", Place(WindowLine(desktop, "Notes - todo.txt")));
+        Assert.Equal("normal 633 0 1287 767", Place(WindowLine(desktop, "Notes - todo.txt")));
 
         // On a smaller first monitor the restore puts it on that column there.
         File.WriteAllText(desktop, File.ReadAllText(desktop).Replace("0 0 1280 800 0 0 1280 760", "0 0 1024 768 0 0 1024 728"));
         service.Restore(next, false, null, null);
-        Assert.Equal("normal 512 0 1024 728", Place(WindowLine(desktop, "Notes - todo.txt")));
+        Assert.Equal("normal 505 0 1031 735", Place(WindowLine(desktop, "Notes - todo.txt")));
     }
 }
