@@ -76,6 +76,9 @@ internal sealed partial class StripController : IDisposable
 	/// <summary>Whether a grid is open right now</summary>
 	public bool GridShowing => _grid is not null;
 
+	/// <summary>Whether a grid box holds the window; the strips keep it there.</summary>
+	public bool Holds(nint window) => _inBox.ContainsKey(window);
+
 	/// <summary>Fills the grid's boxes with the windows on the strip.</summary>
 	private void AutoFill(bool placedAtOnce = false)
 	{

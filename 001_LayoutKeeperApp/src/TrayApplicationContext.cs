@@ -498,7 +498,8 @@ internal sealed partial class TrayApplicationContext : ApplicationContext, ISimp
     {
         var settings = _service.Settings.Load();
         if (!(unminimized ? settings.MinimizedBackToSpot : settings.ZoneAfterUnmaximize)
-            || _restoring || _strips?.GridShowing == true || _screenLocked || _sessionEnding
+            || _restoring || _strips?.GridShowing == true || _strips?.Holds(hwnd) == true
+            || _screenLocked || _sessionEnding
             || _service.ActiveLayout is not { } name || _service.Layouts.Load(name) is not { } layout
             || !MonitorSetup.Fits(layout, DisplayEnumerator.GetMonitors()))
         {
