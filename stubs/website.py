@@ -7,7 +7,7 @@
                       FOLDER/review-<licence id>.json, 200; 409 when that licence already left one
   POST api/lock-code  RecoveryPrompt, through PasscodeRecovery.SendEmailCodeAsync: {"email", "code",
                       "language"} -> the email the website would send is appended to FOLDER/mail, 200
-A body it can't read gets 400 {"error": "..."}; any other address 404 {"error": "..."}.
+A body (sent with a Content-Length or chunked) it can't read gets 400 {"error": "..."}; any other address 404 {"error": "..."}.
 The licence id is the SHA-256 of the trimmed key, as Review.LicenseId counts it, so the key is not kept on disk.
 
 Usage: python3 website.py PORT FOLDER   (PORT 0 picks a free port; the port is printed when ready)
@@ -73,8 +73,19 @@ class Handler(BaseHTTPRequestHandler):
         self.end_headers()
         self.wfile.write(data)
 
+    def _body(self):
+        if self.headers.get("Transfer-Encoding", "").lower() != "chunked":
+            return self.rfile.read(int(self.headers.get("Content-Length") or 0))
+        raw = b""  # chunked (as Mono's HttpClient sends JSON): hex size line, data, CRLF; size 0 ends it
+        while size := int(self.rfile.readline().split(b";")[0], 16):
+            raw += self.rfile.read(size)
+            self.rfile.readline()
+        while self.rfile.readline().strip():  # trailer lines up to the blank one
+            pass
+        return raw
+
     def do_POST(self):
-        raw = self.rfile.read(int(self.headers.get("Content-Length") or 0))
+        raw = self._body()
         path = urlsplit(self.path).path
         call = path[len("/api/"):] if path.startswith("/api/") else None
         if call not in CALLS:
