@@ -276,6 +276,9 @@ static int win_mon(const Win *w, uint32_t flags)
     return mon_from_rect(w->show == SH_MIN ? w->r : cur_rect(w), flags);
 }
 
+/* The DPI of the monitor a window is on. */
+static int win_dpi(const Win *w) { int m = win_mon(w, 2); return m >= 0 ? D.mon[m].dpi : 96; }
+
 /* Offset of the work area from its monitor's corner: placements are in workspace coordinates. */
 static POINT_ ws_off(int m)
 {
@@ -1382,8 +1385,7 @@ API uint32_t GetDpiForWindow(H h)
     enter();
     Win *w = find(h);
     if (!w) { if (h && foreign(h)) RET(0, (uint32_t)system_dpi()); RET(ERR_INVALID_WINDOW_HANDLE, 0); }
-    int m = win_mon(w, 2);
-    RET(0, m >= 0 ? (uint32_t)D.mon[m].dpi : 96);
+    RET(0, (uint32_t)win_dpi(w));
 }
 
 API int32_t GetDpiForMonitor(H h, int type, uint32_t *x, uint32_t *y)
@@ -1529,7 +1531,7 @@ API int32_t DwmGetWindowAttribute(H h, int attr, void *out, int cb)
         if (cb != (int)sizeof(RECT_)) RET(0, HR_E_INVALIDARG);
         RECT_ r = cur_rect(w);
         if (w->show == SH_NORMAL) { /* Windows 10's invisible resize border: left, right and bottom */
-            int m = win_mon(w, 2), f = scale(7, m >= 0 ? D.mon[m].dpi : 96);
+            int f = scale(7, win_dpi(w));
             r.l += f; r.r -= f; r.b -= f;
         }
         memcpy(out, &r, sizeof r); RET(0, 0);
