@@ -9,7 +9,7 @@ public class UpdateFeedTests
     [Fact]
     public async Task NewerVersionInAFeedFileIsAnUpdate()
     {
-        var dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "lk-feed-" + Guid.NewGuid().ToString("N"))).FullName;
+        var dir = CoreRulesTests.TempFolder();
         try
         {
             // The feed names an installer next to it by file: address, with its SHA-256.

@@ -7,7 +7,7 @@ public class WebsiteTests
     [Fact]
     public async Task EmailedPasscodeCodeReachesTheMail()
     {
-        var folder = Path.Combine(Path.GetTempPath(), "lk-website-" + Guid.NewGuid().ToString("N"));
+        var folder = CoreRulesTests.TempFolder();
         using var server = StubServer.Start("website.py", folder);
         using var http = new HttpClient();
         var code = new PasscodeCheck().NewEmailCode();
@@ -24,7 +24,7 @@ public class WebsiteTests
     [Fact]
     public async Task AReviewIsKeptOnceForEachLicence()
     {
-        var folder = Path.Combine(Path.GetTempPath(), "lk-website-" + Guid.NewGuid().ToString("N"));
+        var folder = CoreRulesTests.TempFolder();
         using var server = StubServer.Start("website.py", folder);
         using var http = new HttpClient();
         var review = new Review("Ann Lee", 5, "Puts my windows back.");
