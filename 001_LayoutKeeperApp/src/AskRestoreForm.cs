@@ -44,6 +44,7 @@ internal sealed class AskRestoreForm : Form
         // Closes first, so the restore runs with the ask already gone and cannot be answered
         // twice.
         restore.Click += (_, _) => { Close(); RestoreClicked?.Invoke(); };
+        cancel.Click += (_, _) => Close();
         CancelButton = cancel;
 
         // Not there for its own sake but because ThemedButton's AutoSize is switched off: laid out
