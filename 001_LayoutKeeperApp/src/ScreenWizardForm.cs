@@ -385,7 +385,7 @@ internal sealed partial class ScreenWizardForm : Form, ILiveWizard
         {
             // Even a valid saved size is cut down to the screen the pointer is on, so the wizard
             // never opens larger than that screen's working area.
-            return new(Math.Min(saved[0], area.Width), Math.Min(saved[1], area.Height));
+            return new(Math.Min(this.LogicalToDeviceUnits(saved[0]), area.Width), Math.Min(this.LogicalToDeviceUnits(saved[1]), area.Height));
         }
         // The default is 1320 by 980 at 96 DPI, held to 90% of the working area's width and 92% of
         // its height. On a 1366 by 728 work area that gives 1229 by 669, and the minimum size then
