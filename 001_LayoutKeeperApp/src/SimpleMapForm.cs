@@ -443,7 +443,7 @@ internal sealed class SimpleMapForm : Form
             _pillsSignature = "";
             Reload(force: true);
         }
-        catch (IOException ex)
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidOperationException)
         {
             ThemedMessage.Show(this, ex.Message, L.T("Rename layout"), MessageBoxButtons.OK, MessageBoxIcon.Warning);
         }
