@@ -116,11 +116,20 @@ internal sealed record StripSettings
             yield return $"suggest grids: {a.SuggestGrids} -> {b.SuggestGrids}";
         }
 
-        // Only the shared edge is compared; per-monitor overrides and the shared thickness, float
-        // position and collapsed flag never show up as changes.
-        if (a.All.Edge != b.All.Edge)
+        // The shared placement and every per-monitor override are compared field by field.
+        if (a.All != b.All)
         {
-            yield return $"edge: {a.All.Edge} -> {b.All.Edge}";
+            yield return $"placement: {a.All} -> {b.All}";
+        }
+
+        foreach (var key in a.Screens.Keys.Union(b.Screens.Keys, StringComparer.OrdinalIgnoreCase))
+        {
+            a.Screens.TryGetValue(key, out var was);
+            b.Screens.TryGetValue(key, out var now);
+            if (was != now)
+            {
+                yield return $"placement on {key}: {was} -> {now}";
+            }
         }
     }
 
