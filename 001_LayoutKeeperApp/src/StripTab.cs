@@ -78,10 +78,10 @@ internal sealed class StripTab : StripPopup
         r = Math.Max(1, Math.Min(r, Math.Min(w, h) / 2));
         // The four flags are the top-left, top-right, bottom-right and bottom-left corners in path
         // order. A null edge rounds all four, and each joined edge squares two of them.
-        bool onTop = joined is not (StripEdge.Top or StripEdge.Right);
-        bool onRight = joined is not (StripEdge.Top or StripEdge.Bottom);
-        bool onBottom = joined is not (StripEdge.Left or StripEdge.Bottom);
-        bool onLeft = joined is not (StripEdge.Left or StripEdge.Right);
+        bool onTop = joined is not (StripEdge.Top or StripEdge.Left);
+        bool onRight = joined is not (StripEdge.Top or StripEdge.Right);
+        bool onBottom = joined is not (StripEdge.Bottom or StripEdge.Right);
+        bool onLeft = joined is not (StripEdge.Bottom or StripEdge.Left);
 
         using var path = new GraphicsPath();
         int d = 2 * r;
