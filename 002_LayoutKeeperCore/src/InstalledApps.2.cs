@@ -91,12 +91,13 @@ public static class InstalledApps
             dynamic current = shell;
             dynamic folder = current.NameSpace("shell:AppsFolder");
             // The count is read once, so items that appear during the loop are not visited.
-            int count = folder.Items().Count;
+            dynamic items = folder.Items();
+            int count = items.Count;
             for (int i = 0; i < count; i++)
             {
                 try
                 {
-                    dynamic item = folder.Item(i);
+                    dynamic item = items.Item(i);
                     entries.Add(new((string)item.Name, (string)item.Path,
                                     item.ExtendedProperty("System.Link.TargetParsingPath") as string,
                                     item.ExtendedProperty("System.Link.Arguments") as string));
