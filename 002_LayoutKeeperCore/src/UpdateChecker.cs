@@ -148,6 +148,7 @@ public static class UpdateChecker
             {
                 // A mismatched file is removed so that no unverified installer is left behind in
                 // the temp folder.
+                await verify.DisposeAsync();
                 File.Delete(target);
                 throw new InvalidDataException(L.T("The downloaded update was damaged or altered, so it wasn't installed. Please try again later."));
             }
