@@ -110,7 +110,7 @@ internal sealed partial class SettingsForm : Form
             LoadSettings();
             RefreshLayouts(renamed.Name);
         }
-        catch (IOException ex)
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
             ShowError(ex.Message);
         }
