@@ -3,7 +3,7 @@
 set -euo pipefail
 cd "$(dirname "$0")"
 dotnet build LayoutKeeper.sln -c Release -v:q -nologo
-for out in 002_LayoutKeeperCore/bin/Release/net48 001_LayoutKeeperApp/bin/Release/net48 tests/LayoutKeeper.Tests/bin/Release/net48; do
+for out in LayoutKeeper.Core/bin/Release/net48 LayoutKeeper.App/bin/Release/net48 tests/LayoutKeeper.Tests/bin/Release/net48; do
   [ -d "$out" ] && bash stubs/build.sh "$out"
 done
 if [ "${1:-}" = test ]; then

@@ -13,5 +13,5 @@ if ! xdpyinfo >/dev/null 2>&1; then
   trayer --edge top --align left --margin 600 --widthtype request --height 24 >/dev/null 2>&1 &
   sleep 1
 fi
-cd 001_LayoutKeeperApp/bin/Release/net48
+cd LayoutKeeper.App/bin/Release/net48
 exec mono LayoutKeeper.exe "$@"
