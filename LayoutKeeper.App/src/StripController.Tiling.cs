@@ -9,10 +9,10 @@ using LayoutKeeper.Core.Strip;
 
 namespace LayoutKeeper.App;
 
-/// <summary>Runs the strip: bars on every monitor, the group gallery, the buttons (P5-P7).</summary>
+/// <summary>Runs the strip: bars on every monitor, the group gallery, the buttons.</summary>
 internal sealed partial class StripController : IDisposable
 {
-    /// <summary>Lifts our own windows above the grid's catcher so a bar or a box is reachable, and saves who was above what (Phase 7).</summary>
+    /// <summary>Lifts our own windows above the grid's catcher so a bar or a box is reachable, and saves who was above what.</summary>
     private void LiftOwnWindows(GridSession grid)
     {
         // Handles not yet created go in as zero, so the overlay, the bar and the catcher are left
@@ -37,7 +37,7 @@ internal sealed partial class StripController : IDisposable
             // Recorded before the lift so DropLifted can take it back down even when the lift
             // below doesn't hold.
             _lifted.Add(w);
-            // The owner right under it stays in the loop, else it would land above our window (Phase 7).
+            // The owner right under it stays in the loop, else it would land above our window.
             var owner = StripWindows.OwnerOf(w);
             // A topmost owner is left alone and not recorded, so it stays topmost afterwards.
             if (owner != IntPtr.Zero && !StripWindows.IsTopmost(owner))
@@ -91,7 +91,7 @@ internal sealed partial class StripController : IDisposable
         _liftedForms.Add(form);
     }
 
-    /// <summary>Puts back what LiftOwnWindows saved (Phase 7).</summary>
+    /// <summary>Puts back what LiftOwnWindows saved.</summary>
     private void DropLifted()
     {
         foreach (var w in _lifted)
@@ -113,7 +113,7 @@ internal sealed partial class StripController : IDisposable
         _liftedForms.Clear();
     }
 
-    /// <summary>The tiler's windows and where it has put them, box by box: a minimized one is not in a box (Phase 7).</summary>
+    /// <summary>The tiler's windows and where it has put them, box by box: a minimized one is not in a box.</summary>
     private Dictionary<int, nint> WindowsInBoxes(GridSession grid) => _inBox
         .Where(b => b.Value.Grid == grid.Id
                     && string.Equals(b.Value.Device, grid.Device, StringComparison.OrdinalIgnoreCase))
@@ -149,7 +149,7 @@ internal sealed partial class StripController : IDisposable
     /// </summary>
     private const int StepBackTolerance = 8;
 
-    /// <summary>After a bar moved: a window that stayed bigger than its box has a minimum, and the grid makes room for it (Phase 7).</summary>
+    /// <summary>After a bar moved: a window that stayed bigger than its box has a minimum, and the grid makes room for it.</summary>
     private void CheckMinimumsAfterDrag(GridSession grid)
     {
         foreach (var (b, w) in WindowsInBoxes(grid).ToList())
@@ -166,7 +166,7 @@ internal sealed partial class StripController : IDisposable
             // that minimum was wrong.
             if (_learned.Contains(w) && _minimumOf.TryGetValue(w, out var old) && StripBoxes.TookSmaller(grid.Boxes[b], now, old))
             {
-                // Not the user: the app refusing them again. Forget the learned minimum instead of pinning worse (Phase 7).
+                // Not the user: the app refusing them again. Forget the learned minimum instead of pinning worse.
                 AppLog.Info($"Strip: {app} took {grid.Boxes[b].Width} x {grid.Boxes[b].Height}, under its learned minimum {old.Width} x {old.Height}; forgotten");
                 ForgetMinimum(w);
                 continue;
@@ -190,7 +190,7 @@ internal sealed partial class StripController : IDisposable
         }
     }
 
-    /// <summary>Forget a learned minimum: the app that set it came back smaller (Phase 7): memory here, file below.</summary>
+    /// <summary>Forget a learned minimum: the app that set it came back smaller: memory here, file below.</summary>
     private void ForgetMinimum(nint window)
     {
         _minimumOf.Remove(window);
@@ -218,7 +218,7 @@ internal sealed partial class StripController : IDisposable
         }
     }
 
-    /// <summary>A menu on the box's label: forget what its window learned it needs (Phase 7).</summary>
+    /// <summary>A menu on the box's label: forget what its window learned it needs.</summary>
     private void LabelMenu(int box, Point at)
     {
         if (_grid is not { } grid || !WindowsInBoxes(grid).TryGetValue(box, out var window))
@@ -243,7 +243,7 @@ internal sealed partial class StripController : IDisposable
     }
 
     /// <summary>Makes room for the window at <paramref name="box"/> that grew: dividers within the grid first, else the
-    /// suggested grid shapes on the bar (Phase 7); true when it fits now.</summary>
+    /// suggested grid shapes on the bar; true when it fits now.</summary>
     private bool Refit(GridSession grid, int box, nint window, string app)
     {
         // The refit window's own box is set to its new minimum, which may move it out of a box it
@@ -283,7 +283,7 @@ internal sealed partial class StripController : IDisposable
     private static bool SameBoxes(IReadOnlyList<Rect> a, IReadOnlyList<Rect> b) => a.Count == b.Count && a.Zip(b).All(p => p.First == p.Second);
 
     /// <summary>Shows the grid's own chrome (dividers and the whole-grid zone) and puts the tiled windows back where it
-    /// says (Phase 7). Place false while a divider is dragged: the bounding box resizes live, its contents wait.</summary>
+    /// says. Place false while a divider is dragged: the bounding box resizes live, its contents wait.</summary>
     private void Retile(GridSession grid, nint except = 0, bool place = true, bool live = false)
     {
         // The divider width of 8 is given in logical units and scaled to the overlay's DPI.
@@ -327,7 +327,7 @@ internal sealed partial class StripController : IDisposable
         }
     }
 
-    /// <summary>Takes the current grid for another shape that fits the windows, whichever box sits at a hole's side (Phase 7).</summary>
+    /// <summary>Takes the current grid for another shape that fits the windows, whichever box sits at a hole's side.</summary>
     private void SwitchGrid(StripForm s, GridShape shape, int box, nint window)
     {
         if (_grid is not { } old)
@@ -348,17 +348,17 @@ internal sealed partial class StripController : IDisposable
         if (_grid is { } fresh && !ReferenceEquals(fresh, old))
         {
             // The old grid's windows were returned into ITS belongings; the fresh grid's own belongings must not keep a
-            // minimized grid window (Phase 7): the dangling instruction would bring it into a grid it never joined.
+            // minimized grid window: the dangling instruction would bring it into a grid it never joined.
             fresh.MinimizedByGrid.RemoveAll(m => old.Before.ContainsKey(m.Handle) || order.Contains(m.Handle));
             foreach (var (handle, before) in old.Before)
                 fresh.Before[handle] = before;
-            // the old grid's still-placed members move with the new grid: restoring must bring them out of it too (Phase 7)
+            // the old grid's still-placed members move with the new grid: restoring must bring them out of it too
             fresh.MinimizedByGrid.InsertRange(0, old.MinimizedByGrid.Where(m => fresh.MinimizedByGrid.All(n => n.Handle != m.Handle)));
             foreach (var (handle, spot) in old.TakenFrom)
                 fresh.TakenFrom.TryAdd(handle, spot);
             foreach (var (handle, info) in old.TakenGroups)
                 fresh.TakenGroups.TryAdd(handle, info);
-            // the boxes a carried-over member stood in stay its restore places: present puts it back where it was (Phase 7)
+            // the boxes a carried-over member stood in stay its restore places: present puts it back where it was
             fresh.InBoxBefore = old.InBoxBefore;
             fresh.GroupBefore = old.GroupBefore;
             fresh.CarriedFrom = old.Id;

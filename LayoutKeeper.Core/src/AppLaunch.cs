@@ -1,7 +1,7 @@
 namespace LayoutKeeper.Core;
 
 /// <summary>
-/// What became of one relaunch (#48): the status, and for a skip or a failure, why.
+/// What became of one relaunch: the status, and for a skip or a failure, why.
 /// </summary>
 public sealed record AppLaunch(LaunchStatus Status, string? Detail = null)
 {

@@ -8,7 +8,7 @@ using LayoutKeeper.Core.Interop;
 namespace LayoutKeeper.Core;
 
 /// <summary>
-/// Relaunch (#22): opening applications that are not running when a layout is applied.
+/// Relaunch: opening applications that are not running when a layout is applied.
 ///
 /// <para>A saved layout names the application each window belonged to
 /// (<see cref="WindowSnapshot.AppUserModelId"/> for a Store app, the program file otherwise),
@@ -17,16 +17,16 @@ namespace LayoutKeeper.Core;
 ///
 /// <para>Explorer folder windows are launched one per saved folder; a folder that is already open is
 /// not launched again, and saved folder-less windows beyond those already open get a plain Explorer
-/// window (#41). Browsers with saved pages get a new window with those pages for each saved window
-/// that has no open counterpart (#65); other browser windows are started once per profile (#63).
+/// window. Browsers with saved pages get a new window with those pages for each saved window
+/// that has no open counterpart; other browser windows are started once per profile.
 /// A desktop app is started once per saved file or folder, a detected file that has gone away being
-/// left out (#28). The Remote Desktop page is opened once when none is open.</para>
+/// left out. The Remote Desktop page is opened once when none is open.</para>
 ///
 /// <para>
-/// <b>Launching and waiting (#48).</b> <see cref="LaunchMissing"/> asks each application to start,
+/// <b>Launching and waiting.</b> <see cref="LaunchMissing"/> asks each application to start,
 /// then waits a short while for the new windows so Apply can arrange them; what became of each launch
 /// is in the returned <see cref="AppLaunch"/>, so the list can show it. The <b>Screen Wizard</b> start
-/// (#16, see <see cref="StartOne"/>) launches a single application and waits for its window.
+/// (see <see cref="StartOne"/>) launches a single application and waits for its window.
 /// </para>
 /// </summary>
 public static class AppLauncher
@@ -47,9 +47,9 @@ public static class AppLauncher
         w.AppUserModelId ?? w.ProcessPath;
 
     /// <summary>
-    /// The identity used to launch an application (#63). <see cref="AppKey"/> is what windows are
+    /// The identity used to launch an application. <see cref="AppKey"/> is what windows are
     /// matched by, but one program can own windows that are not the same thing to start: the Remote
-    /// Desktop page, a browser window with saved pages (#65), a browser profile, or an Explorer
+    /// Desktop page, a browser window with saved pages, a browser profile, or an Explorer
     /// window on a given folder. Each of those gets its own key; everything else launches by
     /// <see cref="AppKey"/>.
     /// </summary>
@@ -72,7 +72,7 @@ public static class AppLauncher
 
     /// <summary>
     /// Ask every relaunchable application in the saved layout that has no window open to start, and
-    /// say what became of each - for the app list's Relaunch column (#48).
+    /// say what became of each - for the app list's Relaunch column.
     ///
     /// <para>After launching, waits until the launched applications show their windows, or until
     /// <see cref="WindowTimeout"/> has passed, so that Apply can arrange them. With
@@ -82,7 +82,7 @@ public static class AppLauncher
         IReadOnlyList<WindowSnapshot> saved, IReadOnlyList<OpenWindow> open, bool dryRun,
         IProgress<string>? progress = null)
     {
-        // #63: never create a new browser profile to satisfy an old layout entry. Browser
+        // Never create a new browser profile to satisfy an old layout entry. Browser
         // accounts are user data, not caches; if a profile folder was deleted or moved,
         // omit that profile argument rather than silently making a new browser account.
         saved = [.. saved.Select(w => w.BrowserProfile is { } p
@@ -94,7 +94,7 @@ public static class AppLauncher
         var results = new Dictionary<string, AppLaunch>(StringComparer.OrdinalIgnoreCase);
         var started = new List<(WindowSnapshot App, int Wanted)>();
         // Folders already open in Explorer, and how many Explorer windows are open without a
-        // known folder (#41).
+        // known folder.
         var tabsByWindow = saved.Any(w => w.Relaunch && ExplorerFolders.IsExplorerWindow(w))
             ? ExplorerFolders.GetByWindow() : new Dictionary<nint, IReadOnlyList<ExplorerTab>>();
         var openFolders = tabsByWindow.Values
@@ -134,7 +134,7 @@ public static class AppLauncher
             {
                 Launch(plan.App, plan.OpenWith);
                 results[plan.Key] = new AppLaunch(LaunchStatus.Launched);
-                // Kept only so the trailing wait knows which windows to watch for (#8) - it
+                // Kept only so the trailing wait knows which windows to watch for - it
                 // does not decide what the list says.
                 started.Add((plan.App, plan.ExpectedWindows));
                 AppLog.Info("Relaunch: started " + Describe(plan));
@@ -144,7 +144,7 @@ public static class AppLauncher
             catch (Exception ex) when (ex is Win32Exception or InvalidOperationException or COMException)
             {
                 // Another window of the same app may already have launched under this key;
-                // keep that, and never overwrite Launched with a later failure (#48).
+                // keep that, and never overwrite Launched with a later failure.
                 if (!results.TryGetValue(plan.Key, out var was)
                     || was.Status != LaunchStatus.Launched)
                     results[plan.Key] = new AppLaunch(LaunchStatus.Failed, ex.Message);
@@ -165,7 +165,7 @@ public static class AppLauncher
         // little.
         var id = plan.App.AppUserModelId is { } aumid ? $" (app id {aumid})" : "";
         var profile = plan.App.BrowserProfile is null ? "" : " in its profile";
-        // Whether the launch carried saved pages or a saved file or folder (#28); a bare profile
+        // Whether the launch carried saved pages or a saved file or folder; a bare profile
         // argument is not worth mentioning.
         var what = plan.OpenWith is { } arguments
             && (!arguments.StartsWith("--profile-directory", StringComparison.Ordinal)
@@ -177,10 +177,10 @@ public static class AppLauncher
     }
 
     /// <summary>The launch plan for the windows that need launching - split per window where that
-    /// matters, so that each comes back as it was (#27).
+    /// matters, so that each comes back as it was.
     ///
     /// <para><paramref name="openHomeWindows"/> is how many folder-less Explorer windows were already
-    /// open (#41); that many saved folder-less windows are not launched again.</para></summary>
+    /// open; that many saved folder-less windows are not launched again.</para></summary>
     internal static IReadOnlyList<LaunchPlan> PlanLaunches(
         IReadOnlyList<WindowSnapshot> saved, IReadOnlyList<WindowSnapshot> open,
         ISet<string> openFolders, int openHomeWindows = 0)
@@ -188,9 +188,9 @@ public static class AppLauncher
         var plans = new List<LaunchPlan>();
         var marked = saved.Where(w => w.Relaunch).ToList();
 
-        // One Explorer window per saved folder that is not already open (#31); a folder that is not
+        // One Explorer window per saved folder that is not already open; a folder that is not
         // safe to put on the command line gets a plain window.
-        // Folder-less snapshots (#41): as many as are not already open.
+        // Folder-less snapshots: as many as are not already open.
         foreach (var w in marked.Where(w => ExplorerFolders.IsExplorerWindow(w) && w.OpenWith is not null).DistinctBy(LaunchKey, StringComparer.OrdinalIgnoreCase))
             if (!openFolders.Contains(ExplorerFolders.Normalize(w.OpenWith!)))
                 plans.Add(new LaunchPlan(LaunchKey(w), w,
@@ -207,7 +207,7 @@ public static class AppLauncher
             plans.Add(new LaunchPlan(LaunchKey(remote), remote,
                 "--app=https://remotedesktop.google.com/access"));
 
-        // Saved pages (#65): each saved browser window that has no matching open window gets a
+        // Saved pages: each saved browser window that has no matching open window gets a
         // new window with its pages.
         foreach (var browser in marked.Where(CanRestoreBrowserPages)
             .GroupBy(AppKey, StringComparer.OrdinalIgnoreCase))
@@ -228,7 +228,7 @@ public static class AppLauncher
                     ProfilePrefix(match.Saved) + BrowserPages.Arguments(match.Saved.Pages), 1));
         }
 
-        // Other browser windows: one launch per browser and profile (#63).
+        // Other browser windows: one launch per browser and profile.
         foreach (var browser in marked.Where(w =>
                 BrowserPages.Supports(w) && !CanRestoreBrowserPages(w))
             .GroupBy(w => (AppKey(w).ToLowerInvariant(), w.BrowserProfile?.ToLowerInvariant())))
@@ -280,14 +280,14 @@ public static class AppLauncher
     }
 
     /// <summary>The <c>--profile-directory=Profile 2</c> for Relaunch / Screen Wizard - empty when
-    /// there is no profile or it is not safe to pass (#63).</summary>
+    /// there is no profile or it is not safe to pass.</summary>
     private static string ProfilePrefix(WindowSnapshot w) =>
         w.BrowserProfile is { } d && BrowserProfiles.IsSafeDirectory(d)
             ? BrowserProfiles.Argument(d) + " " : "";
 
     /// <summary>
-    /// Why an application cannot be relaunched as it was, or <c>null</c> if it can (#62).
-    /// The ending "save the layout again" is the permanent instruction (#72).
+    /// Why an application cannot be relaunched as it was, or <c>null</c> if it can.
+    /// The ending "save the layout again" is the permanent instruction.
     /// </summary>
     internal static string? CannotRelaunchReason(WindowSnapshot w) =>
         w.AppUserModelId is not null ? null
@@ -309,7 +309,7 @@ public static class AppLauncher
     }
 
     /// <summary>
-    /// The Screen Wizard's start (#16) - launches one application and waits for its new window for
+    /// The Screen Wizard's start - launches one application and waits for its new window for
     /// up to <paramref name="timeout"/> (<see cref="WindowTimeout"/> by default).
     /// </summary>
     public static OpenWindow? StartOne(WindowSnapshot w, TimeSpan? timeout = null)
@@ -346,7 +346,7 @@ public static class AppLauncher
             // Explorer is started through the shell by name rather than from the saved process
             // path.
             var psi = new ProcessStartInfo("explorer.exe") { UseShellExecute = true };
-            // Reopen on the folder it was saved for when there was one (#28).
+            // Reopen on the folder it was saved for when there was one.
             if (openWith is not null && ExplorerFolders.IsSafeToOpen(openWith))
                 psi.Arguments = Arguments(openWith);
             Process.Start(psi)?.Dispose();
@@ -357,8 +357,8 @@ public static class AppLauncher
         {
             if (openWith is null)
             {
-                // No file (#39): the shell's AppsFolder starts an app by its Application User
-                // Model ID (#35).
+                // No file: the shell's AppsFolder starts an app by its Application User
+                // Model ID.
                 Process.Start(new ProcessStartInfo("explorer.exe", @"shell:AppsFolder\" + aumid)
                 {
                     UseShellExecute = true,
@@ -366,7 +366,7 @@ public static class AppLauncher
                 return;
             }
 
-            // With an argument (#28), through the activation manager, since the AppsFolder
+            // With an argument, through the activation manager, since the AppsFolder
             // launcher takes none. Flags 0: no options.
             var manager = (NativeMethods.IApplicationActivationManager)new NativeMethods.ApplicationActivationManager();
             // A failing HRESULT becomes an exception, typically a COMException, which
@@ -400,7 +400,7 @@ public static class AppLauncher
     /// Wait for each relaunched application to show a window. The wait ends once each has as many
     /// windows as it should end up with, once all have at least one and no new window has appeared
     /// for <see cref="Settle"/>, or after <see cref="WindowTimeout"/>. None of these is an error; the
-    /// log says which application showed a window and when (#21).
+    /// log says which application showed a window and when.
     /// </summary>
     private static void WaitForWindows(List<(WindowSnapshot App, int Wanted)> apps, HashSet<nint> existing)
     {
@@ -439,7 +439,7 @@ public static class AppLauncher
                 : $"Relaunch: {DisplayName(app)} showed no window within {sw.Elapsed.TotalSeconds:0} s; still watching for it");
         }
 
-        // Give the new windows a moment to finish drawing before Apply arranges them (#15).
+        // Give the new windows a moment to finish drawing before Apply arranges them.
         Thread.Sleep(TimeSpan.FromMilliseconds(500));
     }
 
