@@ -79,7 +79,7 @@ public static class DesktopIconLayout
         foreach (var icon in saved)
         {
             // A saved icon that is no longer on the desktop is skipped, never recreated.
-            if (!here.TryGetValue(icon.Name, out var current0)) continue;
+            if (!here.TryGetValue(icon.Name, out var found)) continue;
 
             var target = onNow.TryGetValue(icon.MonitorDeviceName, out var m) ? m : primary;
             // A monitor reporting an empty work area falls back to its full bounds.
@@ -98,7 +98,7 @@ public static class DesktopIconLayout
 
             // The 8 px tolerance matches InPlace. An icon already that close is left alone, so a
             // repeat plan is empty.
-            if (Math.Abs(current0.X - x) > 8 || Math.Abs(current0.Y - y) > 8)
+            if (Math.Abs(found.X - x) > InPlace || Math.Abs(found.Y - y) > InPlace)
                 moves.Add(new DesktopIconSpot(icon.Name, x, y));
         }
         return moves;

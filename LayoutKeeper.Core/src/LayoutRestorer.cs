@@ -250,9 +250,9 @@ public static class LayoutRestorer
 
         // A window already shown through a viewport on this zone: with its pan and frame unchanged
         // there is nothing to do, otherwise the viewport is laid out again instead of moving the window.
-        if (spot is { } melted && !saved.ShowWhole && state == WindowState.Normal &&
+        if (spot is { } viewportZone && !saved.ShowWhole && state == WindowState.Normal &&
             target.Snapshot.State == WindowState.Normal && !crossMonitor &&
-            ViewportWindow.Active.TryGetValue(target.Handle, out var shown) && shown.Spot == melted &&
+            ViewportWindow.Active.TryGetValue(target.Handle, out var shown) && shown.Spot == viewportZone &&
             ViewportWindow.HasRegion(target.Handle) &&
             WindowPictures.VisibleFrame(target.Handle) is { } notMoved)
         {
@@ -265,17 +265,17 @@ public static class LayoutRestorer
             {
                 return new RestoreResult(saved, RestoreOutcome.Restored, note);
             }
-            ToViewport(target.Handle, saved, melted, notMoved, monitor!, border);
+            ToViewport(target.Handle, saved, viewportZone, notMoved, monitor!, border);
             return new RestoreResult(saved, RestoreOutcome.Restored, note);
         }
 
         // A window that is remembered as oversized for this same zone, and is still held on it the
         // way an oversized window should be, is left alone; moving it would undo the hold.
-        if (spot is { } taskspace && state == WindowState.Normal &&
+        if (spot is { } holdZone && state == WindowState.Normal &&
             target.Snapshot.State == WindowState.Normal && !crossMonitor &&
-            Oversized.TryGetValue(target.Handle, out var held2) && held2 == taskspace &&
+            Oversized.TryGetValue(target.Handle, out var heldOn) && heldOn == holdZone &&
             WindowPictures.VisibleFrame(target.Handle) is { } existing &&
-            ScreenWizard.HeldOversized(taskspace, existing, monitor!.Target.WorkArea))
+            ScreenWizard.HeldOversized(holdZone, existing, monitor!.Target.WorkArea))
         {
             return new RestoreResult(saved, RestoreOutcome.AlreadyInPlace, null);
         }
@@ -328,7 +328,7 @@ public static class LayoutRestorer
             var err = Marshal.GetLastWin32Error();
             // Error 5 is access denied, which is kept apart from other failures so the report can
             // say why the window couldn't be moved.
-            if (err == 5)
+            if (err == ERROR_ACCESS_DENIED)
             {
                 return new RestoreResult(saved, RestoreOutcome.AccessDenied,
                     L.T("this app is running as administrator, so LayoutKeeper can't move it"));

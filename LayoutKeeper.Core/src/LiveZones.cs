@@ -117,23 +117,23 @@ public static class LiveZones
         // A point inside any window has no gap, even where windows overlap.
         if (rects.Any(w => x >= w.Left && x < w.Right && y >= w.Top && y < w.Bottom)) return null;
 
-        var lefts = rects.SelectMany(w => new[] { w.Left, w.Right }).Append(workArea.Left).Append(workArea.Right)
+        var xs = rects.SelectMany(w => new[] { w.Left, w.Right }).Append(workArea.Left).Append(workArea.Right)
             .Distinct().ToList();
-        var tops = rects.SelectMany(w => new[] { w.Top, w.Bottom }).Append(workArea.Top).Append(workArea.Bottom)
+        var ys = rects.SelectMany(w => new[] { w.Top, w.Bottom }).Append(workArea.Top).Append(workArea.Bottom)
             .Distinct().ToList();
 
         // Only edges at or left of the point can be a left side, and only those strictly right of
         // it a right side, so every candidate contains the point.
-        var lefts2 = lefts.Where(v => v <= x).ToList();
-        var rights = lefts.Where(v => v > x).ToList();
-        var tops2 = tops.Where(v => v <= y).ToList();
-        var bottoms = tops.Where(v => v > y).ToList();
+        var lefts = xs.Where(v => v <= x).ToList();
+        var rights = xs.Where(v => v > x).ToList();
+        var tops = ys.Where(v => v <= y).ToList();
+        var bottoms = ys.Where(v => v > y).ToList();
 
         Rect? best = null;
         long bestArea = 0;
-        foreach (var left in lefts2)
+        foreach (var left in lefts)
         foreach (var right in rights)
-        foreach (var top in tops2)
+        foreach (var top in tops)
         foreach (var bottom in bottoms)
         {
             // The area is taken as a long so large work areas can't overflow int.
@@ -207,8 +207,8 @@ public static class LiveZones
             edges[divider.Index] = Math.Clamp(fraction, lower, upper);
             // Sizes are rebuilt from the edges, so only the two columns (or rows) beside the
             // divider change.
-            var push_ = Enumerable.Range(0, count).Select(i => edges[i + 1] - edges[i]).ToList();
-            return divider.Vertical ? grid with { ColumnFractions = push_ } : grid with { RowFractions = push_ };
+            var sizes = Enumerable.Range(0, count).Select(i => edges[i + 1] - edges[i]).ToList();
+            return divider.Vertical ? grid with { ColumnFractions = sizes } : grid with { RowFractions = sizes };
         }
 
         return Pushed(grid, divider, fraction, edges, Gap);
@@ -217,7 +217,7 @@ public static class LiveZones
         {
             // Without a minimum for an index the floor is 0.05 of the work area, and any given
             // minimum is raised to at least 0.01.
-            if (minimum is null || i >= minimum.Count) return 0.05;
+            if (minimum is null || i >= minimum.Count) return GridBuilder.MinZoneFraction;
             return Math.Max(0.01, minimum[i]);
         }
     }
@@ -305,9 +305,9 @@ public static class LiveZones
                 {
                     var zone = grid.Zones[z];
                     int at = vertical ? zone.Col : zone.Row;
-                    var winter = vertical ? zone.ColSpan : zone.RowSpan;
-                    for (int i = at; i < at + winter && i < count; i++)
-                        min[i] = Math.Max(min[i], 120.0 / length / winter);
+                    var span = vertical ? zone.ColSpan : zone.RowSpan;
+                    for (int i = at; i < at + span && i < count; i++)
+                        min[i] = Math.Max(min[i], 120.0 / length / span);
                 }
 
         // A zone a window is going into needs the window's own size, shared equally over the
@@ -317,13 +317,13 @@ public static class LiveZones
             var w = need(z);
             if (w is not { } needed) continue;
             var zone = grid.Zones[z];
-            int bordered = vertical ? zone.Col : zone.Row;
-            var winter = vertical ? zone.ColSpan : zone.RowSpan;
+            int start = vertical ? zone.Col : zone.Row;
+            var span = vertical ? zone.ColSpan : zone.RowSpan;
             int pixels = vertical ? needed.W : needed.H;
             // The bound on count keeps a zone reaching past the grid from writing outside the
             // array.
-            for (int i = bordered; i < bordered + winter && i < count; i++)
-                min[i] = Math.Max(min[i], (double)pixels / winter / length);
+            for (int i = start; i < start + span && i < count; i++)
+                min[i] = Math.Max(min[i], (double)pixels / span / length);
         }
 
         return min;

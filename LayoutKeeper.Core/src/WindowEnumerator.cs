@@ -62,10 +62,10 @@ public static class WindowEnumerator
         // A process ID of 0 means the window is already gone.
         if (pid == 0) return false;
         var process = OpenProcess(PROCESS_QUERY_LIMITED_INFORMATION, false, pid);
-        if (process == IntPtr.Zero) return Marshal.GetLastWin32Error() == 5;   // ERROR_ACCESS_DENIED
+        if (process == IntPtr.Zero) return Marshal.GetLastWin32Error() == ERROR_ACCESS_DENIED;
         try
         {
-            if (!OpenProcessToken(process, TOKEN_QUERY, out var token)) return Marshal.GetLastWin32Error() == 5;
+            if (!OpenProcessToken(process, TOKEN_QUERY, out var token)) return Marshal.GetLastWin32Error() == ERROR_ACCESS_DENIED;
             // TokenElevation is a single 32-bit value, hence the 4-byte buffer; nonzero means
             // elevated.
             try { return GetTokenInformation(token, 20 /*TokenElevation*/, out int elevated, 4, out _) && elevated != 0; }
