@@ -124,8 +124,8 @@ internal sealed class LiveZoneController : IDisposable
         {
             if (o.Handle == hwnd || o.Snapshot.State != WindowState.Normal || settings.IsIgnored(o.Snapshot) ||
                 WindowEnumerator.IsElevated(o.Handle)) continue;
-            if (WindowPictures.VisibleFrame(o.Handle) is not { } f2) continue;
-            if (LiveZones.ZoneOf(grid, area, gap, f2, gridded) is not { } z) continue;
+            if (WindowPictures.VisibleFrame(o.Handle) is not { } visible) continue;
+            if (LiveZones.ZoneOf(grid, area, gap, visible, gridded) is not { } z) continue;
             // The layout may have nothing for this window yet — a fresh monitor, or a match missed — and the window is still placed, in the zone it is in.
             neighbours.Add((InZone(o, z), o));
         }
@@ -385,12 +385,12 @@ internal sealed class LiveZoneController : IDisposable
             var displaced = drag.Layout.Windows.FirstOrDefault(w => !ReferenceEquals(w, drag.Saved) && w.Zone == zone &&
                 string.Equals(w.MonitorDeviceName, target.Monitor.Saved.DeviceName, StringComparison.OrdinalIgnoreCase));
             var handle = displaced is not null && drag.Handles.TryGetValue(displaced, out var h) ? h : 0;
-            var open2 = handle == IntPtr.Zero ? null : open.FirstOrDefault(o => o.Handle == handle);
+            var displacedWindow = handle == IntPtr.Zero ? null : open.FirstOrDefault(o => o.Handle == handle);
             // An elevated window is not moved.
-            if (open2 is not null && !WindowEnumerator.IsElevated(open2.Handle))
+            if (displacedWindow is not null && !WindowEnumerator.IsElevated(displacedWindow.Handle))
             {
-                LayoutRestorer.PlaceOne(next, swapped, open2);
-                PlaceAgainLater(next, swapped, open2.Handle);
+                LayoutRestorer.PlaceOne(next, swapped, displacedWindow);
+                PlaceAgainLater(next, swapped, displacedWindow.Handle);
             }
         }
         AppLog.Info($"Live zones: {name} snapped into zone {zone + 1} on {target.Monitor.Target.DeviceName}{(swapped == null ? "" : ", swapped")}{(_wizardLive ? ", Screen Wizard follows" : live ? ", saved" : "")}");

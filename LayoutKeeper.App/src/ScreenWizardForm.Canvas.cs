@@ -320,11 +320,11 @@ internal sealed partial class ScreenWizardForm : Form, ILiveWizard
                 var i = tiles.FindIndex(t => t.Window == grab.Window);
                 if (i >= 0)
                 {
-                    var winner = tiles[i];
+                    var dragged = tiles[i];
                     tiles.RemoveAt(i);
                     // Follows the pointer while it is dragged.
                     var at = PointToClient(Cursor.Position);
-                    tiles.Add((winner.Window, new RectangleF(winner.Tile.X + at.X - grab.Down.X, winner.Tile.Y + at.Y - grab.Down.Y, winner.Tile.Width, winner.Tile.Height), winner.Snapped));
+                    tiles.Add((dragged.Window, new RectangleF(dragged.Tile.X + at.X - grab.Down.X, dragged.Tile.Y + at.Y - grab.Down.Y, dragged.Tile.Width, dragged.Tile.Height), dragged.Snapped));
                 }
             }
             return tiles;

@@ -64,11 +64,11 @@ internal sealed partial class ScreenWizardForm : Form, ILiveWizard
 			}
 			Drawn d = g.Screen;
 			WizardWindow w = g.Window;
-			bool is_zone = g.Grid != null;
+			bool isZone = g.Grid != null;
 
 			// A spot move only changes anything when it is dropped, and the drop remembers on its
 			// own, so remembering here would leave an empty undo step.
-			if (!g.Remembered && !(g.Edges == Edges.Move && is_zone))
+			if (!g.Remembered && !(g.Edges == Edges.Move && isZone))
 			{
 				_form.Remember();
 				g.Remembered = true;
@@ -95,7 +95,7 @@ internal sealed partial class ScreenWizardForm : Form, ILiveWizard
 						_form.BeginInvoke(() => _form.DropOnStrip(w, target));
 						return;
 					}
-					if (is_zone)
+					if (isZone)
 					{
 						// On the draw area it lands in a spot.
 						DropPoint? into = DropPointAt(p, w);
@@ -113,7 +113,7 @@ internal sealed partial class ScreenWizardForm : Form, ILiveWizard
 				}
 				else
 				{
-					if (is_zone)
+					if (isZone)
 					{
 						// On the draw area, highlight the spot it would
 						// drop in. Otherwise just follow the window.
@@ -125,7 +125,7 @@ internal sealed partial class ScreenWizardForm : Form, ILiveWizard
 				}
 				return;
 			}
-			if (is_zone)
+			if (isZone)
 			{
 				ResizeSpot(g, p, final);
 				return;

@@ -30,11 +30,11 @@ sealed partial class ScreenWizardForm : Form, ILiveWizard
             using (var headFont = new Font(Font.FontFamily, Font.Size * 1.15f, FontStyle.Bold))
                 TextRenderer.DrawText(g, label, headFont, new Rectangle((int)d.Rect.Left, (int)rowY, headMaxW, this.LogicalToDeviceUnits(26)),
                     Theme.DarkText, TextFormatFlags.Left | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPrefix | TextFormatFlags.EndEllipsis);
-            var delivered = screen.Locked ? L.T("Locked: this screen stays as saved")
+            var status = screen.Locked ? L.T("Locked: this screen stays as saved")
                 : screen.Snap ? L.T("Snap on: windows sit in spots. Drag a window onto another, or drag its edges to resize the spots.")
                 : L.T("Snap off: windows go anywhere. Drag to move, drag edges to resize; hold Alt to stop lining up.");
             // Grid names only mean something with snap on. With snap off, a null shape is passed.
-            TextRenderer.DrawText(g, delivered + " · " + ShapeName(screen.Snap ? screen.Grid : null), Font,
+            TextRenderer.DrawText(g, status + " · " + ShapeName(screen.Snap ? screen.Grid : null), Font,
                 new Rectangle((int)d.Rect.Left, (int)rowY + this.LogicalToDeviceUnits(26), headMaxW, this.LogicalToDeviceUnits(22)),
                 Theme.SoftText, TextFormatFlags.Left | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPrefix | TextFormatFlags.EndEllipsis);
             if (sw is not null)
@@ -265,23 +265,23 @@ sealed partial class ScreenWizardForm : Form, ILiveWizard
             if (showName)
             {
                 // 22 is kept free on the right for the close button in the corner.
-                var line0 = new RectangleF(r.X + pad, r.Y + pad, r.Width - pad * 2 - this.LogicalToDeviceUnits(22), line);
-                var ficon = Math.Min(this.LogicalToDeviceUnits(16), line - 2);
-                var x = line0.X + 2;
-                if (MonitorPreview.Icon(w.Window, ficon) is { } tag)
+                var firstLine = new RectangleF(r.X + pad, r.Y + pad, r.Width - pad * 2 - this.LogicalToDeviceUnits(22), line);
+                var iconSize = Math.Min(this.LogicalToDeviceUnits(16), line - 2);
+                var x = firstLine.X + 2;
+                if (MonitorPreview.Icon(w.Window, iconSize) is { } appIcon)
                 {
-                    g.DrawImage(tag, x, line0.Y + (line0.Height - ficon) / 2, ficon, ficon);
-                    x += ficon + this.LogicalToDeviceUnits(4);
+                    g.DrawImage(appIcon, x, firstLine.Y + (firstLine.Height - iconSize) / 2, iconSize, iconSize);
+                    x += iconSize + this.LogicalToDeviceUnits(4);
                 }
                 // "Starting..." takes precedence over "admin". Only one mark is shown.
                 var mark = (_form.IsStarting(w) ? " · " + L.T("Starting...") : !_form.CanMove(w) ? " · " + L.T("admin") : "");
-                TextRenderer.DrawText(g, _form.DisplayName(w) + mark, Font, Rectangle.Round(new RectangleF(x, line0.Y, line0.Right - x, line0.Height)), Theme.DarkText,
+                TextRenderer.DrawText(g, _form.DisplayName(w) + mark, Font, Rectangle.Round(new RectangleF(x, firstLine.Y, firstLine.Right - x, firstLine.Height)), Theme.DarkText,
                     TextFormatFlags.Left | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPrefix | TextFormatFlags.EndEllipsis);                
                 if (showSize)
                 {
                     var show = inSpot && w.Zone is { } z ? ScreenWizard.ZoneVisible(d.Screen, z) : ScreenWizard.VisibleOf(w, d.Screen.Monitor);
                     TextRenderer.DrawText(g, $"{show.Width} × {show.Height}", Font,
-                        Rectangle.Round(new RectangleF(line0.X + 2, line0.Bottom - this.LogicalToDeviceUnits(4), line0.Width, line)), Theme.SoftText,
+                        Rectangle.Round(new RectangleF(firstLine.X + 2, firstLine.Bottom - this.LogicalToDeviceUnits(4), firstLine.Width, line)), Theme.SoftText,
                         TextFormatFlags.Left | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPrefix | TextFormatFlags.EndEllipsis);
                 }
             }

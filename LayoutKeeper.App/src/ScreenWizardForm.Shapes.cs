@@ -327,8 +327,8 @@ internal sealed partial class ScreenWizardForm : Form, ILiveWizard
             editName ?? (start?.Name == null && start != null ? L.T("Made for {0}", ScreenName(screen)) : null), occupants, taken,
             handle =>
             {
-                var boss = _plan.Windows.FirstOrDefault(w => w.Handle == handle);
-                if (boss != null) CloseWindow(boss);
+                var planned = _plan.Windows.FirstOrDefault(w => w.Handle == handle);
+                if (planned != null) CloseWindow(planned);
             });
         if (form.ShowDialog(this) != DialogResult.OK) return;
 

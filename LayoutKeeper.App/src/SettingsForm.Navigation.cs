@@ -171,7 +171,7 @@ internal sealed partial class SettingsForm
         // empty dialog.
         var page = _sections.GetValueOrDefault(section);
         if (page is null) return;
-        var return_ = page.Parent;
+        var originalParent = page.Parent;
         using var dialog = new Form
         {
             AutoScaleMode = AutoScaleMode.None,
@@ -204,7 +204,7 @@ internal sealed partial class SettingsForm
             _loading = true;
             // The page goes back to the parent it had before, and it keeps the Visible flag it had
             // there, so a hidden page stays hidden behind the page on show.
-            return_?.Controls.Add(page);
+            originalParent?.Controls.Add(page);
             page.Visible = wasVisible;
             _loading = false;
         }

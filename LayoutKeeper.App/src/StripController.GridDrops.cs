@@ -289,7 +289,7 @@ internal sealed partial class StripController
     _windowDragTimer.Stop();
     foreach(var s in _strips.Values) s.DropHighlight = false;
     _grid?.Overlay.Hover(null);
-    if(_grid is { } fin) fin.Overlay.DragFrom = null;
+    if(_grid is { } showing) showing.Overlay.DragFrom = null;
     if(_grid is not { } live || WindowPictures.VisibleFrame(window) is not { } ended) return;
     // A title-bar end that left the window where it was, or only resized it, is not treated as a
     // drop.

@@ -35,16 +35,16 @@ internal sealed partial class StripController : IDisposable
 			_inBox.Remove(b);
 
 		// Windows that still exist go back into the boxes they were in before
-		foreach (var (window, kick) in grid.InBoxBefore)
+		foreach (var (window, entry) in grid.InBoxBefore)
 			if (WindowEnumerator.Exists(window))
-				_inBox[window] = kick with
-				{ Frame = WindowPictures.VisibleFrame(window) ?? kick.Frame };
+				_inBox[window] = entry with
+				{ Frame = WindowPictures.VisibleFrame(window) ?? entry.Frame };
 		// This runs after InBoxBefore, so a window listed in both keeps its earlier box; the
 		// ContainsKey check stops TakenFrom from overwriting it.
-		foreach (var (window, kick) in grid.TakenFrom)
+		foreach (var (window, entry) in grid.TakenFrom)
 			if (WindowEnumerator.Exists(window) && !_inBox.ContainsKey(window))
-				_inBox[window] = kick with
-				{ Frame = WindowPictures.VisibleFrame(window) ?? kick.Frame };
+				_inBox[window] = entry with
+				{ Frame = WindowPictures.VisibleFrame(window) ?? entry.Frame };
 
 		// Groups the grid took over from come back
 		foreach (var (groupId, kind) in grid.TakenGroups) _groups.TryAdd(groupId, kind);

@@ -344,7 +344,7 @@ internal sealed partial class StripController : IDisposable
         var fit = Refit(grid, box, item.Handle, item.App);
         // Where the refit failed, the box is fitted to what this window is known to need.
         var area = fit ? grid.Boxes[box]
-            : StripMath.FitBox(grid.Boxes[box], FillAreaOf(m), _minimumOf.TryGetValue(item.Handle, out var odd) ? odd : null);
+            : StripMath.FitBox(grid.Boxes[box], FillAreaOf(m), _minimumOf.TryGetValue(item.Handle, out var learnedMinimum) ? learnedMinimum : null);
 
         if (StripWindows.IsMaximized(item.Handle) || StripWindows.IsMinimized(item.Handle))
             StripWindows.Restore(item.Handle);

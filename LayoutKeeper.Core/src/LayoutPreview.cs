@@ -37,7 +37,7 @@ public static class LayoutPreview
             // A monitor joins the first existing row holding any monitor whose vertical overlap
             // with it is at least half the shorter height, e.g. 1080 and 1440 high screens
             // overlapping by 600 share a row.
-            var row = rows.FirstOrDefault(r => r.Any(other => LulledGap(other.Bounds, monitor.Bounds)));
+            var row = rows.FirstOrDefault(r => r.Any(other => SharesRow(other.Bounds, monitor.Bounds)));
             if (row is null)
                 rows.Add([monitor]);
             else
@@ -57,7 +57,7 @@ public static class LayoutPreview
     private static double MidHeight(MonitorSnapshot m) => m.Bounds.Top + m.Bounds.Height / 2.0;
 
     /// <summary>Overlaps at least half the shorter monitor's height.</summary>
-    private static bool LulledGap(Rect a, Rect b) =>
+    private static bool SharesRow(Rect a, Rect b) =>
         Math.Min(a.Bottom, b.Bottom) - Math.Max(a.Top, b.Top) >= Math.Min(a.Height, b.Height) / 2.0;
 
     /// <param name="width">Width available for drawing.</param>

@@ -258,8 +258,8 @@ public static class ScreenWizard
         // Matches are compared by reference, so two saved windows with equal values are still told
         // apart. Saved windows that matched nothing are added without a handle, on their mapped
         // monitor.
-        HashSet<object> matched2 = matched.Where(m => m.Open != null).Select(m => m.Saved).ToHashSet<object>(System.Collections.Generic.ReferenceEqualityComparer.Instance);
-        foreach (Core.WindowSnapshot saved in layout.Windows.Where(w => !matched2.Contains(w)))
+        HashSet<object> matchedSaved = matched.Where(m => m.Open != null).Select(m => m.Saved).ToHashSet<object>(System.Collections.Generic.ReferenceEqualityComparer.Instance);
+        foreach (Core.WindowSnapshot saved in layout.Windows.Where(w => !matchedSaved.Contains(w)))
         {
             Core.MonitorMapping home = mapping.FirstOrDefault(m => string.Equals(m.Saved.DeviceName, saved.MonitorDeviceName, System.StringComparison.OrdinalIgnoreCase));
             if (home != null)

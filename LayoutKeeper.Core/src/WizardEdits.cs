@@ -513,7 +513,7 @@ public static class WizardEdits
     /// of their fields, so Restore writes the values back into the same objects.
     /// </summary>
     public sealed record PlanState(IReadOnlyList<(WizardScreen Screen, ScreenGrid? Grid, int Gap, bool Locked, bool Snap, ScreenGrid? LastGrid)> Screens,
-        IReadOnlyList<(WizardWindow Window, WindowSnapshot Window2, nint Handle, string? Monitor, int? Zone, Rect? FreeSpot, bool Waiting, bool New)> Windows,
+        IReadOnlyList<(WizardWindow Window, WindowSnapshot Snapshot, nint Handle, string? Monitor, int? Zone, Rect? FreeSpot, bool Waiting, bool New)> Windows,
         IReadOnlyList<WindowSnapshot> Removed, bool? RelaunchMissingApps);
 
     public static PlanState Capture(WizardPlan plan) => new(
@@ -527,9 +527,9 @@ public static class WizardEdits
         // The window list is rebuilt from the snapshot, so windows added after the capture drop
         // out and removed ones come back in their old order.
         plan.Windows.Clear();
-        foreach (var (w, window, handle, monitor, zone, free, waiting, nw) in state.Windows)
+        foreach (var (w, window, handle, monitor, zone, free, waiting, isNew) in state.Windows)
         {
-            w.Window = window; w.Handle = handle; w.Monitor = monitor; w.Zone = zone; w.FreeSpot = free; w.Waiting = waiting; w.New = nw;
+            w.Window = window; w.Handle = handle; w.Monitor = monitor; w.Zone = zone; w.FreeSpot = free; w.Waiting = waiting; w.New = isNew;
             plan.Windows.Add(w);
         }
         plan.Removed.Clear(); plan.Removed.AddRange(state.Removed);

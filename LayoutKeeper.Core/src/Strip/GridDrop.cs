@@ -64,14 +64,14 @@ public static class GridDrop
         var tight = tracks.Tight(area, mins)?.Boxes ?? Array.Empty<int>();
         // The target box is tried before the source, and a box in the tight set moves ahead. Boxes
         // beyond the supplied minimums are skipped, and -1 means neither box can be named.
-        var oust = new[] { toBox, fromBox }.Where(b => b >= 0 && b < minimums.Count)
+        var namedBox = new[] { toBox, fromBox }.Where(b => b >= 0 && b < minimums.Count)
                                            .OrderBy(b => tight.Contains(b) ? 0 : 1).FirstOrDefault(-1);
         // The suggestions leave out the named window's minimum, so they describe layouts for the
         // rest of the windows.
-        return new(false, null, oust >= 0 ? names[oust] : null,
-                   oust >= 0 ? mins[oust] : null,
+        return new(false, null, namedBox >= 0 ? names[namedBox] : null,
+                   namedBox >= 0 ? mins[namedBox] : null,
                    GridFit.Suggestions(tracks.Shape, area,
-                                       Enumerable.Range(0, n).Where(b => b != oust).Select(b => mins[b]).ToList()));
+                                       Enumerable.Range(0, n).Where(b => b != namedBox).Select(b => mins[b]).ToList()));
     }
 
     /// <summary>True when the drop moved this window without resizing it: its size stays

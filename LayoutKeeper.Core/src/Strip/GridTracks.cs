@@ -216,7 +216,7 @@ public sealed class GridTracks
         var cols = ColumnEdges(area);
         // The third value is the start of the main axis and is not used here; only the cross start
         // and length are needed for the bars.
-        var (_, _, over0, cross0) = Axes(area);
+        var (_, _, _, cross0) = Axes(area);
         var cross1 = cross0 + Axes(area).Cross;
         // Integer halving: an odd thickness leaves the bar one pixel longer after the edge than
         // before it.
