@@ -359,7 +359,7 @@ internal sealed partial class ScreenWizardForm : Form, ILiveWizard
             _closedTimer.Tick += (_, _) => CheckClosed();
             // The first pictures are taken once the form is shown. That repaint passes changed:
             // false so it doesn't save.
-            Shown += (_, _) => { FirstShoot(); CutGlass(); ShowPlan(false, changed: false); };
+            Shown += (_, _) => { FirstShoot(); CutPortraits(); ShowPlan(false, changed: false); };
         }
 
         // Loading is cleared before the first ShowPlan, so the change it reports is handled as a
@@ -671,7 +671,7 @@ internal sealed partial class ScreenWizardForm : Form, ILiveWizard
     /// Cuts every open window's portrait from the screen once, as the wizard opens, so a window
     /// keeps showing what it was after it's gone.
     /// </summary>
-    private void CutGlass()
+    private void CutPortraits()
     {
         foreach (var w in _plan.Windows.Where(w => w.Handle != IntPtr.Zero && !w.Minimized && !_cuts.ContainsKey(w)))
         {
