@@ -69,7 +69,7 @@ internal sealed class MonitorPreview : Control
 		if (control.Width < this.LogicalToDeviceUnits(10)) return;
 		Theme.Fill(g, control, this.LogicalToDeviceUnits(4), locked ? Theme.Highlight : Color.FromArgb(220, Theme.Background));
 		using var icon = SideNav.IconFont(8.5f);
-		TextRenderer.DrawText(g, SideNav.Icon(locked ? 0xE72E : 0xE785),
+		TextRenderer.DrawText(g, SideNav.Icon(locked ? ScreenWizardForm.LockGlyph : ScreenWizardForm.UnlockGlyph),
 			icon, Rectangle.Round(control), locked ? Theme.DarkText : Theme.SoftText,
 			TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding);
 	}
@@ -105,8 +105,8 @@ internal sealed class MonitorPreview : Control
 	}
 
 	public Button Reload { get; } = new IconButton(0xE72C);
-	public IconButton Wizard { get; } = new(0xE8A9) { Visible = false };
-	public IconButton Pin { get; } = new(0xE72E) { Toggle = true, OffGlyph = 0xE785 };
+	public IconButton Wizard { get; } = new(ScreenWizardForm.WizardGlyph) { Visible = false };
+	public IconButton Pin { get; } = new(ScreenWizardForm.LockGlyph) { Toggle = true, OffGlyph = ScreenWizardForm.UnlockGlyph };
 
 	public MonitorPreview(Layout layout, Bitmap picture)
 	{

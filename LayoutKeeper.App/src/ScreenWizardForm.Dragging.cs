@@ -156,10 +156,10 @@ internal sealed partial class ScreenWizardForm : Form, ILiveWizard
 			// scale 0.1, a 30 px drag is 300 px.
 			int dx = (int)Math.Round((p.X - g.Down.X) / d.Scale);
 			int dy = (int)Math.Round((p.Y - g.Down.Y) / d.Scale);
-			// 0x40000 is the Alt bit of Keys, so holding Alt snaps with no padding. Otherwise 8
+			// Holding Alt snaps with no padding. Otherwise 8
 			// logical units are scaled up to screen pixels, with the scale floored at 0.05 to keep
 			// the division bounded.
-			int pad = ((int)System.Windows.Forms.Control.ModifierKeys & 0x40000) != 0
+			int pad = (System.Windows.Forms.Control.ModifierKeys & Keys.Alt) != 0
 				? 0 : (int)Math.Round(this.LogicalToDeviceUnits(8) / Math.Max(0.05f, d.Scale));
 			(int minW, int minH) = ScreenWizard.MinimumOn(Plan, g.Window, m) ?? (0, 0);
 
@@ -196,7 +196,7 @@ internal sealed partial class ScreenWizardForm : Form, ILiveWizard
 					bool width = blocked is Sides.Left or Sides.Right;
 					// The note shows at least 120 px, which matches the floor the neighbour is
 					// held to when it has no larger minimum.
-					int at = width ? Math.Max(120, others[s].MinW) : Math.Max(120, others[s].MinH);
+					int at = width ? Math.Max(FreeEdit.Floor, others[s].MinW) : Math.Max(FreeEdit.Floor, others[s].MinH);
 					g.Note = width
 						? L.T("{0} can't get narrower than {1} px", _form.DisplayName(g.Others[s]), at)
 						: L.T("{0} can't get shorter than {1} px", _form.DisplayName(g.Others[s]), at);

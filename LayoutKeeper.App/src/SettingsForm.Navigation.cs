@@ -404,7 +404,7 @@ internal sealed partial class SettingsForm
         var firstRow = _tiles.Controls.OfType<Panel>().FirstOrDefault();
         // Falls back to the displayed key when the settings yield no hotkey in effect, so the step
         // text always names a key.
-        var hotkey = LayoutSwitcher.HotkeyInEffect(new SettingsStore().Load()) ?? "Ctrl+Alt+L";
+        var hotkey = LayoutSwitcher.HotkeyInEffect(new SettingsStore().Load()) ?? LayoutSwitcher.DefaultHotkey;
         List<TourStep> steps =
         [
             new("Layouts", () => firstRow is { IsDisposed: false } r && !r.IsDisposed ? r.RectangleToScreen(r.ClientRectangle) : null,

@@ -31,7 +31,7 @@ internal sealed class NewPasscodeDialog : SmallDialog
         AddText(several
             ? L.T("With a passcode, others can't open {0}'s Settings, change {0}'s layouts or switch to {0}. Layouts still come back at sign-in and with hotkeys.", user.Name)
             : L.T("With a passcode, nobody else can open Settings, save, change or delete layouts, or exit LayoutKeeper. Layouts still come back at sign-in, with hotkeys and from the menu."), true);
-        AddText(L.T("New passcode (at least {0} letters or numbers):", 4));
+        AddText(L.T("New passcode (at least {0} letters or numbers):", UserStore.MinimumPasscode));
         _first = AddSecretBox("New passcode");
         AddText(L.T("Type it again:"));
         _second = AddSecretBox("Passcode again");
@@ -49,9 +49,9 @@ internal sealed class NewPasscodeDialog : SmallDialog
             string email = _email.Text.Trim();
             // The length check trims, but the passcode kept is the untrimmed text. So "  ab  "
             // fails here, while "abcd " passes and is stored with its trailing space.
-            if (_first.Text.Trim().Length < 4)
+            if (_first.Text.Trim().Length < UserStore.MinimumPasscode)
             {
-                _problem.Text = L.T("Use at least {0} letters or numbers.", 4);
+                _problem.Text = L.T("Use at least {0} letters or numbers.", UserStore.MinimumPasscode);
                 return;
             }
             if (_first.Text != _second.Text)

@@ -153,7 +153,7 @@ public sealed record AppSettings
     public bool DisconnectRemoteWhenAway { get; init; } = true;
 
     /// <summary>How long a remote machine may be left idle before its connection is closed, in minutes; 10 by default.</summary>
-    public int RemoteAwayMinutes { get; set; } = 10;
+    public int RemoteAwayMinutes { get; set; } = RemotePrivacy.DefaultAwayMinutes;
 
     /// <summary>The privacy cover's shortcut, or null.</summary>
     public string? PrivacyCoverHotkey { get; init; }

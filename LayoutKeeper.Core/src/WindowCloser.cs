@@ -97,7 +97,7 @@ public static class WindowCloser
     }
 
     // Shift, Ctrl, Alt, left and right Windows key.
-    private static bool ModifiersDown() => new[] { 0x10, 0x11, 0x12, 0x5B, 0x5C }.Any(vk => (GetAsyncKeyState(vk) & 0x8000) != 0);
+    private static bool ModifiersDown() => new[] { VK_SHIFT, VK_CONTROL, VK_MENU, 0x5B, 0x5C }.Any(vk => (GetAsyncKeyState(vk) & 0x8000) != 0);
 
     /// <summary>Whether <paramref name="h"/> is a window that's actually on screen — still there, and visible.</summary>
     public static bool IsOpen(IntPtr h) => NativeMethods.IsWindow(h) && NativeMethods.IsWindowVisible(h);
