@@ -455,7 +455,7 @@ sealed partial class SettingsForm : Form
             long lparam = (long)m.LParam;
             // The cursor position is packed into LParam as two signed 16-bit screen coordinates;
             // the short casts keep negative values from monitors left of or above the primary one.
-            var point = PointToClient(new Point((int)(short)(lparam & 0xffff), (int)(short)((lparam >> 16) & 0xffff)));
+            var point = PointToClient(new Point((short)(lparam & 0xffff), (short)((lparam >> 16) & 0xffff)));
             // The border is given in logical pixels and scaled here, so at 150% the grab zone is 8
             // pixels wide rather than 5.
             int border = this.LogicalToDeviceUnits(ResizeBorder);

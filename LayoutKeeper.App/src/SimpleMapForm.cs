@@ -1043,8 +1043,7 @@ internal sealed class SimpleMapForm : Form
         var window = await Task.Run(() =>
         {
             // Only this window, so starting it doesn't reopen the rest a second time.
-            var started = AppLauncher.StartOne(saved);
-            return started;
+            return AppLauncher.StartOne(saved);
         });
         if (IsDisposed)
         {

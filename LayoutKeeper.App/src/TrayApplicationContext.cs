@@ -1043,9 +1043,9 @@ internal sealed partial class TrayApplicationContext : ApplicationContext, ISimp
                 { Checked = user.Id == profiles.Current });
             }
 
-            ((ToolStripDropDown)switchUser.DropDown).Renderer = menu.Renderer;
-            ((ToolStripDropDown)switchUser.DropDown).BackColor = Theme.Panel;
-            ((ToolStripDropDown)switchUser.DropDown).ForeColor = Theme.Text;
+            switchUser.DropDown.Renderer = menu.Renderer;
+            switchUser.DropDown.BackColor = Theme.Panel;
+            switchUser.DropDown.ForeColor = Theme.Text;
             menu.Items.Add(switchUser);
         }
 

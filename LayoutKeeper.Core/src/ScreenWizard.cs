@@ -150,7 +150,7 @@ public static class ScreenWizard
 
     public static Core.Layout WithLock(Core.Layout layout, string monitorDeviceName, bool locked)
     {
-        Core.ScreenSetup setup = Core.ScreenWizard.SetupOf(layout, monitorDeviceName) ?? new Core.ScreenSetup(monitorDeviceName, (Core.ScreenGrid)null, 0, false, false);
+        Core.ScreenSetup setup = Core.ScreenWizard.SetupOf(layout, monitorDeviceName) ?? new Core.ScreenSetup(monitorDeviceName, null, 0, false, false);
         System.Collections.Generic.IEnumerable<Core.ScreenSetup> others = layout.Grids.Where(g => !string.Equals(g.MonitorDeviceName, monitorDeviceName, System.StringComparison.OrdinalIgnoreCase));
         Core.ScreenSetup changed = setup with { Locked = locked };
         // A setup that becomes empty after the change is removed rather than stored. The monitor's
@@ -173,12 +173,12 @@ public static class ScreenWizard
                 Core.ScreenGrid grid = setup.Grid;
                 if (grid != null && grid.IsValid() && z >= 0 && z < grid.Zones.Count)
                 {
-                    return new System.Nullable<Core.Rect>(Core.ScreenWizard.ZoneRect(target.WorkArea, grid, grid.Zones[z], Core.ScreenWizard.ScaledGap(setup.Gap, target)));
+                    return Core.ScreenWizard.ZoneRect(target.WorkArea, grid, grid.Zones[z], Core.ScreenWizard.ScaledGap(setup.Gap, target));
                 }
             }
         }
 
-        return default(System.Nullable<Core.Rect>);
+        return null;
     }
 
     /// <summary>The normal bounds that show a window's frame at <c>visible</c> on a monitor.</summary>
@@ -302,7 +302,7 @@ public static class ScreenWizard
         List<Core.WizardWindow> windows = plan.On(screen.Monitor.DeviceName).ToList();
         foreach (Core.WizardWindow window in windows)
         {
-            window.Zone = default(System.Nullable<int>);
+            window.Zone = null;
         }
 
         Core.ScreenGrid grid = screen.Grid;
@@ -333,7 +333,7 @@ public static class ScreenWizard
             // window is left for the second pass.
             if (best.Rect.Width != 0)
             {
-                window.Zone = new System.Nullable<int>(best.Index);
+                window.Zone = best.Index;
                 free.Remove(best);
             }
         }
@@ -502,7 +502,7 @@ public static class ScreenWizard
             Core.WizardScreen screen = plan.ScreenOf(monitorDeviceName);
             if (screen != null && Core.ScreenWizard.CanMove(plan, window, screen))
             {
-                window.Zone = default(System.Nullable<int>);
+                window.Zone = null;
                 window.Monitor = screen.Monitor.DeviceName;
                 window.Window = window.Window with { MonitorDeviceName = screen.Monitor.DeviceName, NormalBounds = normalBounds, State = Core.WindowState.Normal, RestoreToMaximized = false };
                 return window;
@@ -774,7 +774,6 @@ public static class ScreenWizard
     public static (int Width, int Height)? TooSmall(Core.WizardPlan plan, Core.WizardWindow w)
         {
         System.Nullable<int> zone = w.Zone;
-        System.Nullable<System.ValueTuple<int, int>> result;
         if (zone.HasValue)
         {
             int z = zone.GetValueOrDefault();
@@ -787,14 +786,13 @@ public static class ScreenWizard
                     System.ValueTuple<int, int> value = need.GetValueOrDefault();
                     if (!Core.ScreenWizard.Fits(Core.ScreenWizard.ZoneVisible(screen, z), value))
                     {
-                        return new System.Nullable<System.ValueTuple<int, int>>(value);
+                        return value;
                     }
                 }
             }
         }
 
-        result = default(System.Nullable<System.ValueTuple<int, int>>);
-        return result;
+        return null;
     }
 
     public static System.Nullable<int> BiggerZone(Core.WizardPlan plan, Core.WizardWindow w)
@@ -1161,8 +1159,7 @@ public static class ScreenWizard
                     {
                         // Any other window loses its zone, because the zone was worked out against
                         // a grid that the carried-over setups may have replaced.
-                        Core.WindowSnapshot snapshot = w with { Zone = default(System.Nullable<int>) };
-                        return snapshot;
+                        return w with { Zone = null };
                     }
 
                     return w;
@@ -1178,7 +1175,7 @@ public static class ScreenWizard
         Core.Layout result = after with { Grids = System.Linq.Enumerable.ToList<Core.ScreenSetup>(grids) };
         // Kept windows go after the rebuilt ones, so the rebuilt windows keep their order at the
         // front.
-        result.Windows = onScreen.Concat(untouched).ToList<Core.WindowSnapshot>();
+        result.Windows = onScreen.Concat(untouched).ToList();
         return result;
     }
 
@@ -1287,7 +1284,7 @@ public static class ScreenWizard
     static double Size(Core.Rect r)
     {
         // Negative widths or heights count as zero area.
-        return System.Math.Max(0.0, (double)r.Width) * System.Math.Max(0, r.Height);
+        return System.Math.Max(0.0, r.Width) * System.Math.Max(0, r.Height);
     }
 
     static System.ValueTuple<double, double> Center(Core.Rect r)

@@ -313,7 +313,7 @@ public sealed class GridTracks
             }
             // The dragged position is clamped into the allowed range, so a drag past a limit stops
             // at it.
-            var moved = Math.Clamp((double)position, low, high);
+            var moved = Math.Clamp(position, low, high);
             var columns = Columns.ToArray();
             // Only the two columns beside the divider change, and their sum stays the same, so
             // every other edge keeps its place.
@@ -335,7 +335,7 @@ public sealed class GridTracks
         {
             return this;
         }
-        var moved2 = Math.Clamp((double)position, low2, high2);
+        var moved2 = Math.Clamp(position, low2, high2);
         var rows = Rows.Select(r => r.ToArray()).ToArray();
         // Only the two boxes beside the divider change, and their total share stays the same.
         rows[c][edge] = (moved2 - edges2[edge]) / cross;

@@ -112,7 +112,7 @@ public static class StripWindows
 
 
     public static void CancelDialog(nint window)
-        => NativeMethods.PostMessage(window, NativeMethods.WM_COMMAND, (nint)NativeMethods.IDCANCEL, IntPtr.Zero);
+        => NativeMethods.PostMessage(window, NativeMethods.WM_COMMAND, NativeMethods.IDCANCEL, IntPtr.Zero);
 
 
     public static bool IsVisible(nint window) => NativeMethods.IsWindowVisible(window);
