@@ -8,5 +8,5 @@ for out in LayoutKeeper.Core/bin/Release/net48 LayoutKeeper.App/bin/Release/net4
 done
 if [ "${1:-}" = test ]; then
   runner=${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net48
-  mono "$runner/xunit.console.exe" tests/LayoutKeeper.Tests/bin/Release/net48/LayoutKeeper.Tests.dll -noshadow
+  LD_LIBRARY_PATH=$PWD/tests/LayoutKeeper.Tests/bin/Release/net48 mono "$runner/xunit.console.exe" tests/LayoutKeeper.Tests/bin/Release/net48/LayoutKeeper.Tests.dll -noshadow
 fi

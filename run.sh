@@ -14,4 +14,5 @@ if ! xdpyinfo >/dev/null 2>&1; then
   sleep 1
 fi
 cd LayoutKeeper.App/bin/Release/net48
+export LD_LIBRARY_PATH=$PWD
 exec mono LayoutKeeper.exe "$@"

@@ -59,7 +59,8 @@
  * physical pixels, as for a per-monitor-DPI-aware process.
  * What it can't be (DWM thumbnails, pictures of windows, bitmaps, fonts, the shell's COM
  * objects and app bars, file associations, the running-object table, Authenticode) is answered
- * with the error the real call gives when it fails, so the program takes its own fallback.
+ * with the error the real call gives when it fails, so the program takes its own fallback
+ * (CoCreateInstance, which can't fail under Mono, hands out an empty object instead).
  */
 #define _GNU_SOURCE
 #include <errno.h>
@@ -1755,6 +1756,26 @@ API int32_t PropVariantClear(void *pv)
 
 API int32_t GetRunningObjectTable(uint32_t reserved, void **out) { (void)reserved; if (out) *out = NULL; errno = 0; return HR_CO_E_NOTINITIALIZED; }
 API int32_t CreateBindCtx(uint32_t reserved, void **out) { (void)reserved; if (out) *out = NULL; errno = 0; return HR_CO_E_NOTINITIALIZED; }
+
+/* Mono's own COM support calls CoCreateInstance to make a shell object (ShellWindows). Mono on
+ * x86-64 ends the process when that creation fails, so it gets an empty object that answers to
+ * IUnknown alone: each interface the program asks of it is refused, and its late-bound calls fail
+ * in the binder, as they do where Mono has no COM at all. */
+static int32_t empty_query(void *self, const uint8_t *iid, void **out)
+{
+    static const uint8_t iid_unknown[16] = { 0, 0, 0, 0, 0, 0, 0, 0, 0xC0, 0, 0, 0, 0, 0, 0, 0x46 };
+    *out = memcmp(iid, iid_unknown, 16) == 0 ? self : NULL;
+    return *out ? 0 : HR_E_NOINTERFACE;
+}
+static uint32_t empty_count(void *self) { (void)self; return 1; }
+static void *empty_vtable[3] = { (void *)empty_query, (void *)empty_count, (void *)empty_count };
+static void *empty_object = empty_vtable;
+
+API int32_t CoCreateInstance(void *clsid, void *outer, uint32_t context, void *iid, void **out)
+{
+    (void)clsid; (void)outer; (void)context; errno = 0;
+    return empty_query(&empty_object, iid, out);
+}
 
 typedef struct { uint32_t cbStruct; void *policy, *sip; uint32_t ui, revocation, unionChoice; void *file; uint32_t stateAction; } WINTRUST_DATA_;
 

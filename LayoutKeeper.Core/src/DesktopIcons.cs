@@ -1,5 +1,6 @@
 using System.Reflection;
 using System.Runtime.InteropServices;
+using Microsoft.CSharp.RuntimeBinder;
 using LayoutKeeper.Core.Interop;
 
 namespace LayoutKeeper.Core;
@@ -83,7 +84,7 @@ public static class DesktopIcons
     private static T? Safe<T>(Func<T> work)
     {
         try { return work(); }
-        catch (Exception ex) when (ex is COMException or TargetInvocationException or InvalidCastException or ArgumentException or UnauthorizedAccessException)
+        catch (Exception ex) when (ex is COMException or TargetInvocationException or RuntimeBinderException or InvalidCastException or ArgumentException or UnauthorizedAccessException)
         {
             AppLog.Info($"Desktop icons: {ex.GetType().Name} {ex.Message}");
             return default;
