@@ -163,6 +163,10 @@ internal sealed partial class SettingsForm : Form
                 _reloadHotkeys();
                 ShowError(L.T("{0} is already used by another app. Choose a different hotkey.", hotkey));
             }
+            else if (hotkey is null)
+            {
+                _reloadHotkeys();
+            }
             RefreshLayouts(layout.Name);
             LoadSettings();
         }

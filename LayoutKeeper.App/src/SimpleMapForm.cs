@@ -482,6 +482,10 @@ internal sealed class SimpleMapForm : Form
                 _host.ReloadHotkeys();
                 problem = L.T("{0} is already used by another app. Choose a different hotkey.", text);
             }
+            else if (text == null)
+            {
+                _host.ReloadHotkeys();
+            }
         }
         if (problem != null)
         {

@@ -60,7 +60,7 @@ internal sealed class SyncRunner
                 why = L.T("Sync is off. Turn it on in Settings to see your other PCs here.");
                 return null;
 
-            // Account mode needs both a license and a sync identity; when either is missing the
+            // Cloud mode needs both a license and a sync identity; when either is missing the
             // next case explains why instead of building a store.
             case SyncMode.Cloud when Licensed && LicensingFactory.SyncIdentity() is var (accountId, key):
                 return new CloudSyncStore(Http, Endpoint, accountId, key);
