@@ -357,9 +357,13 @@ internal sealed partial class SettingsForm : Form
         LoadSettings();
         // _reloadHotkeys returns the hotkeys that could not be registered; when it lists the new
         // key, another program owns it, so the previous value is restored and registration
-        // reloaded again. A cleared key is reloaded too, so the old one is let go.
-        if (hotkey is null) _reloadHotkeys();
-        if (hotkey is null || !_reloadHotkeys().Contains(hotkey)) return;
+        // reloaded again. A cleared key is only reloaded, so the old one is let go.
+        if (hotkey is null)
+        {
+            _reloadHotkeys();
+            return;
+        }
+        if (!_reloadHotkeys().Contains(hotkey)) return;
         store.Save(store.Load() with { SwitcherHotkey = previous });
         LoadSettings();
         _reloadHotkeys();
